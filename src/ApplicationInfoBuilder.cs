@@ -52,7 +52,7 @@ internal sealed class ApplicationInfoBuilder : IReportSections
     {
         if (this.trackedFiles.Count > 0)
         {
-            var hasher = ChecksumFactory.Create();
+            var hasher = ChecksumFactory.CreateFileChecksums();
             hasher.Add(this.trackedFiles.Values);
             hasher.Calculate();
             var fileHashDictionary = hasher.GetChecksums();
@@ -92,7 +92,7 @@ internal sealed class ApplicationInfoBuilder : IReportSections
                 if (fileInfoUtil.Exists)
                 {
                     // The "o" round-trip format keeps the kind and fractional seconds, so
-                    // GetDateTime can read it back.
+                    // GetDate can read it back.
                     var creationTimeElement = new XElement("creation_time", fileInfoUtil.CreationTime.ToString("o"));
                     infoElement.Add(creationTimeElement);
 
@@ -196,11 +196,11 @@ internal sealed class ApplicationInfoBuilder : IReportSections
 
     public void LoadFrom(IValueBag eventObj)
     {
-        this.SetValue(RunKeys.SystemCpu, eventObj != null ? eventObj.GetCpu() : string.Empty);
-        this.SetValue(RunKeys.SystemGpu, eventObj != null ? eventObj.GetGpu() : string.Empty);
-        this.SetValue(RunKeys.SystemOs, eventObj != null ? eventObj.GetOs() : string.Empty);
-        this.SetValue(RunKeys.SystemMemory, eventObj != null ? eventObj.GetMemory().ToString("D") : string.Empty);
-        this.SetText(RunKeys.SystemStorage, eventObj != null ? eventObj.GetStorage() : string.Empty);
+        this.SetValue(RunKeys.SystemCpu, eventObj != null ? eventObj.GetCPUString() : string.Empty);
+        this.SetValue(RunKeys.SystemGpu, eventObj != null ? eventObj.GetGPUString() : string.Empty);
+        this.SetValue(RunKeys.SystemOs, eventObj != null ? eventObj.GetOSString() : string.Empty);
+        this.SetValue(RunKeys.SystemMemory, eventObj != null ? eventObj.GetPhysicalMemory().ToString("D") : string.Empty);
+        this.SetText(RunKeys.SystemStorage, eventObj != null ? eventObj.GetStorageInfo() : string.Empty);
     }
 
     // Helper method to query xml for a particular appinfo field by name
@@ -210,7 +210,7 @@ internal sealed class ApplicationInfoBuilder : IReportSections
 
         if (this.element.Element("application_info") == null)
         {
-            // Null means no section; GetValue and GetValueElement turn it into empty or null.
+            // Null means no section; GetValue and GetElement turn it into empty or null.
             return null;
         }
 
@@ -244,7 +244,7 @@ internal sealed class ApplicationInfoBuilder : IReportSections
     /// <summary>
     /// Returns the value element of the entry with the specified name.
     /// </summary>
-    public XElement GetValueElement(string name)
+    public XElement GetElement(string name)
     {
         var collection = this.QueryValues(name);
         if (collection == null)
@@ -266,7 +266,7 @@ internal sealed class ApplicationInfoBuilder : IReportSections
         return this.GetValue("usersetting_" + settingName);
     }
 
-    public DateTime? GetDateTime(string name)
+    public DateTime? GetDate(string name)
     {
         var valueString = this.GetValue(name);
         DateTime resultVal;

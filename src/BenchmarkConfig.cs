@@ -105,13 +105,13 @@ public sealed partial class Preset : IProductInfo
 	{
 		switch (m_preset)
 		{
-			case PresetLevel.test_preset_custom:
+			case PresetLevel.Custom:
 				return "custom";			
-			case PresetLevel.test_preset_entry:
+			case PresetLevel.Basic:
 				return "entry";
-			case PresetLevel.test_preset_performance:
+			case PresetLevel.Performance:
 				return "performance";
-			case PresetLevel.test_preset_extreme:
+			case PresetLevel.Extreme:
 				return "extreme";
 			default:
 				return string.Empty;

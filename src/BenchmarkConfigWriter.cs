@@ -19,7 +19,7 @@ public sealed class BenchmarkConfigWriter
         // element.
         l_doc.AppendChild(l_doc.CreateXmlDeclaration("1.0", "utf-8", null));
         XmlElement l_root = _CreateElement(l_doc, "benchmark");
-        // p_values must not be null, because od() is called on it. AppendSettings tolerates a null
+        // p_values must not be null, because GetGuid() is called on it. AppendSettings tolerates a null
         // p_options, but _AppendSets reads it directly, so BuildDocument needs a non-null
         // p_options.
         AppendSettings(l_root, p_settings, p_options, p_values);
@@ -38,8 +38,8 @@ public sealed class BenchmarkConfigWriter
         _Create(l_node, SettingKeys.EditionKey, p_settings.PresetName, false);
         _Create(l_node, SettingKeys.DxgiAdapterLuidKey, p_settings.Seed);
         // Resolution supplies two complete name/value rows through IProductInfo.
-        _Create(l_node, p_settings.Resolution.kz());
-        _Create(l_node, p_settings.Resolution.la());
+        _Create(l_node, p_settings.Resolution.Width());
+        _Create(l_node, p_settings.Resolution.Height());
         _Create(l_node, SettingKeys.ScalingModeKey, p_settings.Alignment, false);
         _Create(l_node, SettingKeys.MsaaSampleCountKey, p_settings.SampleCount);
         _Create(l_node, SettingKeys.TextureFilteringModeKey, p_settings.FilterMode, false);
@@ -81,7 +81,7 @@ public sealed class BenchmarkConfigWriter
         // A new GUID is made on every call, so two documents built from identical settings still
         // differ here.
         _Create(l_node, SettingKeys.ResultIdKey, Guid.NewGuid().ToString());
-        _Create(l_node, SettingKeys.SystemInfoGuidKey, p_values.od());
+        _Create(l_node, SettingKeys.SystemInfoGuidKey, p_values.GetGuid());
         _Create(l_node, SettingKeys.IpcTimeoutKey, -1);
         _Create(l_node, SettingKeys.EnableOnlineMessagingKey, 0);
 

@@ -161,7 +161,7 @@ public sealed class BenchmarkReport
         // The document goes through text into an XElement for the converter. At the end the
         // converter's element replaces the document's entire content, so nodes held from before
         // are no longer part of it.
-        IReportSections converter = ChecksumFactory.Create();
+        IReportSections converter = ChecksumFactory.CreateReportSections();
         System.IO.StringWriter tmpWriter = new System.IO.StringWriter();
         _doc.WriteTo(new XmlTextWriter(tmpWriter));
         converter.SetElement(System.Xml.Linq.XElement.Parse(tmpWriter.ToString()));

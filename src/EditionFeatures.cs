@@ -44,9 +44,9 @@ internal sealed class EditionFeatures
     public EditionFeatures()
     {
         m_CipherWrapper = ChecksumFactory.GetCipherWrapper();
-        ((IResultTarget)m_CipherWrapper).SetUploadUrl(MessageEndpoint.PROD,     "http://results.example/messaging/3dm11");
-        ((IResultTarget)m_CipherWrapper).SetUploadUrl(MessageEndpoint.DEVTEST,  "http://devtest.example/messaging/3dm11");
-        ((IResultTarget)m_CipherWrapper).SetUploadUrl(MessageEndpoint.DEVLOCAL, "http://localhost/messaging/3dm11");
+        ((IResultTarget)m_CipherWrapper).SetUploadUrl(MessageEndpoint.Primary,  "http://results.example/messaging/3dm11");
+        ((IResultTarget)m_CipherWrapper).SetUploadUrl(MessageEndpoint.Beta,     "http://devtest.example/messaging/3dm11");
+        ((IResultTarget)m_CipherWrapper).SetUploadUrl(MessageEndpoint.LocalHost, "http://localhost/messaging/3dm11");
     }
 
     /// Generate the xml result for personal feature certificates

@@ -39,6 +39,7 @@ public sealed class ExclusiveOptions
 		count += OptionD ? 1 : 0;
 		count += OptionE ? 1 : 0;
 		count += OptionF ? 1 : 0;
+		count += OptionG ? 1 : 0;
 		
 		// False both when nothing is set and when two or more are set.
 		return count == 1;

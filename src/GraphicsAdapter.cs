@@ -36,7 +36,7 @@ public sealed class GraphicsAdapter
 		this.SetDedicatedSystemMemory(Convert.ToUInt32(nodeFromXML.SelectSingleNode("DedicatedSystemMemory").InnerXml));
 		this.SetSharedSystemMemory(Convert.ToUInt32(nodeFromXML.SelectSingleNode("SharedSystemMemory").InnerXml));
 		string[] adapterLuidString = nodeFromXML.SelectSingleNode("AdapterLuid").InnerXml.Split(new [] {','});
-		this.SetAdapterLuid(Convert.ToUInt32(adapterLuidString[0]) | Convert.ToUInt32(adapterLuidString[1]));
+		this.SetAdapterLuid(Convert.ToUInt32(adapterLuidString[0]) | ((long)Convert.ToUInt32(adapterLuidString[1]) << 32));
 		this.SetFeatureLevel(getXmlFeatureLevel(nodeFromXML));
 		this.m_outputs = getXmlOutputs(nodeFromXML);
 

@@ -25,4 +25,8 @@ public interface IProfileStore : IResultTarget
     void Value(string pValue);
     void Label(string pLabel);
     string Label();
+    string GetResultFile();
+    void StartUpload();
+    bool IsUploading();
+    bool IsResultUploadOK();
 }

@@ -24,11 +24,11 @@ internal sealed partial class Launcher
 		this.m_versionStr = aAttribute.Version;
 		this.m_executablePath = Path.GetDirectoryName(Path.GetFullPath(exe.Location));
 
-		m_valueBag = ChecksumFactory.Create();
-		// Must load before GetInfo below feeds the result poster.
-		m_valueBag.Load();
+		m_valueBag = ChecksumFactory.CreateValueBag();
+		// Must initialize before GetResultsBinVersion below feeds the result poster.
+		m_valueBag.Initialize();
 		
-		m_resultPoster = new ResultPoster(aAttribute.Version, m_valueBag.GetInfo());
+		m_resultPoster = new ResultPoster(aAttribute.Version, m_valueBag.GetResultsBinVersion());
 		
 		this.parseCmdLine(args);
 	}

@@ -36,7 +36,7 @@ internal sealed class ReportBuilder : IResultBuilder
         XElement resultsElem = new XElement("results");
         root.Add(resultsElem);
         // A single reader serves every run and is re-pointed with SetElement for each one.
-        IReportSections resultInfoReader = ChecksumFactory.Create();
+        IReportSections resultInfoReader = ChecksumFactory.CreateReportSections();
         foreach (XElement xmlResult in xmlResults)
         {
             XElement xElement = new XElement("result");

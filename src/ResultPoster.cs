@@ -248,7 +248,7 @@ public sealed class ResultPoster
     /// </summary>
     private void UploadResultFile(MessageEndpoint server, string help)
     {
-        ((IResultTarget)receiver).Target(server);
+        ((IResultTarget)receiver).Target = server;
 
         // Foreground uploading
         if (help != null) { receiver.Key(help); } else { receiver.StartUpload(); }

@@ -664,4 +664,15 @@ internal sealed class SystemInfoClient : IValueBag
         );  
 
     }
+
+    // IValueBag under this class's own names.
+    void IValueBag.Initialize() { InitJShell(); }
+    void IValueBag.BeginCollect() { Collect(); }
+    string IValueBag.GetXML() { return GetXml(); }
+    string IValueBag.GetGuid() { return GetExtraInfo(); }
+    string IValueBag.GetCPUString() { return GetCPU(); }
+    string IValueBag.GetGPUString() { return GetGPU(); }
+    string IValueBag.GetOSString() { return GetOS(); }
+    string IValueBag.GetStorageInfo() { return GetStorage(); }
+    string IValueBag.GetResultsBinVersion() { return GetBinaryVersion(); }
 }

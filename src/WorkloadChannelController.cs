@@ -118,7 +118,7 @@ internal sealed class WorkloadChannelController: IStateMachine
     public void Enter(string settingsText)
     {
         // Each call loads the settings into a new record and attaches it to the host.
-        var record = ChecksumFactory.Create();
+        var record = ChecksumFactory.CreateRecord();
         record.Load(settingsText);
         this.host.Attach(record);
     }

@@ -5,6 +5,7 @@ using System.Text;
 using System.Diagnostics;
 using System.Threading;
 using System.Xml.Linq;
+using DisplayTarget = LogSource.DisplayTarget;
 
 internal sealed partial class WorkloadRunner : IEventBus
 {
@@ -201,6 +202,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 				work.handleKey			= settingsTree.GetString(ConfigKeys.StayAliveTag, string.Empty);
 				work.ignoreErrors		= settingsTree.GetBool(ConfigKeys.AllowFail, false);
 				work.referenceValue		= settingsTree.GetDouble(ConfigKeys.DefaultFailResult, 1.0);
+				work.logPath			= settingsTree.GetString(ConfigKeys.LogPath, string.Empty);
 
 				ws.workloads.Add(work);
 			}
@@ -409,7 +411,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 			PostStatusEvent(DisplayTarget.SingleInitBegin, work);
 
 			work.singleInitStart = System.DateTime.Now;
-			api.Advance();	/* ------------- Call workloads SingleInit() ------------- */
+			api.SingleInit();	/* ------------- Call workloads SingleInit() ------------- */
 			// Polls in 100 ms slices. After a cancel, Resume is called on every slice until the
 			// workload answers.
 			while (!api.TryPush(100))
@@ -423,10 +425,10 @@ internal sealed partial class WorkloadRunner : IEventBus
 
 			string message;
 			HandleResult singleInitResult = api.Peek(out message);
-			if (singleInitResult != HandleResult.SingleInitDone)
+			if (singleInitResult != HandleResult.SingleInitOk)
 			{
 				// An abort returns at once, so later workloads in the set get no SingleInit.
-				if (singleInitResult == HandleResult.SingleInitAborted)
+				if (singleInitResult == HandleResult.SingleInitCancel)
 				{
 					work.SetResult(ResultCode.Interrupted);
 					this.Error(message);
@@ -434,7 +436,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 				}
 				// With ignoreErrors the failed workload is still added to passedWorkloads below,
 				// so it goes on to Init. Init, by contrast, keeps only workloads that returned
-				// InitDone.
+				// InitOk.
 				work.SetResult(ResultCode.SingleInitError);
 				if (!work.ignoreErrors)
 				{
@@ -496,11 +498,11 @@ internal sealed partial class WorkloadRunner : IEventBus
 						areRunning[work] = false;					// This is done.
 						string message;
 						HandleResult initResult = api.Peek(out message);
-						if (initResult == HandleResult.InitDone)
+						if (initResult == HandleResult.InitOk)
 						{
 							initializedWorkloads.Add(work);			// Keep in the list which will pass to 'Work'
 						}
-						else if (initResult == HandleResult.InitAborted)
+						else if (initResult == HandleResult.InitCancel)
 						{
 							work.SetResult(ResultCode.Interrupted);
 							Error(message);
@@ -525,7 +527,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 		{
 			ws.SetResult(ResultCode.Interrupted);
 		}
-		// Only workloads that reached InitDone go on to Work. Failures are dropped even when their
+		// Only workloads that reached InitOk go on to Work. Failures are dropped even when their
 		// errors are ignored.
 		ws.passedWorkloads = initializedWorkloads;								// Remove workloads that failed to init from list
 	}
@@ -585,9 +587,9 @@ internal sealed partial class WorkloadRunner : IEventBus
 
 							string message;
 							HandleResult workResult = api.Peek(out message);
-							if (workResult != HandleResult.WorkDone)
+							if (workResult != HandleResult.WorkOk)
 							{
-								if (workResult == HandleResult.WorkAborted)
+								if (workResult == HandleResult.WorkCancel)
 								{
 									work.SetResult(ResultCode.Interrupted);
 									Error(message);
@@ -637,9 +639,9 @@ internal sealed partial class WorkloadRunner : IEventBus
 
 						string message;
 						HandleResult workResult = api.Peek(out message);
-						if (workResult != HandleResult.WorkDone)
+						if (workResult != HandleResult.WorkOk)
 						{
-							if (workResult == HandleResult.WorkAborted)
+							if (workResult == HandleResult.WorkCancel)
 							{
 								work.SetResult(ResultCode.Interrupted);
 								Error(message);
@@ -703,7 +705,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 						work.deinitEnd = System.DateTime.Now;
 						PostStatusEvent(DisplayTarget.DeInitEnd, work);
 						areRunning[work] = false;
-						api.Advance();
+						api.LastResult();
 					}
 				}
 			}
@@ -790,7 +792,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 			string rawResult;
 			try
 			{
-				rawResult = work.handle.Advance();
+				rawResult = work.handle.Results;
 				workResultLog = XElement.Parse(rawResult);
 			}
 			catch (System.Exception e)

@@ -1,0 +1,4 @@
+public interface IItemFormatter
+{
+    string FormatItem(LogSource source);
+}

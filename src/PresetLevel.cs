@@ -1,0 +1,12 @@
+public sealed partial class Preset
+{
+	public enum PresetLevel
+	{
+		None,
+		Custom,
+		Basic,
+		Performance,
+		Extreme,
+		Extreme_v2
+	}
+}

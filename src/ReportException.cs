@@ -1,0 +1,8 @@
+using System;
+
+internal sealed class ReportException : Exception
+{
+    public ReportException(string message) : base(message)
+    {
+    }
+}
