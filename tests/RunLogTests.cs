@@ -3,8 +3,22 @@ using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
-public class RunLogTests
+public class RunLogTests : IDisposable
 {
+    /// <summary>
+    /// The run history lives in the user's isolated storage; the tests keep theirs apart from the
+    /// launcher's, whose pruning would otherwise reach real run folders.
+    /// </summary>
+    public RunLogTests()
+    {
+        InstallStore.SetFilePrefix("tests");
+    }
+
+    public void Dispose()
+    {
+        InstallStore.SetFilePrefix(string.Empty);
+    }
+
     [Fact]
     public void LinesGoToTheFileAndSubscribers()
     {
