@@ -21,6 +21,7 @@ public class WorkloadRunTests
         Assert.Equal("fps", (string)workload.Element("primary_result").Attribute("unit"));
         Assert.NotNull(workload.Element("checksum"));
         Assert.Equal(Runs.Bin, (string)workload.Element("log_path"));
+        Assert.True(DateTime.Parse((string)workload.Element("time_work_extra")) < DateTime.Parse((string)workload.Element("time_work_end")));
         foreach (string stage in new[] { "single_init", "init", "work", "deinit" })
         {
             Assert.True(DateTime.Parse((string)workload.Element("time_" + stage + "_begin")) <= DateTime.Parse((string)workload.Element("time_" + stage + "_end")));

@@ -54,7 +54,8 @@ internal sealed class RenderEngine : IEventHost
     }
 
     /// <summary>
-    /// Shades whole frames until the runtime is over, Cancel or Finish arrives.
+    /// Shades and counts whole frames until the runtime is over, Cancel or Finish arrives. After the
+    /// runtime it raises Extra and goes on shading, uncounted, until Finish or Cancel.
     /// </summary>
     public OperationOutcome Work()
     {
@@ -67,6 +68,12 @@ internal sealed class RenderEngine : IEventHost
                 return OperationOutcome.Failed;
         }
         elapsedMs = clock.ElapsedMilliseconds;
+        if (!cancel && !finish)
+        {
+            extraHandler(this, EventArgs.Empty);
+            while (!cancel && !finish)
+                Shade(frames);
+        }
         return cancel ? OperationOutcome.Cancelled : OperationOutcome.Success;
     }
 
