@@ -6,7 +6,6 @@ using System;
 [Flags]
 public enum TransformOptions
 {
-    None = 0,
     IncludeSummary = 1,
     IncludeRepeats = 2,
     IncludePrimary = 4,
