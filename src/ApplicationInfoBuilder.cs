@@ -64,7 +64,7 @@ internal sealed class ApplicationInfoBuilder : IReportSections
                 this.element.AddFirst(appInfo);
             }
 
-            var fileInfo = this.element.Element("file_info");
+            var fileInfo = appInfo.Element("file_info");
             if (fileInfo == null)
             {
                 fileInfo = new XElement("file_info");

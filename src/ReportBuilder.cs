@@ -225,60 +225,54 @@ internal sealed class ReportBuilder : IResultBuilder
                         }
                     }
                 }
+            }
 
-                // Test values, hardware and result-file details are all inside the sets check, so
-                // a run with no sets element gets none of them. The values come out in key order,
-                // not document order.
-                foreach (string name in sortedDictionary.Keys)
+            // The values come out in key order, not document order.
+            foreach (string name in sortedDictionary.Keys)
+            {
+                XElement uiElem = new XElement(name);
+                xElement.Add(uiElem);
+                uiElem.Value = sortedDictionary[name];
+            }
+
+            resultInfoReader.SetElement(xmlResult);
+            if ((options & TransformOptions.IncludeHardwareInformation) != 0)
+            {
+                xElement.Add(new XElement(RunKeys.SystemCpu, resultInfoReader.GetElement(RunKeys.SystemCpu)));
+                xElement.Add(new XElement(RunKeys.SystemGpu, resultInfoReader.GetElement(RunKeys.SystemGpu)));
+                xElement.Add(new XElement(RunKeys.SystemOs, resultInfoReader.GetElement(RunKeys.SystemOs)));
+                xElement.Add(new XElement(RunKeys.SystemMemory, resultInfoReader.GetElement(RunKeys.SystemMemory)));
+                AddStorageDevices(xElement, resultInfoReader);
+            }
+
+            if ((options & TransformOptions.IncludeResultFileInformation) != 0)
+            {
+                // These reads use the reader's current element, the run set above.
+                DateTime? fileCreationTime = resultInfoReader.GetDate(RunKeys.BenchmarkFinishTime);
+
+                if (fileCreationTime != null)
                 {
-                    XElement uiElem = new XElement(name);
-                    xElement.Add(uiElem);
-                    uiElem.Value = sortedDictionary[name];
+                    xElement.Add(new XElement(RunKeys.BenchmarkFinishTime, fileCreationTime.Value.ToString("o")));
                 }
 
-                if ((options & TransformOptions.IncludeHardwareInformation) != 0)
+                string submittedResultsFile = resultInfoReader.GetValue(RunKeys.DefaultSettings);
+                // Only "1" maps to "yes". Null or anything else gives "no".
+                xElement.Add(new XElement(RunKeys.DefaultSettings, submittedResultsFile == "1" ? "yes" : "no"));
+
+                string resultsViewerURL = resultInfoReader.GetValue(RunKeys.SystemStoragePath);
+                if (resultsViewerURL != null && resultsViewerURL != string.Empty)
                 {
-                    resultInfoReader.SetElement(xmlResult);
-                    xElement.Add(new XElement(RunKeys.SystemCpu, resultInfoReader.GetElement(RunKeys.SystemCpu)));
-                    xElement.Add(new XElement(RunKeys.SystemGpu, resultInfoReader.GetElement(RunKeys.SystemGpu)));
-                    xElement.Add(new XElement(RunKeys.SystemOs, resultInfoReader.GetElement(RunKeys.SystemOs)));
-                    xElement.Add(new XElement(RunKeys.SystemMemory, resultInfoReader.GetElement(RunKeys.SystemMemory)));
-                    AddStorageDevices(xElement, resultInfoReader);
+                    xElement.Add(new XElement(RunKeys.SystemStoragePath, resultsViewerURL));
                 }
 
-                if ((options & TransformOptions.IncludeResultFileInformation) != 0)
+                string onlineResultURL = resultInfoReader.GetText(RunKeys.SecondaryStoragePath);
+                if (onlineResultURL != null && onlineResultURL != string.Empty)
                 {
-                    // These reads use the reader's current element. SetElement is only called in
-                    // the hardware branch above.
-                    DateTime? fileCreationTime = resultInfoReader.GetDate(RunKeys.BenchmarkFinishTime);
-
-                    if (fileCreationTime != null)
-                    {
-                        xElement.Add(new XElement(RunKeys.BenchmarkFinishTime, fileCreationTime.Value.ToString("o")));
-                    }
-
-                    string submittedResultsFile = resultInfoReader.GetValue(RunKeys.DefaultSettings);
-                    // Only "1" maps to "yes". Null or anything else gives "no".
-                    xElement.Add(new XElement(RunKeys.DefaultSettings, submittedResultsFile == "1" ? "yes" : "no"));
-
-                    string resultsViewerURL = resultInfoReader.GetValue(RunKeys.SystemStoragePath);
-                    if (resultsViewerURL != null && resultsViewerURL != string.Empty)
-                    {
-                        xElement.Add(new XElement(RunKeys.SystemStoragePath, resultsViewerURL));
-                    }
-
-                    string onlineResultURL = resultInfoReader.GetText(RunKeys.SecondaryStoragePath);
-                    if (onlineResultURL != null && onlineResultURL != string.Empty)
-                    {
-                        xElement.Add(new XElement(RunKeys.SecondaryStoragePath, onlineResultURL));
-                    }
+                    xElement.Add(new XElement(RunKeys.SecondaryStoragePath, onlineResultURL));
                 }
             }
         }
 
-        // Every report ends with one empty result element after the runs, even when no runs were
-        // given.
-        resultsElem.Add(new XElement("result"));
         return root;
     }
 

@@ -69,7 +69,18 @@ public class ReportTests
 
         file.MergeWithLabels(new[] { first, second }, new[] { "one", "two" });
         XElement[] merged = XElement.Parse(file.Document().OuterXml).Element("results").Elements("result").ToArray();
-        Assert.Equal(new[] { "one", "two", null }, merged.Select(r => (string)r.Element("tag")));
+        Assert.Equal(new[] { "one", "two" }, merged.Select(r => (string)r.Element("tag")));
         Assert.Equal("20.00000", (string)merged[1].Element("physicstest_1_fps"));
+    }
+
+    [Fact]
+    public void ResultFileInformationAloneComesFromEachRun()
+    {
+        XElement[] runs = new[] { "10", "20" }.Select(fps => XElement.Parse(Runs.Report(Runs.Fragment(SettingKeys.GraphicsTest1Name, fps)).GetDocument().OuterXml)).ToArray();
+        XElement built = ChecksumFactory.GetXslTransform().BuildResult(runs, null, TransformOptions.IncludeResultFileInformation);
+
+        System.Func<XElement, System.DateTime> finish = run => System.DateTime.Parse(run.Element("application_info").Elements("info")
+            .Single(i => (string)i.Element("name") == RunKeys.BenchmarkFinishTime).Element("value").Value);
+        Assert.Equal(runs.Select(finish), built.Element("results").Elements("result").Select(r => System.DateTime.Parse((string)r.Element(RunKeys.BenchmarkFinishTime))));
     }
 }
