@@ -106,15 +106,15 @@ internal sealed class WorkloadChildHost: IAttachable
                 else if (line.StartsWith("settings_begin"))
                 {
                     var sb = new System.Text.StringBuilder();
-                    // Reads until a line that does not start with settings_more. Substring keeps
-                    // the separating space, so each setting line reaches Enter with a leading
-                    // space.
-                    while ((line = this.ReadLine()).StartsWith("settings_more"))
+                    // Reads until a line that does not start with settings_more, or the end of
+                    // input. Substring keeps the separating space, so each setting line reaches
+                    // Enter with a leading space.
+                    while ((line = this.ReadLine()) != null && line.StartsWith("settings_more"))
                     {
                         sb.AppendLine(line.Substring("settings_more".Length));
                     }
 
-                    if (line.StartsWith("settings_end"))
+                    if (line != null && line.StartsWith("settings_end"))
                     {
                         // The acknowledgement goes out before Enter applies the settings.
                         this.Send(HandleResult.SettingsOk, "Settings OK");
@@ -123,7 +123,7 @@ internal sealed class WorkloadChildHost: IAttachable
                     else
                     {
                         // Any other line ends the block, and that line is consumed without being
-                        // dispatched.
+                        // dispatched. At the end of input the next read ends the loop.
                         this.Send(HandleResult.SettingsFailed, "Settings failed");
                     }
                 }

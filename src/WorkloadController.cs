@@ -50,8 +50,8 @@ internal sealed class WorkloadController: IStateMachine
     }
 
     /// <summary>
-    /// Asks the child to exit from a pool thread, then waits up to one second for ReadyEvent, which
-    /// Idle or Exit sets. The child is killed only if the event stays unset.
+    /// Asks the child to exit from a pool thread, then waits up to one second for it to exit. The
+    /// child is killed only if it is still running then.
     /// </summary>
     public void Reset()
     {
@@ -60,7 +60,7 @@ internal sealed class WorkloadController: IStateMachine
             ThreadPool.QueueUserWorkItem(this.ProcessCommand,
                 new PendingCommand(WorkloadCommand.Exit, "exit"));
 
-            if (!this.TryPush(1000))
+            if (!this.process.WaitForExit(1000))
             {
                 // Uses the same lock as Write, so the kill never lands in the middle of a command
                 // line.
@@ -520,7 +520,17 @@ internal sealed class WorkloadController: IStateMachine
         // Without this, Exited never fires.
         process.EnableRaisingEvents = true;
 
-        if (this.process.Start())
+        // A binary or wrapper that cannot be started counts as a start that failed.
+        bool launched = false;
+        try
+        {
+            launched = this.process.Start();
+        }
+        catch (Exception)
+        {
+        }
+
+        if (launched)
         {
             // Must be set before WaitForResult and Write, which do nothing otherwise.
             this.started = true;
@@ -534,6 +544,9 @@ internal sealed class WorkloadController: IStateMachine
             // Handshake: the child first sends Ready, then receives this process's id to watch and
             // answers WatchdogOk.
             this.process.BeginOutputReadLine();
+            // Standard error is read and dropped, so a child that writes much there does not block
+            // on a full pipe.
+            this.process.BeginErrorReadLine();
             if (HandleResult.Ready == this.WaitForResult())
             {
                 this.Write("watchdog " + System.Diagnostics.Process.GetCurrentProcess().Id);
@@ -553,6 +566,10 @@ internal sealed class WorkloadController: IStateMachine
         }
         else
         {
+            // Nothing runs, so the handlers come off again and a later call subscribes them once.
+            process.OutputDataReceived -= this.OnOutputReceived;
+            process.ErrorDataReceived -= this.OnErrorReceived;
+            process.Exited -= this.OnProcessExited;
             this.lastResult = HandleResult.SingleInitError;
             this.lastMessage = "Workload process did not start properly";
             success = false;

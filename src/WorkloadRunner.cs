@@ -289,84 +289,91 @@ internal sealed partial class WorkloadRunner : IEventBus
 		currentStatus.Repeat = userRepeat;
 		PostStatusEvent(DisplayTarget.BenchmarkBegin);
 
-		for (int repeat = 1; repeat <= userRepeat; ++repeat)
+		// The finally also releases the shared handles when an exception leaves the loop.
+		try
 		{
-			currentStatus.CurrentRepeat = repeat;	// Report current repeat to GUI
-			currentStatus.CurrentSet = 0;
-			foreach (TestSet ws in workSets)
+			for (int repeat = 1; repeat <= userRepeat; ++repeat)
 			{
-				// A cancel skips the remaining sets of every pass, but BenchmarkEnd is still
-				// posted and busy cleared.
-				if (doCancel)
-					break;
-				// Counts disabled sets too, so it matches the position in workSets.
-				currentStatus.CurrentSet++;
-				if (ws.enabled)
+				currentStatus.CurrentRepeat = repeat;	// Report current repeat to GUI
+				currentStatus.CurrentSet = 0;
+				foreach (TestSet ws in workSets)
 				{
-					ws.ResetStatus();
-					PostStatusEvent(DisplayTarget.WorkSetBegin, ws);
-
-					PostStatusEvent(DisplayTarget.WorkSetInitBegin, ws);
-					ws.initBegin = System.DateTime.Now;
-
-					SetScoreSharing(ws, repeat, scorerSharers);		// Setup which workloads will share a handle during this workSet.
-
-					SingleInit(ws);		/* ------------- Call workloads SingleInit() ------------- */
-					if (ws.HaveRunningWorkload())
-						Init(ws);		/* ------------- Call workloads Init() ------------- */
-
-					ws.initEnd = System.DateTime.Now;
-					PostStatusEvent(DisplayTarget.WorkSetInitEnd, ws);
-
-					// The pre-work delay, both commands and the Work stage are skipped when
-					// nothing passed Init or a cancel is pending. Collect and DeInit still run for
-					// every enabled workload.
-					if (ws.HaveRunningWorkload() && ws.passedWorkloads.Count > 0 && !doCancel)
+					// A cancel skips the remaining sets of every pass, but BenchmarkEnd is still
+					// posted and busy cleared.
+					if (doCancel)
+						break;
+					// Counts disabled sets too, so it matches the position in workSets.
+					currentStatus.CurrentSet++;
+					if (ws.enabled)
 					{
-						// Waits the configured number of milliseconds before the pre-work command
-						// runs; the default is 0.
-						System.Threading.Thread.Sleep(ws.initDelayMs);
+						ws.ResetStatus();
+						PostStatusEvent(DisplayTarget.WorkSetBegin, ws);
 
-						RunApp(ws.initProgram, ws.initArguments, ws.workingDirectory, ws.initTimeoutMs);
-												/* ------------- Kick in setup binary ------------- */
+						PostStatusEvent(DisplayTarget.WorkSetInitBegin, ws);
+						ws.initBegin = System.DateTime.Now;
 
-						PostStatusEvent(DisplayTarget.WorkSetWorkBegin, ws);
-						ws.workBegin = System.DateTime.Now;		// Remember when workloads started to work.
+						SetScoreSharing(ws, repeat, scorerSharers);		// Setup which workloads will share a handle during this workSet.
 
-						Work(ws);							/* ------------- Call workloads Work() ------------- */
-						ws.workEnd = System.DateTime.Now;		// Remember when workloads ended.
-						PostStatusEvent(DisplayTarget.WorkSetWorkEnd, ws);
+						SingleInit(ws);		/* ------------- Call workloads SingleInit() ------------- */
+						if (ws.HaveRunningWorkload())
+							Init(ws);		/* ------------- Call workloads Init() ------------- */
 
-						RunApp(ws.workProgram, ws.workArguments, ws.workingDirectory, ws.workTimeoutMs);
-												/* ------------- Kick in teardown binary ------------- */
+						ws.initEnd = System.DateTime.Now;
+						PostStatusEvent(DisplayTarget.WorkSetInitEnd, ws);
 
+						// The pre-work delay, both commands and the Work stage are skipped when
+						// nothing passed Init or a cancel is pending. Collect and DeInit still run for
+						// every enabled workload.
+						if (ws.HaveRunningWorkload() && ws.passedWorkloads.Count > 0 && !doCancel)
+						{
+							// Waits the configured number of milliseconds before the pre-work command
+							// runs; the default is 0.
+							System.Threading.Thread.Sleep(ws.initDelayMs);
+
+							RunApp(ws.initProgram, ws.initArguments, ws.workingDirectory, ws.initTimeoutMs);
+													/* ------------- Kick in setup binary ------------- */
+
+							PostStatusEvent(DisplayTarget.WorkSetWorkBegin, ws);
+							ws.workBegin = System.DateTime.Now;		// Remember when workloads started to work.
+
+							Work(ws);							/* ------------- Call workloads Work() ------------- */
+							ws.workEnd = System.DateTime.Now;		// Remember when workloads ended.
+							PostStatusEvent(DisplayTarget.WorkSetWorkEnd, ws);
+
+							RunApp(ws.workProgram, ws.workArguments, ws.workingDirectory, ws.workTimeoutMs);
+													/* ------------- Kick in teardown binary ------------- */
+
+						}
+						// Collect must run before DeInit because it reads each workload's result from
+						// its handle. DereferenceScoreSharers runs after DeInit so handles are reset
+						// only once deinitialisation has finished.
+						Collect(ws, repeat);				/* ------------- Collect results from workloads ------------- */
+
+						PostStatusEvent(DisplayTarget.WorkSetDeInitBegin, ws);
+						ws.deinitBegin = System.DateTime.Now;
+						DeInit(ws);				/* ------------- Call workloads DeInit() ------------- */
+
+						// Unregister workloads that do not share their handle
+						DereferenceScoreSharers(ws, scorerSharers);
+						ws.deinitEnd = System.DateTime.Now;
+						PostStatusEvent(DisplayTarget.WorkSetDeInitEnd, ws);
+
+						PostStatusEvent(DisplayTarget.WorkSetEnd, ws);
+
+						AddResults(ws, repeat);
+						AddSetupRunResult(ws, repeat);
 					}
-					// Collect must run before DeInit because it reads each workload's result from
-					// its handle. DereferenceScoreSharers runs after DeInit so handles are reset
-					// only once deinitialisation has finished.
-					Collect(ws, repeat);				/* ------------- Collect results from workloads ------------- */
 
-					PostStatusEvent(DisplayTarget.WorkSetDeInitBegin, ws);
-					ws.deinitBegin = System.DateTime.Now;
-					DeInit(ws);				/* ------------- Call workloads DeInit() ------------- */
-
-					// Unregister workloads that do not share their handle
-					DereferenceScoreSharers(ws, scorerSharers);
-					ws.deinitEnd = System.DateTime.Now;
-					PostStatusEvent(DisplayTarget.WorkSetDeInitEnd, ws);
-
-					PostStatusEvent(DisplayTarget.WorkSetEnd, ws);
-
-					AddResults(ws, repeat);
-					AddSetupRunResult(ws, repeat);
 				}
-
 			}
 		}
-		// Destroy all scorer sharers left in dictionary.
-		foreach (IStateMachine api in scorerSharers.Values)
+		finally
 		{
-			api.Reset();
+			// Destroy all scorer sharers left in dictionary.
+			foreach (IStateMachine api in scorerSharers.Values)
+			{
+				api.Reset();
+			}
 		}
 		PostStatusEvent(DisplayTarget.BenchmarkEnd);
 		busy = false;
@@ -717,7 +724,8 @@ internal sealed partial class WorkloadRunner : IEventBus
 	{
 		foreach (WorkloadItem work in ws.workloads)
 		{
-			if (work.shareHandle == false)
+			// Disabled workloads were never given a handle.
+			if (work.enabled && work.shareHandle == false)
 			{
 				scorerSharers.Remove(work.handleKey);
 				work.handle.Reset();
@@ -788,6 +796,10 @@ internal sealed partial class WorkloadRunner : IEventBus
 	{
 		foreach (WorkloadItem work in ws.workloads)
 		{
+			// A disabled workload has no handle and no results.
+			if (false == work.enabled)
+				continue;
+
 			XElement workResultLog = null;
 			string rawResult;
 			try
@@ -953,6 +965,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 
 		if (process.Start() && !process.WaitForExit(timeOut))
 			process.Kill();
+		process.Dispose();
 	}
 
 	private sealed partial class TestSet

@@ -81,12 +81,58 @@ public class WorkloadRunTests
     }
 
     [Fact]
-    public void MissingBinaryEndsTheRunWithAnError()
+    public void MissingBinaryFailsItsSetWithAnError()
     {
         XElement config = Runs.Config(Preset.PresetLevel.Performance, Runs.Sets(true));
         config.Descendants("setting").Single(s => (string)s.Element("name") == ConfigKeys.Binary).Element("value").Value = "missing.exe";
         var events = Runs.Run(config);
 
-        Assert.Contains(events, e => e.EventType == LogSource.DisplayTarget.FatalError && e.Message.Contains("missing.exe"));
+        Assert.Contains(events, e => e.EventType == LogSource.DisplayTarget.FatalError && e.Message.EndsWith("Initializing process failed."));
+        Assert.Equal("1", (string)Runs.SetResult(config, SettingKeys.GraphicsTest1Name).Element("status").Attribute("code"));
+        Assert.Equal(LogSource.DisplayTarget.BenchmarkEnd, events.Last().EventType);
+    }
+
+    [Fact]
+    public void DisabledWorkloadIsSkippedWithoutError()
+    {
+        XElement config = Runs.Config(Preset.PresetLevel.Performance, Runs.Sets(true));
+        config.Descendants("workload").Single().Element("settings").Add(Runs.Setting(ConfigKeys.Enabled, "0"));
+        var events = Runs.Run(config);
+
+        Assert.DoesNotContain(events, e => e.EventType == LogSource.DisplayTarget.FatalError);
+        Assert.Equal(LogSource.DisplayTarget.BenchmarkEnd, events.Last().EventType);
+    }
+
+    /// <summary>
+    /// A wrapper that writes more to standard error than a pipe holds before it starts the workload.
+    /// </summary>
+    [Fact]
+    public void ChattyWrapperStillRunsTheWorkload()
+    {
+        XElement config = Runs.Config(Preset.PresetLevel.Performance, Runs.Sets(true), Runs.Setting(ConfigKeys.IpcTimeout, "5000"),
+            Runs.Setting(ConfigKeys.WorkloadWrapperBinary, "/bin/sh"),
+            Runs.Setting(ConfigKeys.WorkloadWrapperArguments, "-c 'head -c 200000 /dev/zero >&2; exec mono \"$PCMARK_WORKLOAD_BIN\"'"));
+        Runs.Run(config);
+
+        Assert.Equal("0", (string)Runs.SetResult(config, SettingKeys.GraphicsTest1Name).Element("status").Attribute("code"));
+    }
+
+    [Fact]
+    public void ChildHostEndsCleanlyWhenInputEndsInASettingsBlock()
+    {
+        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(Runs.Bin, "Workload.exe") + "\"");
+        start.UseShellExecute = false;
+        start.RedirectStandardInput = true;
+        start.RedirectStandardOutput = true;
+        start.RedirectStandardError = true;
+        using (Process child = Process.Start(start))
+        {
+            child.StandardInput.Write("settings_begin\nsettings_more runtime 5\n");
+            child.StandardInput.Close();
+            child.StandardError.ReadToEnd();
+            Assert.StartsWith("0 Ready", child.StandardOutput.ReadToEnd());
+            child.WaitForExit();
+            Assert.Equal(0, child.ExitCode);
+        }
     }
 }
