@@ -39,8 +39,8 @@ internal sealed class SystemInfoClient : IValueBag
 
     /// <summary>
     /// This is the worker thread's body. It publishes the thread's dispatcher and then pumps it.
-    /// The code after Dispatcher.Run only runs once InvokeShutdown has ended the loop, so the COM
-    /// object is released on the same thread that created it.
+    /// The finally runs once InvokeShutdown has ended the loop, or StopJShell has aborted the
+    /// thread, so the COM object is released on the same thread that created it.
     /// </summary>
     private void initMTA()
     {
@@ -49,41 +49,49 @@ internal sealed class SystemInfoClient : IValueBag
         // This flag is set only after m_dispatcher is assigned. InitJShell polls the flag and then
         // uses m_dispatcher, so these two assignments must keep this order.
         m_initialized = true;
-        System.Windows.Threading.Dispatcher.Run();
-        m_initialized = false;
-
-        // Clearing m_initSuccess makes the next getter call InitJShell again, once StopJShell has
-        // cleared the thread and dispatcher fields.
-        m_initSuccess = false;
-        m_running = false;
-        m_ready = false;
-
-        if (m_siv2instance != null)
+        try
         {
-            // FinalReleaseComObject drops every wrapper reference at once. All the interface
-            // fields below then point at a released object, so they are cleared too.
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(m_siv2instance);
+            System.Windows.Threading.Dispatcher.Run();
         }
-        m_siv2instance = null;
+        finally
+        {
+            m_initialized = false;
 
-        m_siv2 = null;
-        m_sivVersion = null;
-        m_sivMultiGPU = null;
-        m_sivQuery = null;
-        m_sivLegacyQuery = null;
-        m_sivQueryStorage = null;
-        m_sivMonitoring = null;            
+            // Clearing m_initSuccess makes the next getter call InitJShell again, once StopJShell
+            // has cleared the thread and dispatcher fields.
+            m_initSuccess = false;
+            m_running = false;
+            m_ready = false;
+
+            if (m_siv2instance != null)
+            {
+                // FinalReleaseComObject drops every wrapper reference at once. All the interface
+                // fields below then point at a released object, so they are cleared too.
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(m_siv2instance);
+            }
+            m_siv2instance = null;
+
+            m_siv2 = null;
+            m_sivVersion = null;
+            m_sivMultiGPU = null;
+            m_sivQuery = null;
+            m_sivLegacyQuery = null;
+            m_sivQueryStorage = null;
+            m_sivMonitoring = null;            
+        }
     }
 
     /// <summary>
-    /// Starts the worker thread once; it does nothing while a thread or dispatcher already exists.
-    /// It throws ReportException if the component could not be created or lacks one of the required
-    /// interfaces.
+    /// Starts the worker thread once; it starts nothing while a thread or dispatcher already exists.
+    /// It throws ReportException whenever the component could not be created or lacks one of the
+    /// required interfaces.
     /// </summary>
     public void InitJShell()
     {
         if (m_STAThread == null && m_dispatcher == null)
         {
+            // Cleared first, as an aborted thread may have left it set.
+            m_initialized = false;
             m_STAThread = new Thread(new ThreadStart(initMTA));
             m_STAThread.Name = "Futuremark SystemInfo v2";
             m_STAThread.Start();
@@ -95,10 +103,11 @@ internal sealed class SystemInfoClient : IValueBag
 
             // Invoke is synchronous, so m_initSuccess is final by the time it is checked below.
             m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new VoidCallback(instantiate));
-            if (m_initSuccess == false)
-            {
-                throw new ReportException("SystemInfo initialization failed.");
-            }
+        }
+        // Checked on every call, so a getter never reaches a component that failed to initialize.
+        if (m_initSuccess == false)
+        {
+            throw new ReportException("SystemInfo initialization failed.");
         }
     }
 
@@ -179,8 +188,16 @@ internal sealed class SystemInfoClient : IValueBag
         // Every call into the component locks on the COM object itself.
         lock (m_siv2instance)
         {
-            m_siv2.collect(string.Empty);
-            m_ready = true;
+            // A failed collection stays not ready and ends here, so it neither stops the worker
+            // nor leaves IsCollecting true.
+            try
+            {
+                m_siv2.collect(string.Empty);
+                m_ready = true;
+            }
+            catch (Exception)
+            {
+            }
             m_running = false;
         }
     }

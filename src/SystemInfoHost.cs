@@ -45,31 +45,37 @@ internal sealed class SystemInfoHost : IValueBag
         // straight away.
         dev = Dispatcher.CurrentDispatcher;
         isInThread = true;
-        Dispatcher.Run(); //Won't return until we trigger Dispatcher.InvokeShutdown();
-
-        // This runs after shutdown on the thread that created the COM object, so the release
-        // happens there too. The flags return to their start values.
-        isInThread = false;
-        systemInfoCreated = false;
-        collectionInProgress = false;
-        collectionCompleted = false;
-
-        if (si != null)
+        try
         {
-            // FinalReleaseComObject drops every wrapper reference, so all the interface fields
-            // below become unusable and are cleared.
-            Marshal.FinalReleaseComObject(si);
+            Dispatcher.Run(); //Won't return until we trigger Dispatcher.InvokeShutdown();
         }
+        finally
+        {
+            // This runs after shutdown, or when DeInitialize aborts the thread, on the thread that
+            // created the COM object, so the release happens there too. The flags return to their
+            // start values.
+            isInThread = false;
+            systemInfoCreated = false;
+            collectionInProgress = false;
+            collectionCompleted = false;
 
-        si = null;
-        si3 = null;
-        si2 = null;
-        siVersion = null;
-        siMulti = null;
-        siQuery = null;
-        siLegacyQuery = null;
-        siStorageQuery = null;
-        siMonitoring = null;
+            if (si != null)
+            {
+                // FinalReleaseComObject drops every wrapper reference, so all the interface fields
+                // below become unusable and are cleared.
+                Marshal.FinalReleaseComObject(si);
+            }
+
+            si = null;
+            si3 = null;
+            si2 = null;
+            siVersion = null;
+            siMulti = null;
+            siQuery = null;
+            siLegacyQuery = null;
+            siStorageQuery = null;
+            siMonitoring = null;
+        }
     }
 
     #endregion
@@ -80,7 +86,8 @@ internal sealed class SystemInfoHost : IValueBag
         // started.
         if (siThread == null && dev == null)
         {
-            //Start thread
+            //Start thread. The flag is cleared first, as an aborted thread may have left it set.
+            isInThread = false;
             siThread = new Thread(run);
             siThread.Name = "Futuremark SystemInfo v3";
             siThread.Start();
@@ -173,9 +180,16 @@ internal sealed class SystemInfoHost : IValueBag
         lock (si)
         {
             // Blocks the SystemInfo thread for the whole collection; the flags change only after
-            // collect returns.
-            si3.collect();
-            collectionCompleted = true;
+            // collect returns. A failed collection stays not completed and ends here, so it
+            // neither stops the thread nor leaves IsCollecting true.
+            try
+            {
+                si3.collect();
+                collectionCompleted = true;
+            }
+            catch (Exception)
+            {
+            }
             collectionInProgress = false;
         }
     }
