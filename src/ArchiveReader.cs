@@ -13,36 +13,50 @@ sealed class ArchiveReader
 	public ArchiveReader( string filename )
 	{
 		m_fileStream = File.OpenRead(filename);
-		uint magic = readU32();
-		if(magic != ARCHIVE_HEADER )
+		// A bad header, version or entry list closes the file again before the constructor throws.
+		try
 		{
-			throw new System.Exception( "Invalid archive header" );
+			uint magic = readU32();
+			if(magic != ARCHIVE_HEADER )
+			{
+				throw new System.Exception( "Invalid archive header" );
+			}
+			uint version = readU32();
+			if( version != ARCHIVE_VERSION )
+			{
+				throw new System.Exception( "Invalid archive version" );
+			}
+			m_numFiles = readU32Packed();
+			m_headers = new List<ArchiveEntry>();
+			// Offsets start relative to the data, then shift by the header end once it is known.
+			long offset = 0;
+			for(int i=0; i<m_numFiles; ++i)
+			{
+				ArchiveEntry h = new ArchiveEntry();
+				h.Name = readStr();
+				// Any '/' becomes '\' before the name is used as a path.
+				h.Name = h.Name.Replace( '/', '\\' );
+				h.Size = readU32();
+				h.Offset = offset;
+				offset += h.Size;
+				m_headers.Add( h );
+			}
+			long headerEnd = m_fileStream.Position;
+			foreach( ArchiveEntry h in m_headers )
+			{
+				h.Offset += headerEnd;
+			}		
 		}
-		uint version = readU32();
-		if( version != ARCHIVE_VERSION )
+		catch
 		{
-			throw new System.Exception( "Invalid archive version" );
+			m_fileStream.Close();
+			throw;
 		}
-		m_numFiles = readU32Packed();
-		m_headers = new List<ArchiveEntry>();
-		// Offsets start relative to the data, then shift by the header end once it is known.
-		long offset = 0;
-		for(int i=0; i<m_numFiles; ++i)
-		{
-			ArchiveEntry h = new ArchiveEntry();
-			h.Name = readStr();
-			// Any '/' becomes '\' before the name is used as a path.
-			h.Name = h.Name.Replace( '/', '\\' );
-			h.Size = readU32();
-			h.Offset = offset;
-			offset += h.Size;
-			m_headers.Add( h );
-		}
-		long headerEnd = m_fileStream.Position;
-		foreach( ArchiveEntry h in m_headers )
-		{
-			h.Offset += headerEnd;
-		}		
+	}
+
+	public void Close()
+	{
+		m_fileStream.Close();
 	}
 
 	public IEnumerable<ArchiveEntry> GetEntries()
@@ -66,25 +80,31 @@ sealed class ArchiveReader
 		Directory.CreateDirectory(Path.GetDirectoryName(outName));
 		// open the file for writing
 		FileStream outFile = File.Create(outName);
-		// seek to the position in the archive
-		m_fileStream.Position = h.Offset;
-		// how much to read
-		long remaining = h.Size;
-		// buffer we use for reading
-		byte[] buffer = new byte[512000];
-		while(remaining > 0)
+		try
 		{
-			// either buffer size or remaining size
-			int size = remaining > 512000 ? 512000 : (int)remaining;
-			// read from the archive and decrypt
-			readBytes(buffer, size);
-			// write to output
-			outFile.Write(buffer, 0, size);
-			// decrease the remaining size
-			remaining -= size;
+			// seek to the position in the archive
+			m_fileStream.Position = h.Offset;
+			// how much to read
+			long remaining = h.Size;
+			// buffer we use for reading
+			byte[] buffer = new byte[512000];
+			while(remaining > 0)
+			{
+				// either buffer size or remaining size
+				int size = remaining > 512000 ? 512000 : (int)remaining;
+				// read from the archive and decrypt
+				readBytes(buffer, size);
+				// write to output
+				outFile.Write(buffer, 0, size);
+				// decrease the remaining size
+				remaining -= size;
+			}
 		}
-		// close the file
-		outFile.Close();
+		finally
+		{
+			// close the file, also when a short archive stops the copy
+			outFile.Close();
+		}
 		// return output filename
 		return outName;
 	}

@@ -110,10 +110,12 @@ internal sealed class Logger : IReportQueue
     /// </summary>
     private static void SaveResultHistory(string result_directory, int maxResults)
     {
+        IsolatedStorageFile isoFile = null;
+        IsolatedStorageFileStream isoStream = null;
         try
         {
-            IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForAssembly();
-            IsolatedStorageFileStream isoStream = new IsolatedStorageFileStream(InstallStore.GetFilePrefix() + "_" + "log_history" + ".dat",
+            isoFile = IsolatedStorageFile.GetUserStoreForAssembly();
+            isoStream = new IsolatedStorageFileStream(InstallStore.GetFilePrefix() + "_" + "log_history" + ".dat",
                 FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, isoFile);
 
             XElement result_history = null;
@@ -166,9 +168,15 @@ internal sealed class Logger : IReportQueue
             XmlWriter w = XmlWriter.Create(isoStream);
             result_history.WriteTo(w);
             w.Close();
-            isoStream.Close();
-            isoFile.Close();
         }
         catch (Exception) { }
+        finally
+        {
+            // Closed on every path, so a failed prune does not keep the history file locked.
+            if (isoStream != null)
+                isoStream.Close();
+            if (isoFile != null)
+                isoFile.Close();
+        }
     }
 }

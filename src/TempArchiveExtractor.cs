@@ -14,6 +14,9 @@ internal sealed class TempArchiveExtractor : ITextStore
 
     public void Open(string archive)
     {
+        // The archive opened before is closed when another takes its place.
+        if (m_archive != null)
+            m_archive.Close();
         m_archive = new ArchiveReader(archive);
     }
 

@@ -52,10 +52,15 @@ public class ArchiveTests
     [Fact]
     public void BadHeaderAndClimbingNamesAreRefused()
     {
-        Assert.Equal("Invalid archive header", Assert.Throws<Exception>(() => new ArchiveReader(Write(0x12345678))).Message);
+        string bad = Write(0x12345678);
+        Assert.Equal("Invalid archive header", Assert.Throws<Exception>(() => new ArchiveReader(bad)).Message);
+        File.Open(bad, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
 
         ITextStore store = new TempArchiveExtractor();
+        string replaced = Write(0x45415243);
+        store.Open(replaced);
         store.Open(Write(0x45415243, "../evil.txt", "x"));
+        File.Open(replaced, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         Assert.StartsWith("Invalid archive entry name", Assert.Throws<Exception>(() => store.Append(folder)).Message);
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "evil.txt")));
