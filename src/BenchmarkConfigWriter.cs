@@ -29,55 +29,54 @@ public sealed class BenchmarkConfigWriter
     }
 
     /// <summary>
-    /// Each row pairs a SettingKeys name with a RenderSettings property. The key decides what the
-    /// value means in the output, not the property name.
+    /// Each row pairs a SettingKeys name with the RenderSettings field of the same name.
     /// </summary>
     public XmlElement AppendSettings(XmlElement p_parent, RenderSettings p_settings, ExclusiveOptions p_options, IValueBag p_values)
     {
         XmlElement l_node = _CreateElement(p_parent, "settings");
-        _Create(l_node, SettingKeys.EditionKey, p_settings.PresetName, false);
-        _Create(l_node, SettingKeys.DxgiAdapterLuidKey, p_settings.Seed);
+        _Create(l_node, SettingKeys.EditionKey, p_settings.Edition, false);
+        _Create(l_node, SettingKeys.DxgiAdapterLuidKey, p_settings.DxgiAdapterLuid);
         // Resolution supplies two complete name/value rows through IProductInfo.
         _Create(l_node, p_settings.Resolution.Width());
         _Create(l_node, p_settings.Resolution.Height());
-        _Create(l_node, SettingKeys.ScalingModeKey, p_settings.Alignment, false);
-        _Create(l_node, SettingKeys.MsaaSampleCountKey, p_settings.SampleCount);
-        _Create(l_node, SettingKeys.TextureFilteringModeKey, p_settings.FilterMode, false);
-        _Create(l_node, SettingKeys.MaxAfAnisotropyKey, p_settings.AnisotropyLevel);
-        _Create(l_node, SettingKeys.GlobalTessellationFactorKey, p_settings.Brightness);
-        _Create(l_node, SettingKeys.MaxTessellationFactorKey, p_settings.Range);
-        _Create(l_node, SettingKeys.MaxShadowMapSizeKey, p_settings.TextureSize);
-        _Create(l_node, SettingKeys.ShadowCascadeCountKey, p_settings.ShadowQuality);
-        _Create(l_node, SettingKeys.SurfaceShadowSampleCountKey, p_settings.MaxLodLevel);
-        _Create(l_node, SettingKeys.VolumetricSampleCountKey, p_settings.Sharpness);
-        _Create(l_node, SettingKeys.AmbientOcclusionDirectionCountKey, p_settings.LodStart);
-        _Create(l_node, SettingKeys.AmbientOcclusionStepCountKey, p_settings.LodEnd);
-        _Create(l_node, SettingKeys.DepthOfFieldQualityKey, p_settings.DetailLevel);
-        _Create(l_node, SettingKeys.EnableFrameOutputKey, p_settings.EnableVsync);
-        // This label is the only setting written as CDATA instead of escaped text.
-        _Create(l_node, SettingKeys.FrameOutputFileNameKey, p_settings.Label, true);
-        _Create(l_node, SettingKeys.FrameOutputSequenceBeginKey, p_settings.FrameIndex);
-        _Create(l_node, SettingKeys.FrameOutputSequenceEndKey, p_settings.RetryCount);
-        _Create(l_node, SettingKeys.FrameOutputFixedFpsKey, p_settings.TargetFrameRate);
-        _Create(l_node, SettingKeys.UseRefrastKey, p_settings.IsPaused);
+        _Create(l_node, SettingKeys.ScalingModeKey, p_settings.ScalingMode, false);
+        _Create(l_node, SettingKeys.MsaaSampleCountKey, p_settings.MsaaSampleCount);
+        _Create(l_node, SettingKeys.TextureFilteringModeKey, p_settings.TextureFilteringMode, false);
+        _Create(l_node, SettingKeys.MaxAfAnisotropyKey, p_settings.MaxAfAnisotropy);
+        _Create(l_node, SettingKeys.GlobalTessellationFactorKey, p_settings.GlobalTessellationFactor);
+        _Create(l_node, SettingKeys.MaxTessellationFactorKey, p_settings.MaxTessellationFactor);
+        _Create(l_node, SettingKeys.MaxShadowMapSizeKey, p_settings.MaxShadowMapSize);
+        _Create(l_node, SettingKeys.ShadowCascadeCountKey, p_settings.ShadowCascadeCount);
+        _Create(l_node, SettingKeys.SurfaceShadowSampleCountKey, p_settings.SurfaceShadowSampleCount);
+        _Create(l_node, SettingKeys.VolumetricSampleCountKey, p_settings.VolumetricSampleCount);
+        _Create(l_node, SettingKeys.AmbientOcclusionDirectionCountKey, p_settings.AmbientOcclusionDirectionCount);
+        _Create(l_node, SettingKeys.AmbientOcclusionStepCountKey, p_settings.AmbientOcclusionStepCount);
+        _Create(l_node, SettingKeys.DepthOfFieldQualityKey, p_settings.DepthOfFieldQuality);
+        _Create(l_node, SettingKeys.EnableFrameOutputKey, p_settings.EnableFrameOutput);
+        // The frame output file name is the only setting written as CDATA instead of escaped text.
+        _Create(l_node, SettingKeys.FrameOutputFileNameKey, p_settings.FrameOutputFileName, true);
+        _Create(l_node, SettingKeys.FrameOutputSequenceBeginKey, p_settings.FrameOutputSequenceBegin);
+        _Create(l_node, SettingKeys.FrameOutputSequenceEndKey, p_settings.FrameOutputSequenceEnd);
+        _Create(l_node, SettingKeys.FrameOutputFixedFpsKey, p_settings.FrameOutputFixedFps);
+        _Create(l_node, SettingKeys.UseRefrastKey, p_settings.UseRefrast);
 
         // LoopCountKey is written only when exactly one option is chosen. A null p_options leaves
         // it out.
         if (p_options != null && p_options.HasExactlyOneOption())
         {
-            _Create(l_node, SettingKeys.LoopCountKey, p_settings.AntialiasLevel);
+            _Create(l_node, SettingKeys.LoopCountKey, p_settings.LoopCount);
         }
 
-        _Create(l_node, SettingKeys.EnableWindowModeKey, p_settings.UseDynamicScale);
-        _Create(l_node, SettingKeys.DebugD3dKey, p_settings.EnableHdr);
-        _Create(l_node, SettingKeys.UseOnlyImmediateContextKey, p_settings.EnableMotionBlur);
-        _Create(l_node, SettingKeys.EnableDebugLogKey, p_settings.EnableDepthOfField);
-        _Create(l_node, SettingKeys.GpuCountKey, p_settings.Quality);
-        _Create(l_node, SettingKeys.DisableCpuPhysicsKey, p_settings.EnableSsao);
-        _Create(l_node, SettingKeys.EnableVerticalSyncKey, p_settings.EnableShadows);
-        _Create(l_node, SettingKeys.EnableTripleBufferingKey, p_settings.EnableFog);
-        _Create(l_node, SettingKeys.EnableWireframeKey, p_settings.EnableBloom);
-        _Create(l_node, SettingKeys.ColorSaturationKey, p_settings.Scale);
+        _Create(l_node, SettingKeys.EnableWindowModeKey, p_settings.EnableWindowMode);
+        _Create(l_node, SettingKeys.DebugD3dKey, p_settings.DebugD3d);
+        _Create(l_node, SettingKeys.UseOnlyImmediateContextKey, p_settings.UseOnlyImmediateContext);
+        _Create(l_node, SettingKeys.EnableDebugLogKey, p_settings.EnableDebugLog);
+        _Create(l_node, SettingKeys.GpuCountKey, p_settings.GpuCount);
+        _Create(l_node, SettingKeys.DisableCpuPhysicsKey, p_settings.DisableCpuPhysics);
+        _Create(l_node, SettingKeys.EnableVerticalSyncKey, p_settings.EnableVerticalSync);
+        _Create(l_node, SettingKeys.EnableTripleBufferingKey, p_settings.EnableTripleBuffering);
+        _Create(l_node, SettingKeys.EnableWireframeKey, p_settings.EnableWireframe);
+        _Create(l_node, SettingKeys.ColorSaturationKey, p_settings.ColorSaturation);
         // A new GUID is made on every call, so two documents built from identical settings still
         // differ here.
         _Create(l_node, SettingKeys.ResultIdKey, Guid.NewGuid().ToString());
@@ -108,7 +107,7 @@ public sealed class BenchmarkConfigWriter
             XmlElement l_demo = _CreateSet(l_node, SettingKeys.DemoKey, l_demo_exe);
             _Create(l_demo, SettingKeys.ConfigPathKey, "configs/demo.xml", false);
             // Only the demo set carries the audio setting.
-            _Create(l_demo, SettingKeys.EnableAudioKey, p_settings.EnableAntialiasing);
+            _Create(l_demo, SettingKeys.EnableAudioKey, p_settings.EnableAudio);
             _Create(l_demo, SettingKeys.WindowMessageIdKey, 6);
         }
 

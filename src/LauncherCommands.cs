@@ -247,11 +247,11 @@ internal sealed partial class Launcher
 		RenderSettings settings = new RenderSettings();
 		string edition = licenseStore.FindValue("Edition");
 		if (!string.IsNullOrEmpty(edition))
-			settings.PresetName = edition;
+			settings.Edition = edition;
 		Preset preset = findPreset(m_preset_name ?? "performance");
 		settings.ApplyPreset(preset);
 		GraphicsAdapter adapter = GraphicsAdapter.GetBestInstance();
-		settings.Seed = adapter.GetAdapterLuid();
+		settings.DxgiAdapterLuid = adapter.GetAdapterLuid();
 
 		m_valueBag.BeginCollect();
 		while (m_valueBag.IsCollecting)

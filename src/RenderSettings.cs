@@ -2,94 +2,94 @@ using System;
 
 public sealed class RenderSettings
 {
-	public string PresetName;
+	public string Edition;
 	public Preset Preset;
 	
-	public long Seed;
+	public long DxgiAdapterLuid;
 	public Resolution Resolution;
-	public string Alignment;
-	public int SampleCount;
-	public bool EnableShadows;
-	public bool EnableFog;
-	public bool EnableBloom;
-	public string FilterMode;
-	public int AnisotropyLevel;
+	public string ScalingMode;
+	public int MsaaSampleCount;
+	public bool EnableVerticalSync;
+	public bool EnableTripleBuffering;
+	public bool EnableWireframe;
+	public string TextureFilteringMode;
+	public int MaxAfAnisotropy;
 	public int MipBias;
-	public float Brightness;
-	public float Range;
-	public int TextureSize;
-	public int ShadowQuality;
-	public int MaxLodLevel;
-	public float Sharpness;
-	public int LodStart;
-	public int LodEnd;
-	public int DetailLevel;
-	public bool EnableVsync;
-	public string Label;
-	public int FrameIndex;
-	public int RetryCount;
-	public double TargetFrameRate;
-	public bool IsPaused;
-	public bool EnableAntialiasing;
-	public int AntialiasLevel;
-	public float Scale;
-	public bool UseDynamicScale;
-	public bool EnableHdr;
-	public bool EnableMotionBlur;
-	public bool EnableDepthOfField;
-	public bool EnableSsao;
-	public int Quality;
+	public float GlobalTessellationFactor;
+	public float MaxTessellationFactor;
+	public int MaxShadowMapSize;
+	public int ShadowCascadeCount;
+	public int SurfaceShadowSampleCount;
+	public float VolumetricSampleCount;
+	public int AmbientOcclusionDirectionCount;
+	public int AmbientOcclusionStepCount;
+	public int DepthOfFieldQuality;
+	public bool EnableFrameOutput;
+	public string FrameOutputFileName;
+	public int FrameOutputSequenceBegin;
+	public int FrameOutputSequenceEnd;
+	public double FrameOutputFixedFps;
+	public bool UseRefrast;
+	public bool EnableAudio;
+	public int LoopCount;
+	public float ColorSaturation;
+	public bool EnableWindowMode;
+	public bool DebugD3d;
+	public bool UseOnlyImmediateContext;
+	public bool EnableDebugLog;
+	public bool DisableCpuPhysics;
+	public int GpuCount;
 	
 	public RenderSettings()
 	{
-		// Defaults match the Performance preset except AnisotropyLevel 16 and UseDynamicScale
+		// Defaults match the Performance preset except MaxAfAnisotropy 16 and EnableWindowMode
 		// true.
 		Preset = new Preset(Preset.PresetLevel.Custom);
-		PresetName = "basic";
-		Seed = 0L;
+		Edition = "basic";
+		DxgiAdapterLuid = 0L;
 		Resolution = new Resolution(1280, 720);
-		Alignment = "centered";
-		SampleCount = 1;
-		EnableShadows = false;
-		EnableFog = false;
-		EnableBloom = false;
-		FilterMode = "trilinear";
-		AnisotropyLevel = 16;
+		ScalingMode = "centered";
+		MsaaSampleCount = 1;
+		EnableVerticalSync = false;
+		EnableTripleBuffering = false;
+		EnableWireframe = false;
+		TextureFilteringMode = "trilinear";
+		MaxAfAnisotropy = 16;
 		MipBias = 2;
-		Brightness = 1f;
-		Range = 10f;
-		TextureSize = 2048;
-		ShadowQuality = 1;
-		MaxLodLevel = 16;
-		Sharpness = 1f;
-		LodStart = 5;
-		LodEnd = 4;
-		DetailLevel = 1;
-		EnableAntialiasing = true;
-		AntialiasLevel = 1;
-		Scale = 1f;
-		EnableVsync = false;
-		FrameIndex = 0;
-		RetryCount = 0;
-		TargetFrameRate = 30.0;
-		IsPaused = false;
-		UseDynamicScale = true;
-		Scale = 1f;
-		EnableHdr = false;
-		EnableMotionBlur = false;
-		EnableDepthOfField = false;
-		EnableSsao = false;
-		Quality = 1;
+		GlobalTessellationFactor = 1f;
+		MaxTessellationFactor = 10f;
+		MaxShadowMapSize = 2048;
+		ShadowCascadeCount = 1;
+		SurfaceShadowSampleCount = 16;
+		VolumetricSampleCount = 1f;
+		AmbientOcclusionDirectionCount = 5;
+		AmbientOcclusionStepCount = 4;
+		DepthOfFieldQuality = 1;
+		EnableAudio = true;
+		LoopCount = 1;
+		ColorSaturation = 1f;
+		EnableFrameOutput = false;
+		FrameOutputSequenceBegin = 0;
+		FrameOutputSequenceEnd = 0;
+		FrameOutputFixedFps = 30.0;
+		UseRefrast = false;
+		EnableWindowMode = true;
+		ColorSaturation = 1f;
+		DebugD3d = false;
+		UseOnlyImmediateContext = false;
+		EnableDebugLog = false;
+		DisableCpuPhysics = false;
+		GpuCount = 1;
 	}
 	
 	/// <summary>
-	/// Presets leave Seed, Alignment, Vsync, antialiasing, frame, HDR, blur, depth-of-field, SSAO
-	/// and Quality fields as they were.
+	/// Presets leave the adapter LUID, scaling mode, frame output, refrast, audio, loop count, debug,
+	/// immediate context, CPU physics and GPU count fields as they were.
 	/// </summary>
 	public void ApplyPreset(Preset value)
 	{
 		// The preset is stored for any kind, but only Basic, Performance and Extreme overwrite
-		// fields; Custom changes nothing else, and PresetName is never updated here.
+		// fields; Custom changes nothing else, and Edition is never updated here.
 		Preset = value;
 		if (value.GetKind() == Preset.PresetLevel.Basic)
 		{
@@ -111,27 +111,27 @@ public sealed class RenderSettings
 	private void ApplyBasicPreset()
 	{
 		Resolution = new Resolution(1024, 600);
-		// Every preset turns dynamic scaling off, overriding the constructor's true.
-		UseDynamicScale = false;
-		Scale = 1f;
-		SampleCount = 1;
+		// Every preset turns window mode off, overriding the constructor's true.
+		EnableWindowMode = false;
+		ColorSaturation = 1f;
+		MsaaSampleCount = 1;
 		
-		FilterMode = "trilinear";
-		AnisotropyLevel = 16;
+		TextureFilteringMode = "trilinear";
+		MaxAfAnisotropy = 16;
 		
-		EnableShadows = false;
-		EnableFog = false;
-		EnableBloom = false;
+		EnableVerticalSync = false;
+		EnableTripleBuffering = false;
+		EnableWireframe = false;
 		
-		Brightness = 1f;
-		Range = 6f;
-		TextureSize = 1024;
-		ShadowQuality = 0;
-		MaxLodLevel = 8;
-		Sharpness = 0.75f;
-		LodStart = 4;
-		LodEnd = 3;
-		DetailLevel = 0;
+		GlobalTessellationFactor = 1f;
+		MaxTessellationFactor = 6f;
+		MaxShadowMapSize = 1024;
+		ShadowCascadeCount = 0;
+		SurfaceShadowSampleCount = 8;
+		VolumetricSampleCount = 0.75f;
+		AmbientOcclusionDirectionCount = 4;
+		AmbientOcclusionStepCount = 3;
+		DepthOfFieldQuality = 0;
 	}
 	
 	/**
@@ -140,26 +140,26 @@ public sealed class RenderSettings
 	private void ApplyPerformancePreset()
 	{
 		Resolution = new Resolution(1280, 720);
-		UseDynamicScale = false;
-		Scale = 1f;
-		SampleCount = 1;
+		EnableWindowMode = false;
+		ColorSaturation = 1f;
+		MsaaSampleCount = 1;
 		
-		FilterMode = "trilinear";
-		AnisotropyLevel = 1;
+		TextureFilteringMode = "trilinear";
+		MaxAfAnisotropy = 1;
 		
-		EnableShadows = false;
-		EnableFog = false;
-		EnableBloom = false;
+		EnableVerticalSync = false;
+		EnableTripleBuffering = false;
+		EnableWireframe = false;
 		
-		Brightness = 1f;
-		Range = 10f;
-		TextureSize = 2048;
-		ShadowQuality = 1;
-		MaxLodLevel = 16;
-		Sharpness = 1f;
-		LodStart = 5;
-		LodEnd = 4;
-		DetailLevel = 1;
+		GlobalTessellationFactor = 1f;
+		MaxTessellationFactor = 10f;
+		MaxShadowMapSize = 2048;
+		ShadowCascadeCount = 1;
+		SurfaceShadowSampleCount = 16;
+		VolumetricSampleCount = 1f;
+		AmbientOcclusionDirectionCount = 5;
+		AmbientOcclusionStepCount = 4;
+		DepthOfFieldQuality = 1;
 	}
 	
 	/**
@@ -167,28 +167,28 @@ public sealed class RenderSettings
 	 */
 	private void ApplyExtremePreset()
 	{
-		// Only this preset uses more than one sample (4) and anisotropic filtering.
+		// Only this preset uses more than one MSAA sample (4) and anisotropic filtering.
 		Resolution = new Resolution(1920, 1080);
-		UseDynamicScale = false;
-		Scale = 1f;
-		SampleCount = 4;
+		EnableWindowMode = false;
+		ColorSaturation = 1f;
+		MsaaSampleCount = 4;
 		
-		FilterMode = "anisotropic";
-		AnisotropyLevel = 16;
+		TextureFilteringMode = "anisotropic";
+		MaxAfAnisotropy = 16;
 		
-		EnableShadows = false;
-		EnableFog = false;
-		EnableBloom = false;
+		EnableVerticalSync = false;
+		EnableTripleBuffering = false;
+		EnableWireframe = false;
 		
-		Brightness = 1f;
-		Range = 15f;
-		TextureSize = 4096;
-		ShadowQuality = 2;
-		MaxLodLevel = 16;
-		Sharpness = 1f;
-		LodStart = 6;
-		LodEnd = 5;
-		DetailLevel = 2;
+		GlobalTessellationFactor = 1f;
+		MaxTessellationFactor = 15f;
+		MaxShadowMapSize = 4096;
+		ShadowCascadeCount = 2;
+		SurfaceShadowSampleCount = 16;
+		VolumetricSampleCount = 1f;
+		AmbientOcclusionDirectionCount = 6;
+		AmbientOcclusionStepCount = 5;
+		DepthOfFieldQuality = 2;
 	}
 	
 }

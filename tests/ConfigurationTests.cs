@@ -14,7 +14,7 @@ public class ConfigurationTests
     public void PresetAndOneSetMakeTheRunConfiguration()
     {
         RenderSettings settings = new RenderSettings();
-        settings.PresetName = "Professional";
+        settings.Edition = "Professional";
         settings.ApplyPreset(new Preset(Preset.PresetLevel.Extreme));
         XElement config = XmlConverter.ToXElement(new BenchmarkConfigWriter().BuildDocument(settings, Runs.Sets(false, false, true), new FakeValueBag()));
 
