@@ -88,9 +88,10 @@ public sealed class BenchmarkConfigWriter
     }
 
     /// <summary>
-    /// Sets are written in the fixed order G, A, B, C, D, E, F, and each flag adds at most one set.
-    /// With no flag set, "sets" stays empty. For example, OptionA plus OptionE gives two sets:
-    /// GraphicsTest1Name with the Workload1 executable, then PhysicsTestName with Workload2.
+    /// Sets are written in the fixed order demo, graphics tests 1 to 4, physics, combined, and each
+    /// flag adds at most one set. With no flag set, "sets" stays empty. For example, GraphicsTest1
+    /// plus PhysicsTest gives two sets: GraphicsTest1Name with the Workload1 executable, then
+    /// PhysicsTestName with Workload2.
     /// </summary>
     private XmlElement _AppendSets(XmlElement p_parent, ExclusiveOptions p_definition, RenderSettings p_settings)
     {
@@ -98,11 +99,11 @@ public sealed class BenchmarkConfigWriter
         p_parent.AppendChild(l_node);
 
         string l_demo_exe = "3DMark11Demo.exe";
-        string l_gt1_2_exe = "3DMark11Workload1.exe";
-        string l_gt3_4_exe = "3DMark11Workload2.exe";
+        string l_graphics_exe = "3DMark11Workload1.exe";
+        string l_physics_combined_exe = "3DMark11Workload2.exe";
 
-        // WindowMessageIdKey is 6 for the demo and 0 to 5 for the tests in option order A to F.
-        if (p_definition.OptionG)
+        // WindowMessageIdKey is 6 for the demo and 0 to 5 for the tests in the order below.
+        if (p_definition.Demo)
         {
             XmlElement l_demo = _CreateSet(l_node, SettingKeys.DemoKey, l_demo_exe);
             _Create(l_demo, SettingKeys.ConfigPathKey, "configs/demo.xml", false);
@@ -111,44 +112,44 @@ public sealed class BenchmarkConfigWriter
             _Create(l_demo, SettingKeys.WindowMessageIdKey, 6);
         }
 
-        if (p_definition.OptionA)
+        if (p_definition.GraphicsTest1)
         {
-            XmlElement l_gt1 = _CreateSet(l_node, SettingKeys.GraphicsTest1Name, l_gt1_2_exe);
+            XmlElement l_gt1 = _CreateSet(l_node, SettingKeys.GraphicsTest1Name, l_graphics_exe);
             _Create(l_gt1, SettingKeys.ConfigPathKey, "configs/gametest_1.xml", false);
             _Create(l_gt1, SettingKeys.WindowMessageIdKey, 0);
         }
 
-        if (p_definition.OptionB)
+        if (p_definition.GraphicsTest2)
         {
-            XmlElement l_gt2 = _CreateSet(l_node, SettingKeys.GraphicsTest2Name, l_gt1_2_exe);
+            XmlElement l_gt2 = _CreateSet(l_node, SettingKeys.GraphicsTest2Name, l_graphics_exe);
             _Create(l_gt2, SettingKeys.ConfigPathKey, "configs/gametest_2.xml", false);
             _Create(l_gt2, SettingKeys.WindowMessageIdKey, 1);
         }
 
-        if (p_definition.OptionC)
+        if (p_definition.GraphicsTest3)
         {
-            XmlElement l_gt3 = _CreateSet(l_node, SettingKeys.GraphicsTest3Name, l_gt1_2_exe);
+            XmlElement l_gt3 = _CreateSet(l_node, SettingKeys.GraphicsTest3Name, l_graphics_exe);
             _Create(l_gt3, SettingKeys.ConfigPathKey, "configs/gametest_3.xml", false);
             _Create(l_gt3, SettingKeys.WindowMessageIdKey, 2);
         }
 
-        if (p_definition.OptionD)
+        if (p_definition.GraphicsTest4)
         {
-            XmlElement l_gt4 = _CreateSet(l_node, SettingKeys.GraphicsTest4Name, l_gt1_2_exe);
+            XmlElement l_gt4 = _CreateSet(l_node, SettingKeys.GraphicsTest4Name, l_graphics_exe);
             _Create(l_gt4, SettingKeys.ConfigPathKey, "configs/gametest_4.xml", false);
             _Create(l_gt4, SettingKeys.WindowMessageIdKey, 3);
         }
 
-        if (p_definition.OptionE)
+        if (p_definition.PhysicsTest)
         {
-            XmlElement l_gt5 = _CreateSet(l_node, SettingKeys.PhysicsTestName, l_gt3_4_exe);
+            XmlElement l_gt5 = _CreateSet(l_node, SettingKeys.PhysicsTestName, l_physics_combined_exe);
             _Create(l_gt5, SettingKeys.ConfigPathKey, "configs/gametest_5.xml", false);
             _Create(l_gt5, SettingKeys.WindowMessageIdKey, 4);
         }
 
-        if (p_definition.OptionF)
+        if (p_definition.CombinedTest)
         {
-            XmlElement l_gt6 = _CreateSet(l_node, SettingKeys.CombinedTestName, l_gt3_4_exe);
+            XmlElement l_gt6 = _CreateSet(l_node, SettingKeys.CombinedTestName, l_physics_combined_exe);
             _Create(l_gt6, SettingKeys.ConfigPathKey, "configs/gametest_6.xml", false);
             _Create(l_gt6, SettingKeys.WindowMessageIdKey, 5);
         }
@@ -294,11 +295,11 @@ public sealed class BenchmarkConfigWriter
     }
 
     /// <summary>
-    /// The set and its single workload share p_id as their name, and p_name is written as the
-    /// executable under ConfigKeys.Binary. The method returns the workload's "settings" element, so
-    /// the caller's further rows land there and not under "set".
+    /// The set and its single workload share p_id as their name, and p_executable is written under
+    /// ConfigKeys.Binary. The method returns the workload's "settings" element, so the caller's
+    /// further rows land there and not under "set".
     /// </summary>
-    private XmlElement _CreateSet(XmlElement p_parent, string p_id, string p_name)
+    private XmlElement _CreateSet(XmlElement p_parent, string p_id, string p_executable)
     {
         XmlElement l_set = _CreateElement(p_parent, "set");
         XmlElement l_name = _CreateElement(l_set, "name");
@@ -308,7 +309,7 @@ public sealed class BenchmarkConfigWriter
         XmlElement l_workload_name = _CreateElement(l_workload, "name");
         _Text(l_workload_name, p_id);
         XmlElement l_settings = _CreateElement(l_workload, "settings"); 
-        _Create(l_settings, ConfigKeys.Binary, p_name, false);
+        _Create(l_settings, ConfigKeys.Binary, p_executable, false);
         _Create(l_settings, SettingKeys.SetNameKey, p_id);
         _Create(l_settings, SettingKeys.WorkloadNameKey, p_id);
         return l_settings; 

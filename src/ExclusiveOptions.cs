@@ -1,15 +1,16 @@
 /// <summary>
-/// OptionA to OptionG are independent flags, and nothing here keeps more than one from being set.
+/// One flag per test set. The flags are independent, and nothing here keeps more than one from
+/// being set.
 /// </summary>
 public sealed class ExclusiveOptions
 {
-	public bool OptionA;
-	public bool OptionB;
-	public bool OptionC;
-	public bool OptionD;
-	public bool OptionE;
-	public bool OptionF;
-	public bool OptionG;
+	public bool GraphicsTest1;
+	public bool GraphicsTest2;
+	public bool GraphicsTest3;
+	public bool GraphicsTest4;
+	public bool PhysicsTest;
+	public bool CombinedTest;
+	public bool Demo;
 
 	/**
 	 * Constructor
@@ -17,13 +18,13 @@ public sealed class ExclusiveOptions
 	public ExclusiveOptions()
 	{
 		// Fields default to false anyway; every option starts unset.
-		OptionA = false;
-		OptionB = false;
-		OptionC = false;
-		OptionD = false;
-		OptionE = false;
-		OptionF = false;
-		OptionG = false;
+		GraphicsTest1 = false;
+		GraphicsTest2 = false;
+		GraphicsTest3 = false;
+		GraphicsTest4 = false;
+		PhysicsTest = false;
+		CombinedTest = false;
+		Demo = false;
 	}
 	
 	/**
@@ -33,13 +34,13 @@ public sealed class ExclusiveOptions
 	{
 		int count = 0;
 		
-		count = 0 + (OptionA ? 1 : 0);
-		count += OptionB ? 1 : 0;
-		count += OptionC ? 1 : 0;
-		count += OptionD ? 1 : 0;
-		count += OptionE ? 1 : 0;
-		count += OptionF ? 1 : 0;
-		count += OptionG ? 1 : 0;
+		count = 0 + (GraphicsTest1 ? 1 : 0);
+		count += GraphicsTest2 ? 1 : 0;
+		count += GraphicsTest3 ? 1 : 0;
+		count += GraphicsTest4 ? 1 : 0;
+		count += PhysicsTest ? 1 : 0;
+		count += CombinedTest ? 1 : 0;
+		count += Demo ? 1 : 0;
 		
 		// False both when nothing is set and when two or more are set.
 		return count == 1;
@@ -50,6 +51,6 @@ public sealed class ExclusiveOptions
 	 */
 	public bool HasAnyOption()
 	{
-		return OptionA || OptionB || OptionC || OptionD || OptionE || OptionF || OptionG;
+		return GraphicsTest1 || GraphicsTest2 || GraphicsTest3 || GraphicsTest4 || PhysicsTest || CombinedTest || Demo;
 	}
 }

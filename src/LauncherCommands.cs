@@ -179,7 +179,7 @@ internal sealed partial class Launcher
 	private void showWorkloads()
 	{
 		ExclusiveOptions all = new ExclusiveOptions();
-		all.OptionA = all.OptionB = all.OptionC = all.OptionD = all.OptionE = all.OptionF = all.OptionG = true;
+		all.GraphicsTest1 = all.GraphicsTest2 = all.GraphicsTest3 = all.GraphicsTest4 = all.PhysicsTest = all.CombinedTest = all.Demo = true;
 		XmlDocument doc = new BenchmarkConfigWriter().BuildDocument(new RenderSettings(), all, m_valueBag);
 		if (m_xml_output)
 		{
@@ -213,13 +213,13 @@ internal sealed partial class Launcher
 	/// </summary>
 	private static bool selectSet(ExclusiveOptions options, string name)
 	{
-		if (name == SettingKeys.GraphicsTest1Name) options.OptionA = true;
-		else if (name == SettingKeys.GraphicsTest2Name) options.OptionB = true;
-		else if (name == SettingKeys.GraphicsTest3Name) options.OptionC = true;
-		else if (name == SettingKeys.GraphicsTest4Name) options.OptionD = true;
-		else if (name == SettingKeys.PhysicsTestName) options.OptionE = true;
-		else if (name == SettingKeys.CombinedTestName) options.OptionF = true;
-		else if (name == SettingKeys.DemoKey) options.OptionG = true;
+		if (name == SettingKeys.GraphicsTest1Name) options.GraphicsTest1 = true;
+		else if (name == SettingKeys.GraphicsTest2Name) options.GraphicsTest2 = true;
+		else if (name == SettingKeys.GraphicsTest3Name) options.GraphicsTest3 = true;
+		else if (name == SettingKeys.GraphicsTest4Name) options.GraphicsTest4 = true;
+		else if (name == SettingKeys.PhysicsTestName) options.PhysicsTest = true;
+		else if (name == SettingKeys.CombinedTestName) options.CombinedTest = true;
+		else if (name == SettingKeys.DemoKey) options.Demo = true;
 		else return false;
 		return true;
 	}
@@ -232,7 +232,7 @@ internal sealed partial class Launcher
 		if (m_workload_name != null)
 			selectSet(options, m_workload_name);
 		if (!options.HasAnyOption())
-			options.OptionA = options.OptionB = options.OptionC = options.OptionD = options.OptionE = options.OptionF = true;
+			options.GraphicsTest1 = options.GraphicsTest2 = options.GraphicsTest3 = options.GraphicsTest4 = options.PhysicsTest = options.CombinedTest = true;
 		return options;
 	}
 

@@ -39,7 +39,7 @@ public class ConfigurationTests
     public void SeveralSetsKeepTheirOrderAndLeaveOutTheLoopCount()
     {
         ExclusiveOptions options = Runs.Sets(true, false, true);
-        options.OptionG = true;
+        options.Demo = true;
         XElement config = XmlConverter.ToXElement(new BenchmarkConfigWriter().BuildDocument(new RenderSettings(), options, new FakeValueBag()));
 
         Assert.Null(Value(config.Element("settings"), SettingKeys.LoopCountKey));
@@ -48,7 +48,7 @@ public class ConfigurationTests
         Assert.Equal(new[] { "6", "0", "4" }, config.Element("sets").Descendants("settings").Select(s => Value(s, SettingKeys.WindowMessageIdKey)));
 
         options = new ExclusiveOptions();
-        options.OptionG = true;
+        options.Demo = true;
         config = XmlConverter.ToXElement(new BenchmarkConfigWriter().BuildDocument(new RenderSettings(), options, new FakeValueBag()));
         Assert.Equal("1", Value(config.Element("settings"), SettingKeys.LoopCountKey));
     }

@@ -15,12 +15,12 @@ internal static class Runs
 {
     public static string Bin { get { return AppDomain.CurrentDomain.BaseDirectory; } }
 
-    public static ExclusiveOptions Sets(bool a, bool b = false, bool e = false)
+    public static ExclusiveOptions Sets(bool graphicsTest1, bool graphicsTest2 = false, bool physicsTest = false)
     {
         ExclusiveOptions options = new ExclusiveOptions();
-        options.OptionA = a;
-        options.OptionB = b;
-        options.OptionE = e;
+        options.GraphicsTest1 = graphicsTest1;
+        options.GraphicsTest2 = graphicsTest2;
+        options.PhysicsTest = physicsTest;
         return options;
     }
 
