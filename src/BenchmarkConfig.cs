@@ -82,9 +82,9 @@ public sealed partial class Preset : IProductInfo
 	}
 
 	/// <summary>
-	/// Same name for every level; the level shows only in ProductVersion.
+	/// Same name for every level; the level shows only in Value().
 	/// </summary>
-	public string ProductName()
+	public string Name()
 	{
 		return "Preset";
 	}
@@ -101,7 +101,7 @@ public sealed partial class Preset : IProductInfo
 	/// Maps each level to its lowercase name; any other value, including one cast from an
 	/// out-of-range integer, yields an empty string.
 	/// </summary>
-	public string ProductVersion()
+	public string Value()
 	{
 		switch (m_preset)
 		{

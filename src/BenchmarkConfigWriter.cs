@@ -289,9 +289,9 @@ public sealed class BenchmarkConfigWriter
     {
         XmlElement l_node = _CreateElement(p_parent, "setting");
         XmlElement l_name = _CreateElement(l_node, "name");
-        _Text(l_name, p_setting.ProductName());
+        _Text(l_name, p_setting.Name());
         XmlElement l_value = _CreateElement(l_node, "value");
-        _Text(l_value, p_setting.ProductVersion());
+        _Text(l_value, p_setting.Value());
     }
 
     /// <summary>

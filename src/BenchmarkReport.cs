@@ -189,7 +189,7 @@ public sealed class BenchmarkReport
         converter.RemoveValue("dxinfo.exe", version);
         converter.RemoveValue("3DMark11Workload1.exe", version);
         converter.RemoveValue("3DMark11Workload2.exe", version);
-        converter.SetValue("preset", dbPreset.ProductVersion());
+        converter.SetValue("preset", dbPreset.Value());
         converter.SetValue("locale", locale);
         converter.SetValue("ui", ui);
         _doc.LoadXml(converter.GetElement().ToString());

@@ -16,7 +16,7 @@ public sealed partial class FeatureLevel : IProductInfo
 
 	public override string ToString()
 	{
-		return ProductVersion();
+		return Value();
 	}
 
 	// Data

@@ -21,7 +21,7 @@ public sealed partial class FeatureLevel
 		m_featureLevelMinor = value;
 	}
 
-	public string ProductName()
+	public string Name()
 	{
 		return "FeatureLevel";
 	}
@@ -29,7 +29,7 @@ public sealed partial class FeatureLevel
 	/// <summary>
 	/// "major.minor", as dxinfo writes it: 11.0 gives "11.0".
 	/// </summary>
-	public string ProductVersion()
+	public string Value()
 	{
 		return m_featureLevelMajor.ToString(System.Globalization.CultureInfo.InvariantCulture) + "." + m_featureLevelMinor.ToString(System.Globalization.CultureInfo.InvariantCulture);
 	}

@@ -3,6 +3,6 @@
 /// </summary>
 public interface IProductInfo
 {
-    string ProductName();
-    string ProductVersion();
+    string Name();
+    string Value();
 }

@@ -142,7 +142,7 @@ internal sealed partial class Launcher
 		foreach (Preset.PresetLevel level in Enum.GetValues(typeof(Preset.PresetLevel)))
 		{
 			Preset preset = new Preset(level);
-			if (preset.ProductVersion() != string.Empty && preset.ProductVersion() == name)
+			if (preset.Value() != string.Empty && preset.Value() == name)
 				return preset;
 		}
 		return null;
@@ -152,8 +152,8 @@ internal sealed partial class Launcher
 	{
 		foreach (Preset.PresetLevel level in Enum.GetValues(typeof(Preset.PresetLevel)))
 		{
-			if (new Preset(level).ProductVersion() != string.Empty)
-				Console.WriteLine(new Preset(level).ProductVersion());
+			if (new Preset(level).Value() != string.Empty)
+				Console.WriteLine(new Preset(level).Value());
 		}
 	}
 

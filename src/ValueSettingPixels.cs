@@ -3,12 +3,12 @@ using System.Globalization;
 public sealed partial class ValueSetting
 {
 	// Functions
-	public string ProductName()
+	public string Name()
 	{
 		return m_name;
 	}
 
-	public string ProductVersion()
+	public string Value()
 	{
 		return m_value;
 	}

@@ -58,7 +58,7 @@ public class ConfigurationTests
     {
         Assert.Equal(new[] { "", "custom", "entry", "performance", "extreme", "" },
             new[] { Preset.PresetLevel.None, Preset.PresetLevel.Custom, Preset.PresetLevel.Basic, Preset.PresetLevel.Performance, Preset.PresetLevel.Extreme, Preset.PresetLevel.Extreme_v2 }
-                .Select(level => new Preset(level).ProductVersion()));
+                .Select(level => new Preset(level).Value()));
         RenderSettings settings = new RenderSettings();
         settings.ApplyPreset(new Preset(Preset.PresetLevel.Basic));
         Assert.Equal("1024 x 600", settings.Resolution.ToString());
