@@ -1,22 +1,22 @@
 /// <summary>
-/// One side of the workload channel. The parent drives the child through the same calls: SingleInit,
-/// Leave (init), Start (work), Stop (finish), Pause (deinit), Resume (cancel) and Reset (exit).
+/// One side of the workload channel. The parent drives the child through the same calls, each named
+/// after the command it sends.
 /// </summary>
 public interface IStateMachine
 {
     WorkloadCommand State { get; }
-    void Push(ChangeHandler handler);
-    bool TryPush(int timeout);
-    bool TryPop(int timeout);
+    void Subscribe(ChangeHandler handler);
+    bool WaitReady(int timeout);
+    bool WaitDone(int timeout);
     HandleResult LastResult();
-    HandleResult Peek(out string message);
-    void Enter(string settingsText);
+    HandleResult LastResult(out string message);
+    void LoadSettings(string settingsText);
     string Results { get; }
     void SingleInit();
-    void Leave();
-    void Start();
-    void Stop();
-    void Pause();
-    void Resume();
-    void Reset();
+    void Init();
+    void Work();
+    void Finish();
+    void Deinit();
+    void Cancel();
+    void Exit();
 }

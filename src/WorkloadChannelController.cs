@@ -65,7 +65,7 @@ internal sealed class WorkloadChannelController: IStateMachine
         }
     }
 
-    public void Push(ChangeHandler handler)
+    public void Subscribe(ChangeHandler handler)
     {
         ChangeHandler expected, current = this.changeHandlers;
         do
@@ -77,7 +77,7 @@ internal sealed class WorkloadChannelController: IStateMachine
         while (current != expected);
     }
 
-    public void Pop(ChangeHandler handler)
+    public void Unsubscribe(ChangeHandler handler)
     {
         ChangeHandler expected, current = this.changeHandlers;
         do
@@ -89,12 +89,12 @@ internal sealed class WorkloadChannelController: IStateMachine
         while (current != expected);
     }
 
-    public bool TryPush(int timeout)
+    public bool WaitReady(int timeout)
     {
         return this.ReadyEvent.WaitOne(timeout);
     }
 
-    public bool TryPop(int timeout)
+    public bool WaitDone(int timeout)
     {
         return this.DoneEvent.WaitOne(timeout);
     }
@@ -107,7 +107,7 @@ internal sealed class WorkloadChannelController: IStateMachine
     /// <summary>
     /// The message is cleared so exception text is reported only once. lastResult is kept.
     /// </summary>
-    public HandleResult Peek(out string message)
+    public HandleResult LastResult(out string message)
     {
         message = this.lastMessage;
         this.lastMessage = String.Empty;
@@ -115,7 +115,7 @@ internal sealed class WorkloadChannelController: IStateMachine
         return this.lastResult;
     }
 
-    public void Enter(string settingsText)
+    public void LoadSettings(string settingsText)
     {
         // Each call loads the settings into a new record and attaches it to the host.
         var record = ChecksumFactory.CreateRecord();
@@ -171,7 +171,7 @@ internal sealed class WorkloadChannelController: IStateMachine
         }
 
         // lastResult must be assigned before this, because the Idle notification reads it through
-        // Peek.
+        // LastResult.
         this.SetState(WorkloadCommand.Idle);
     }
 
@@ -292,31 +292,31 @@ internal sealed class WorkloadChannelController: IStateMachine
         ThreadPool.QueueUserWorkItem(this.RunSingleInit);
     }
 
-    public void Leave()
+    public void Init()
     {
         this.SetState(WorkloadCommand.Init);
         ThreadPool.QueueUserWorkItem(this.RunInit);
     }
 
-    public void Start()
+    public void Work()
     {
         this.SetState(WorkloadCommand.Work);
         ThreadPool.QueueUserWorkItem(this.RunWork);
     }
 
-    public void Stop()
+    public void Finish()
     {
-        // Forwarded to the host without a state change. Resume behaves the same way.
+        // Forwarded to the host without a state change. Cancel behaves the same way.
         this.host.Finish();
     }
 
-    public void Pause()
+    public void Deinit()
     {
         this.SetState(WorkloadCommand.Deinit);
         ThreadPool.QueueUserWorkItem(this.RunDeinit);
     }
 
-    public void Resume()
+    public void Cancel()
     {
         this.host.Cancel();
     }
@@ -324,7 +324,7 @@ internal sealed class WorkloadChannelController: IStateMachine
     /// <summary>
     /// Called by WorkloadChildHost after its command loop ends.
     /// </summary>
-    public void Reset()
+    public void Exit()
     {
         this.host.Exit();
     }

@@ -33,7 +33,7 @@ internal sealed class WorkloadChildHost: IAttachable
         this.lastState = controller.State;
 
         // Subscribed before Ready is sent, so no state change goes unreported.
-        machine.Push(this.OnStateChanged);
+        machine.Subscribe(this.OnStateChanged);
 
         // No BOM on either stream. A BOM before the first reply would stop the parent parsing its
         // code.
@@ -63,15 +63,15 @@ internal sealed class WorkloadChildHost: IAttachable
                 }
                 else if (line.StartsWith("init"))
                 {
-                    machine.Leave();
+                    machine.Init();
                 }
                 else if (line.StartsWith("work"))
                 {
-                    machine.Start();
+                    machine.Work();
                 }
                 else if (line.StartsWith("deinit"))
                 {
-                    machine.Pause();
+                    machine.Deinit();
                 }
                 else if (line.StartsWith("status"))
                 {
@@ -79,11 +79,11 @@ internal sealed class WorkloadChildHost: IAttachable
                 }
                 else if (line.StartsWith("cancel"))
                 {
-                    machine.Resume();
+                    machine.Cancel();
                 }
                 else if (line.StartsWith("finish"))
                 {
-                    machine.Stop();
+                    machine.Finish();
                 }
                 else if (line.StartsWith("results"))
                 {
@@ -108,7 +108,7 @@ internal sealed class WorkloadChildHost: IAttachable
                     var sb = new System.Text.StringBuilder();
                     // Reads until a line that does not start with settings_more, or the end of
                     // input. Substring keeps the separating space, so each setting line reaches
-                    // Enter with a leading space.
+                    // LoadSettings with a leading space.
                     while ((line = this.ReadLine()) != null && line.StartsWith("settings_more"))
                     {
                         sb.AppendLine(line.Substring("settings_more".Length));
@@ -116,9 +116,9 @@ internal sealed class WorkloadChildHost: IAttachable
 
                     if (line != null && line.StartsWith("settings_end"))
                     {
-                        // The acknowledgement goes out before Enter applies the settings.
+                        // The acknowledgement goes out before LoadSettings applies the settings.
                         this.Send(HandleResult.SettingsOk, "Settings OK");
-                        this.machine.Enter(sb.ToString());
+                        this.machine.LoadSettings(sb.ToString());
                     }
                     else
                     {
@@ -165,7 +165,7 @@ internal sealed class WorkloadChildHost: IAttachable
             }
         }
         // Runs however the loop ended.
-        machine.Reset();
+        machine.Exit();
     }
 
     /// <summary>
@@ -200,7 +200,7 @@ internal sealed class WorkloadChildHost: IAttachable
         {
             case WorkloadCommand.Idle:
                 String message;
-                HandleResult result = machine.Peek(out message);
+                HandleResult result = machine.LastResult(out message);
 
                 switch (result)
                 {

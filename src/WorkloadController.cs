@@ -10,7 +10,7 @@ using System.Threading;
 internal sealed class WorkloadController: IStateMachine
 {
     /// <summary>
-    /// Milliseconds that WaitForResult waits for one reply line. Enter may replace it from
+    /// Milliseconds that WaitForResult waits for one reply line. LoadSettings may replace it from
     /// settings.
     /// </summary>
     private int ipcTimeout = 60000;
@@ -46,14 +46,14 @@ internal sealed class WorkloadController: IStateMachine
     }
     ~WorkloadController()
     {
-        this.Reset();
+        this.Exit();
     }
 
     /// <summary>
     /// Asks the child to exit from a pool thread, then waits up to one second for it to exit. The
     /// child is killed only if it is still running then.
     /// </summary>
-    public void Reset()
+    public void Exit()
     {
         if (this.started && !this.process.HasExited)
         {
@@ -124,7 +124,7 @@ internal sealed class WorkloadController: IStateMachine
     /// Lock-free add. Delegates are immutable, so Combine builds a new list, and the swap is
     /// retried if another thread replaced the field in between.
     /// </summary>
-    public void Push(ChangeHandler handler)
+    public void Subscribe(ChangeHandler handler)
     {
         ChangeHandler expected, current = this.changeHandlers;
         do
@@ -140,7 +140,7 @@ internal sealed class WorkloadController: IStateMachine
     /// Lock-free remove with the same retry. Removing a handler that is not in the list leaves the
     /// list unchanged.
     /// </summary>
-    public void Pop(ChangeHandler handler)
+    public void Unsubscribe(ChangeHandler handler)
     {
         ChangeHandler expected, current = this.changeHandlers;
         do
@@ -152,12 +152,12 @@ internal sealed class WorkloadController: IStateMachine
         while (current != expected);
     }
 
-    public bool TryPush(int timeout)
+    public bool WaitReady(int timeout)
     {
         return this.ReadyEvent.WaitOne(timeout);
     }
 
-    public bool TryPop(int timeout)
+    public bool WaitDone(int timeout)
     {
         return this.DoneEvent.WaitOne(timeout);
     }
@@ -171,14 +171,14 @@ internal sealed class WorkloadController: IStateMachine
         return this.lastResult;
     }
 
-    public HandleResult Peek(out string message)
+    public HandleResult LastResult(out string message)
     {
         this.responseEvent.Reset();
         message = this.lastMessage;
         return this.lastResult;
     }
 
-    public void Enter(string settingsText)
+    public void LoadSettings(string settingsText)
     {
         this.settings.Load(settingsText);
         // The long setting is narrowed to int, with the current timeout passed as the fallback.
@@ -245,7 +245,7 @@ internal sealed class WorkloadController: IStateMachine
             this.lastResult = (HandleResult) Int64.Parse(parts[0]);
             this.lastMessage = parts[1];
 
-            // Completion codes return the state to Idle, which releases TryPush waiters. WorkExtra
+            // Completion codes return the state to Idle, which releases WaitReady waiters. WorkExtra
             // moves to Extra. The Results codes only build the result text.
             switch (this.lastResult)
             {
@@ -442,7 +442,7 @@ internal sealed class WorkloadController: IStateMachine
             do
             {
             }
-            while(!this.TryPush(100));
+            while(!this.WaitReady(100));
 
             var result = this.LastResult();
             if (HandleResult.SettingsOk == result)
@@ -586,7 +586,7 @@ internal sealed class WorkloadController: IStateMachine
     [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
     static extern int SetErrorMode(int wMode);
 
-    public void Leave()
+    public void Init()
     {
         // The state is set before queueing so ProcessCommand's state check passes and ReadyEvent
         // is already reset when the command goes out.
@@ -594,25 +594,25 @@ internal sealed class WorkloadController: IStateMachine
         this.QueueCommand(WorkloadCommand.Init, "init");
     }
 
-    public void Start()
+    public void Work()
     {
         this.SetState(WorkloadCommand.Work);
         this.QueueCommand(WorkloadCommand.Work, "work");
     }
 
-    public void Pause()
+    public void Deinit()
     {
         this.SetState(WorkloadCommand.Deinit);
         this.QueueCommand(WorkloadCommand.Deinit, "deinit");
     }
 
-    public void Resume()
+    public void Cancel()
     {
         // Sends cancel. Unlike the lifecycle calls, this leaves the state unchanged.
         this.QueueCommand(WorkloadCommand.Idle, "cancel");
     }
 
-    public void Stop()
+    public void Finish()
     {
         // Sends finish and leaves the state unchanged.
         this.QueueCommand(WorkloadCommand.Idle, "finish");

@@ -372,7 +372,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 			// Destroy all scorer sharers left in dictionary.
 			foreach (IStateMachine api in scorerSharers.Values)
 			{
-				api.Reset();
+				api.Exit();
 			}
 		}
 		PostStatusEvent(DisplayTarget.BenchmarkEnd);
@@ -400,7 +400,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 						scorerSharers[tag] = scorer;
 				}
 				work.handle = scorer;
-				scorer.Enter(work.settings.ToString());
+				scorer.LoadSettings(work.settings.ToString());
 			}
 		}
 	}
@@ -419,19 +419,19 @@ internal sealed partial class WorkloadRunner : IEventBus
 
 			work.singleInitStart = System.DateTime.Now;
 			api.SingleInit();	/* ------------- Call workloads SingleInit() ------------- */
-			// Polls in 100 ms slices. After a cancel, Resume is called on every slice until the
+			// Polls in 100 ms slices. After a cancel, Cancel is called on every slice until the
 			// workload answers.
-			while (!api.TryPush(100))
+			while (!api.WaitReady(100))
 			{
 				if (doCancel)
-					api.Resume();
+					api.Cancel();
 			}
 			work.singleInitEnd = System.DateTime.Now;
 
 			PostStatusEvent(DisplayTarget.SingleInitEnd, work);
 
 			string message;
-			HandleResult singleInitResult = api.Peek(out message);
+			HandleResult singleInitResult = api.LastResult(out message);
 			if (singleInitResult != HandleResult.SingleInitOk)
 			{
 				// An abort returns at once, so later workloads in the set get no SingleInit.
@@ -477,7 +477,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 			{
 				PostStatusEvent(DisplayTarget.InitBegin, work);
 				work.initStart = System.DateTime.Now;
-				work.handle.Leave();							/* ------------- Call workload Init() ------------- */
+				work.handle.Init();							/* ------------- Call workload Init() ------------- */
 				areRunning[work] = true;
 			}
 			else
@@ -497,14 +497,14 @@ internal sealed partial class WorkloadRunner : IEventBus
 				if (areRunning[work] == true)							// Is this one still running?
 				{
 					IStateMachine api = work.handle;
-					if (api.TryPush(100))
+					if (api.WaitReady(100))
 					{
 						work.initEnd = System.DateTime.Now;
 						PostStatusEvent(DisplayTarget.InitEnd, work);
 
 						areRunning[work] = false;					// This is done.
 						string message;
-						HandleResult initResult = api.Peek(out message);
+						HandleResult initResult = api.LastResult(out message);
 						if (initResult == HandleResult.InitOk)
 						{
 							initializedWorkloads.Add(work);			// Keep in the list which will pass to 'Work'
@@ -525,7 +525,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 						}
 					}
 					if (doCancel)
-						api.Resume();
+						api.Cancel();
 				}
 			}
 		}
@@ -551,7 +551,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 			{
 				PostStatusEvent(DisplayTarget.WorkBegin, work);
 				work.workStart = System.DateTime.Now;
-				work.handle.Start();														/* ------------- Call workload Work() ------------- */
+				work.handle.Work();														/* ------------- Call workload Work() ------------- */
 				areRunning[work] = true;
 			}
 			else
@@ -571,11 +571,11 @@ internal sealed partial class WorkloadRunner : IEventBus
 				if (areRunning[work] == true)						// Is this one still running?
 				{
 					IStateMachine api = work.handle;
-					// A workload that answers TryPop needs finalizing. It is stamped with
-					// workExtra and stopped only after the main loop. One that answers TryPush
+					// A workload that answers WaitDone needs finalizing. It is stamped with
+					// workExtra and stopped only after the main loop. One that answers WaitReady
 					// instead finished on its own, so workExtra equals workEnd and it skips
 					// finalizing.
-					if (api.TryPop(50))
+					if (api.WaitDone(50))
 					{
 						work.workExtra = System.DateTime.Now;
 						PostStatusEvent(DisplayTarget.WorkExtra, work);
@@ -584,7 +584,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 					}
 					else
 					{
-						if (api.TryPush(10))
+						if (api.WaitReady(10))
 						{
 							work.workEnd = System.DateTime.Now;
 							work.workExtra = work.workEnd;
@@ -593,7 +593,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 							requireFinalize[work] = false;			// No need to waste time finalizing it.
 
 							string message;
-							HandleResult workResult = api.Peek(out message);
+							HandleResult workResult = api.LastResult(out message);
 							if (workResult != HandleResult.WorkOk)
 							{
 								if (workResult == HandleResult.WorkCancel)
@@ -613,7 +613,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 							}
 						}
 						if (doCancel)
-							api.Resume();
+							api.Cancel();
 					}
 				}
 			}
@@ -624,7 +624,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 		foreach (WorkloadItem work in ws.passedWorkloads)
 		{
 			if(requireFinalize[work])
-				work.handle.Stop();
+				work.handle.Finish();
 		}
 
 		while (true)												// This continues until all finalizing is complete
@@ -638,14 +638,14 @@ internal sealed partial class WorkloadRunner : IEventBus
 				if (requireFinalize[work] == true)
 				{
 					IStateMachine api = work.handle;
-					if (api.TryPush(50))
+					if (api.WaitReady(50))
 					{
 						work.workEnd = System.DateTime.Now;
 						PostStatusEvent(DisplayTarget.WorkEnd, work);
 						requireFinalize[work] = false;
 
 						string message;
-						HandleResult workResult = api.Peek(out message);
+						HandleResult workResult = api.LastResult(out message);
 						if (workResult != HandleResult.WorkOk)
 						{
 							if (workResult == HandleResult.WorkCancel)
@@ -665,7 +665,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 						}
 					}
 					if (doCancel)
-						api.Resume();
+						api.Cancel();
 				}
 			}
 		}
@@ -692,7 +692,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 			{
 				work.deinitStart = System.DateTime.Now;
 				PostStatusEvent(DisplayTarget.DeInitBegin, work);
-				work.handle.Pause();									/* ------------- Call workload DeInit() ------------- */
+				work.handle.Deinit();									/* ------------- Call workload DeInit() ------------- */
 				areRunning[work] = true;
 			}
 		}
@@ -707,7 +707,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 				if (areRunning[work] == true)			// Is this one still running?
 				{
 					IStateMachine api = work.handle;
-					if (api.TryPush(100))
+					if (api.WaitReady(100))
 					{
 						work.deinitEnd = System.DateTime.Now;
 						PostStatusEvent(DisplayTarget.DeInitEnd, work);
@@ -728,7 +728,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 			if (work.enabled && work.shareHandle == false)
 			{
 				scorerSharers.Remove(work.handleKey);
-				work.handle.Reset();
+				work.handle.Exit();
 				work.handle = null;
 			}
 		}
