@@ -3,5 +3,5 @@
 /// </summary>
 public interface IAttachable
 {
-    void Attach(IEventHost host);
+    void Serve(IEventHost host);
 }

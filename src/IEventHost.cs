@@ -9,7 +9,7 @@ public interface IEventHost
     /// The handler is raised when the engine's timed part is done and it waits for Finish.
     /// </summary>
     void Register(EventHandler extraHandler);
-    void Attach(IDataRecord settings);
+    void LoadSettings(IDataRecord settings);
     OperationOutcome SingleInit();
     OperationOutcome Init();
     OperationOutcome Work();

@@ -117,10 +117,10 @@ internal sealed class WorkloadChannelController: IStateMachine
 
     public void LoadSettings(string settingsText)
     {
-        // Each call loads the settings into a new record and attaches it to the host.
+        // Each call loads the settings into a new record and hands it to the host.
         var record = ChecksumFactory.CreateRecord();
         record.Load(settingsText);
-        this.host.Attach(record);
+        this.host.LoadSettings(record);
     }
 
     public string Results

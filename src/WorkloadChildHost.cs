@@ -21,13 +21,13 @@ internal sealed class WorkloadChildHost: IAttachable
     {
     }
 
-    public void Attach(IEventHost host)
+    public void Serve(IEventHost host)
     {
         IStateMachine controller = new WorkloadChannelController(host);
-        this.Attach(controller);
+        this.Serve(controller);
     }
 
-    public void Attach(IStateMachine controller)
+    public void Serve(IStateMachine controller)
     {
         this.machine = controller;
         this.lastState = controller.State;

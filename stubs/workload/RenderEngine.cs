@@ -25,7 +25,7 @@ internal sealed class RenderEngine : IEventHost
     private static void Main()
     {
         IAttachable child = new WorkloadChildHost();
-        child.Attach(new RenderEngine());
+        child.Serve(new RenderEngine());
     }
 
     public void Register(EventHandler extraHandler)
@@ -33,7 +33,7 @@ internal sealed class RenderEngine : IEventHost
         this.extraHandler = extraHandler;
     }
 
-    public void Attach(IDataRecord settings)
+    public void LoadSettings(IDataRecord settings)
     {
         this.settings = settings;
     }
