@@ -2,8 +2,8 @@ using System.Xml.Linq;
 
 public interface IEventBus
 {
-    void Subscribe(ItemEventHandler fp);
-    void Publish(XElement root);
+    void Subscribe(ItemEventHandler handler);
+    void SetConfiguration(XElement root);
     void Start();
     bool IsBusy { get; }
     XElement GetResult();

@@ -269,7 +269,7 @@ internal sealed partial class Launcher
 			setting(ConfigKeys.WindowMessageId, m_pRunnerMessageId.ToString(CultureInfo.InvariantCulture)));
 
 		IEventBus runner = new WorkloadRunner();
-		runner.Publish(config);
+		runner.SetConfiguration(config);
 		runner.Subscribe(onStatus);
 		runner.Subscribe(delegate(object sender, LogSource source) { logger.EnqueueItem(source); });
 		runner.Start();

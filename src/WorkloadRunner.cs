@@ -40,28 +40,26 @@ internal sealed partial class WorkloadRunner : IEventBus
 	private XElement globalSettings;
 
 	private event ItemEventHandler StatusEvent;
-	public void Subscribe(ItemEventHandler fp)
+	public void Subscribe(ItemEventHandler handler)
 	{
-		StatusEvent += fp;
+		StatusEvent += handler;
 	}
-	public void Unsubscribe(ItemEventHandler fp)
+	public void Unsubscribe(ItemEventHandler handler)
 	{
-		StatusEvent -= fp;
+		StatusEvent -= handler;
 	}
 
 	/// <summary>
 	/// Results are written into this same tree in place, so GetResult returns the root passed here.
 	/// It must be called before Start.
 	/// </summary>
-	public void Publish(XElement root)
+	public void SetConfiguration(XElement root)
 	{
 		resultStructure = root;
 		result = resultStructure;
 	}
 	public XElement GetResult()
 	{
-		if (result == null)
-			return null;
 		return result;
 	}
 
@@ -80,9 +78,9 @@ internal sealed partial class WorkloadRunner : IEventBus
 		PostStatusEvent(DisplayTarget.Error);
 	}
 
-	private void Error(System.Exception status)
+	private void Error(System.Exception e)
 	{
-		Fail(System.String.Format("{0}", status.ToString()));
+		Fail(e.ToString());
 	}
 
 	// Report a failure and stop the benchmark.
@@ -100,7 +98,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 		// Set-level events never carry a message.
 		currentStatus.Message = string.Empty;					// Make sure this is empty going forward.
 		PostStatusEvent(ev);
-		messenger.SendDisplayNotification(workSet.affinityMask, ev);
+		messenger.SendDisplayNotification(workSet.windowMessageId, ev);
 	}
 
 	// Make the workload current in the status structure.
@@ -182,7 +180,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 			ws.workingDirectory					= settingsTree.GetString(ConfigKeys.BaseBinaryPath, string.Empty);
 			// The WindowMessageId setting supplies the value passed with every set event to the
 			// window messenger.
-			ws.affinityMask						= (uint)settingsTree.GetLong(ConfigKeys.WindowMessageId, 0);
+			ws.windowMessageId					= (uint)settingsTree.GetLong(ConfigKeys.WindowMessageId, 0);
 			workSets.Add(ws);
 
 			// Parse workloads in this work set.
@@ -201,7 +199,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 				work.shareHandle		= settingsTree.GetBool(ConfigKeys.StayAlive, false);
 				work.handleKey			= settingsTree.GetString(ConfigKeys.StayAliveTag, string.Empty);
 				work.ignoreErrors		= settingsTree.GetBool(ConfigKeys.AllowFail, false);
-				work.referenceValue		= settingsTree.GetDouble(ConfigKeys.DefaultFailResult, 1.0);
+				work.defaultFailResult	= settingsTree.GetDouble(ConfigKeys.DefaultFailResult, 1.0);
 				work.logPath			= settingsTree.GetString(ConfigKeys.LogPath, string.Empty);
 
 				ws.workloads.Add(work);
@@ -252,7 +250,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 	}
 
 	// Cancel the current benchmark.
-	public void ClearSubscribers()
+	public void Cancel()
 	{
 		if (false == doCancel)
 		{
@@ -281,7 +279,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 
 	private void RunInternal(object stateInfo)
 	{
-		IDictionary<string, IStateMachine> scorerSharers = new Dictionary<string, IStateMachine>();
+		IDictionary<string, IStateMachine> sharedHandles = new Dictionary<string, IStateMachine>();
 
 		// Reset status structure
 		currentStatus.Clear();
@@ -312,7 +310,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 						PostStatusEvent(DisplayTarget.WorkSetInitBegin, ws);
 						ws.initBegin = System.DateTime.Now;
 
-						SetScoreSharing(ws, repeat, scorerSharers);		// Setup which workloads will share a handle during this workSet.
+						AssignHandles(ws, repeat, sharedHandles);		// Setup which workloads will share a handle during this workSet.
 
 						SingleInit(ws);		/* ------------- Call workloads SingleInit() ------------- */
 						if (ws.HaveRunningWorkload())
@@ -345,7 +343,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 
 						}
 						// Collect must run before DeInit because it reads each workload's result from
-						// its handle. DereferenceScoreSharers runs after DeInit so handles are reset
+						// its handle. ReleaseUnsharedHandles runs after DeInit so handles are reset
 						// only once deinitialisation has finished.
 						Collect(ws, repeat);				/* ------------- Collect results from workloads ------------- */
 
@@ -354,7 +352,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 						DeInit(ws);				/* ------------- Call workloads DeInit() ------------- */
 
 						// Unregister workloads that do not share their handle
-						DereferenceScoreSharers(ws, scorerSharers);
+						ReleaseUnsharedHandles(ws, sharedHandles);
 						ws.deinitEnd = System.DateTime.Now;
 						PostStatusEvent(DisplayTarget.WorkSetDeInitEnd, ws);
 
@@ -369,8 +367,8 @@ internal sealed partial class WorkloadRunner : IEventBus
 		}
 		finally
 		{
-			// Destroy all scorer sharers left in dictionary.
-			foreach (IStateMachine api in scorerSharers.Values)
+			// Destroy all shared handles left in dictionary.
+			foreach (IStateMachine api in sharedHandles.Values)
 			{
 				api.Exit();
 			}
@@ -380,27 +378,27 @@ internal sealed partial class WorkloadRunner : IEventBus
 	}
 
 	// Give every enabled workload a handle, reusing shared ones by their tag.
-	private void SetScoreSharing(TestSet ws, int repeat, IDictionary<string, IStateMachine> scorerSharers)
+	private void AssignHandles(TestSet ws, int repeat, IDictionary<string, IStateMachine> sharedHandles)
 	{
 		foreach (WorkloadItem work in ws.workloads)
 		{
 			if (work.enabled)
 			{
-				IStateMachine scorer = null;
+				IStateMachine handle = null;
 				string tag = work.handleKey;
-				if (work.shareHandle && tag != string.Empty && scorerSharers.ContainsKey(tag))
+				if (work.shareHandle && tag != string.Empty && sharedHandles.ContainsKey(tag))
 				{
-					scorer = scorerSharers[tag];
+					handle = sharedHandles[tag];
 				}
-				if (scorer == null)
+				if (handle == null)
 				{
-					scorer = ChecksumFactory.CreateStateMachine();
+					handle = ChecksumFactory.CreateStateMachine();
 					// Save for future workloads using the same tag string
 					if (work.shareHandle && tag != string.Empty)
-						scorerSharers[tag] = scorer;
+						sharedHandles[tag] = handle;
 				}
-				work.handle = scorer;
-				scorer.LoadSettings(work.settings.ToString());
+				work.handle = handle;
+				handle.LoadSettings(work.settings.ToString());
 			}
 		}
 	}
@@ -720,14 +718,14 @@ internal sealed partial class WorkloadRunner : IEventBus
 	}
 
 	// Release handles of workloads that do not share them.
-	private void DereferenceScoreSharers(TestSet ws, IDictionary<string, IStateMachine> scorerSharers)
+	private void ReleaseUnsharedHandles(TestSet ws, IDictionary<string, IStateMachine> sharedHandles)
 	{
 		foreach (WorkloadItem work in ws.workloads)
 		{
 			// Disabled workloads were never given a handle.
 			if (work.enabled && work.shareHandle == false)
 			{
-				scorerSharers.Remove(work.handleKey);
+				sharedHandles.Remove(work.handleKey);
 				work.handle.Exit();
 				work.handle = null;
 			}
@@ -836,16 +834,16 @@ internal sealed partial class WorkloadRunner : IEventBus
 					XElement primary = workResultLog.Element("primary_result");
 					double? primaryValue = NumericText.ParseDouble(primary.Value);
 					// Under ignoreErrors, an unparseable primary result or one below 1e-05 in
-					// magnitude is replaced by referenceValue. For example, "0.000001" becomes the
+					// magnitude is replaced by defaultFailResult. For example, "0.000001" becomes the
 					// default 1.0. Without ignoreErrors a failed workload scores "0".
 					if (!primaryValue.HasValue || Math.Abs(primaryValue.Value) < 1e-05)
 					{
-						primary.Value = NumericText.FormatDouble(work.referenceValue);
+						primary.Value = NumericText.FormatDouble(work.defaultFailResult);
 					}
 					result.Add(primary);
 				}
 				else
-					result.Add(new XElement("primary_result", NumericText.FormatDouble(work.referenceValue)));
+					result.Add(new XElement("primary_result", NumericText.FormatDouble(work.defaultFailResult)));
 			}
 			else
 			{
@@ -983,7 +981,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 		public string workArguments;
 		public int workTimeoutMs;
 		public string workingDirectory;
-		public uint affinityMask;
+		public uint windowMessageId;
 		public Nullable<DateTime> initBegin;
 		public Nullable<DateTime> initEnd;
 		public Nullable<DateTime> workBegin;
@@ -1006,7 +1004,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 		public bool shareHandle;
 		public string handleKey;
 		public bool ignoreErrors;
-		public double referenceValue;
+		public double defaultFailResult;
 		public Nullable<DateTime> singleInitStart;
 		public Nullable<DateTime> singleInitEnd;
 		public Nullable<DateTime> initStart;

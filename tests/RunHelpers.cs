@@ -46,7 +46,7 @@ internal static class Runs
     {
         List<LogSource> events = new List<LogSource>();
         WorkloadRunner runner = new WorkloadRunner();
-        runner.Publish(config);
+        runner.SetConfiguration(config);
         runner.Subscribe((sender, status) =>
         {
             lock (events)

@@ -54,7 +54,7 @@ public class WorkloadRunTests
         Runs.Run(config, (runner, status) =>
         {
             if (status.EventType == LogSource.DisplayTarget.WorkBegin)
-                runner.ClearSubscribers();
+                runner.Cancel();
         });
 
         Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30));
