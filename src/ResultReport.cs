@@ -19,7 +19,7 @@ internal sealed class ResultReport: ILogger
         result = null;
     }
 
-    public void Log(XElement element)
+    public void SetResult(XElement element)
     {
         // Replaces the whole tree.
         result = element;
@@ -41,12 +41,12 @@ internal sealed class ResultReport: ILogger
         return this.logErrors;
     }
 
-    public void Log(bool enabled)
+    public void SetLogErrors(bool enabled)
     {
         this.logErrors = enabled;
     }
 
-    public void Log(String id, String value)
+    public void LogQuantity(String id, String value)
     {
         var quantity = this.CreateQuantity(id, value);
         this.AddQuantity(quantity);
@@ -104,14 +104,13 @@ internal sealed class ResultReport: ILogger
         this.Log(true, null, null, 0, value);
     }
 
-    public void Log(String unit, double value)
+    public void LogPrimaryResult(String unit, double value)
     {
-        // Binds to the (quantity, unit, double) overload with no quantity, which records a primary
-        // result.
-        this.Log(null, unit, value);
+        // A primary result with no quantity.
+        this.LogPrimaryResult(null, unit, value);
     }
 
-    public void Log(String quantity, String unit, double value)
+    public void LogPrimaryResult(String quantity, String unit, double value)
     {
         var primary = this.CreatePrimaryResult(quantity, unit, NumericText.FormatDouble(value));
         this.AddToRoot(primary);
@@ -120,16 +119,13 @@ internal sealed class ResultReport: ILogger
     /// <summary>
     /// Recorded as a secondary result regardless of the error logging flag.
     /// </summary>
-    public void LogError(String quantity, String unit, double value)
+    public void LogSecondaryResult(String quantity, String unit, double value)
     {
         var secondary = this.CreateSecondaryResult(quantity, unit, NumericText.FormatDouble(value));
         this.AddSecondaryResult(secondary);
     }
 
-    /// <summary>
-    /// A single string argument binds here rather than to Log(Object), so it becomes a checksum.
-    /// </summary>
-    public void Log(String checksum)
+    public void LogChecksum(String checksum)
     {
         var element = new XElement("checksum");
         element.Value = checksum;

@@ -103,14 +103,14 @@ internal sealed class RenderEngine : IEventHost
     public string GetResults()
     {
         ResultReport report = new ResultReport();
-        report.Log("fps", elapsedMs > 0 ? frames * 1000.0 / elapsedMs : 0.0);
+        report.LogPrimaryResult("fps", elapsedMs > 0 ? frames * 1000.0 / elapsedMs : 0.0);
         byte[] bytes = new byte[frame.Length * sizeof(int)];
         Buffer.BlockCopy(frame, 0, bytes, 0, bytes.Length);
         using (SHA1 sha = SHA1.Create())
         {
-            report.Log(Convert.ToBase64String(sha.ComputeHash(bytes)));
+            report.LogChecksum(Convert.ToBase64String(sha.ComputeHash(bytes)));
         }
-        report.Log("process_id", Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture));
+        report.LogQuantity("process_id", Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture));
         report.LogMessage(elapsedMs, frames + " frames of " + width + " pixels wide");
         return report.GetResultText();
     }
