@@ -19,11 +19,11 @@ internal sealed class ApplicationInfoBuilder : IReportSections
         // empty constructor
     }
 
-    public void SetElement(XElement eventElement)
+    public void SetElement(XElement element)
     {
         // The deep copy keeps later additions out of the caller's tree, and it replaces anything
         // built before.
-        this.element = new XElement(eventElement);
+        this.element = new XElement(element);
     }
 
     public XElement GetElement()
@@ -129,7 +129,7 @@ internal sealed class ApplicationInfoBuilder : IReportSections
         arg.Add(valueElement);
     }
 
-    public void SetText(string name, string xmlString)
+    public void SetXmlValue(string name, string xmlString)
     {
         try
         {
@@ -164,50 +164,48 @@ internal sealed class ApplicationInfoBuilder : IReportSections
         this.SetValue(name, dateTimeValue.ToString("o"));
     }
 
-    public void AddValue(string name, string value)
+    public void SetUserSetting(string name, string value)
     {
-        // GetText reads back with the same "usersetting_" prefix.
+        // GetUserSetting reads back with the same "usersetting_" prefix.
         this.SetValue("usersetting_" + name, value);
     }
 
-    public void RemoveValue(string fileName, string folderPath)
+    public void AddFile(string fileName, string folderPath)
     {
-        this.SetValue(fileName, folderPath, null);
+        this.AddFile(fileName, folderPath, null);
     }
 
-    public void SetValue(string fileName, string folderPath, string inFileName)
+    public void AddFile(string fileName, string folderPath, string entryName)
     {
-        // The entry key is built from inFileName, or from fileName when that is null or empty; for
+        // The entry key is built from entryName, or from fileName when that is null or empty; for
         // example "Data\Run.Log" becomes "data_runlog".
-        if (inFileName == null || inFileName == string.Empty)
+        if (entryName == null || entryName == string.Empty)
         {
-            inFileName = fileName;
+            entryName = fileName;
         }
 
-        inFileName = inFileName.Replace(".", string.Empty);
-        inFileName = inFileName.Replace("/", "_");
-        inFileName = inFileName.Replace("\\", "_");
-        inFileName = inFileName.ToLowerInvariant();
+        entryName = entryName.Replace(".", string.Empty);
+        entryName = entryName.Replace("/", "_");
+        entryName = entryName.Replace("\\", "_");
+        entryName = entryName.ToLowerInvariant();
 
         // Keys that flatten to the same text, such as "a.b" and "ab", overwrite each other, and
         // the later path wins.
-        this.trackedFiles[inFileName] = Path.Combine(folderPath, fileName);
+        this.trackedFiles[entryName] = Path.Combine(folderPath, fileName);
     }
 
-    public void LoadFrom(IValueBag eventObj)
+    public void LoadFrom(IValueBag systemInfo)
     {
-        this.SetValue(RunKeys.SystemCpu, eventObj != null ? eventObj.GetCPUString() : string.Empty);
-        this.SetValue(RunKeys.SystemGpu, eventObj != null ? eventObj.GetGPUString() : string.Empty);
-        this.SetValue(RunKeys.SystemOs, eventObj != null ? eventObj.GetOSString() : string.Empty);
-        this.SetValue(RunKeys.SystemMemory, eventObj != null ? eventObj.GetPhysicalMemory().ToString("D") : string.Empty);
-        this.SetText(RunKeys.SystemStorage, eventObj != null ? eventObj.GetStorageInfo() : string.Empty);
+        this.SetValue(RunKeys.SystemCpu, systemInfo != null ? systemInfo.GetCPUString() : string.Empty);
+        this.SetValue(RunKeys.SystemGpu, systemInfo != null ? systemInfo.GetGPUString() : string.Empty);
+        this.SetValue(RunKeys.SystemOs, systemInfo != null ? systemInfo.GetOSString() : string.Empty);
+        this.SetValue(RunKeys.SystemMemory, systemInfo != null ? systemInfo.GetPhysicalMemory().ToString("D") : string.Empty);
+        this.SetXmlValue(RunKeys.SystemStorage, systemInfo != null ? systemInfo.GetStorageInfo() : string.Empty);
     }
 
     // Helper method to query xml for a particular appinfo field by name
     private IEnumerable<XElement> QueryValues(string name)
     {
-        var xName = name;
-
         if (this.element.Element("application_info") == null)
         {
             // Null means no section; GetValue and GetElement turn it into empty or null.
@@ -215,7 +213,7 @@ internal sealed class ApplicationInfoBuilder : IReportSections
         }
 
         var collection = this.element.Element("application_info").Elements("info")
-            .Where(x => x.Element("name").Value == xName)
+            .Where(x => x.Element("name").Value == name)
             .Select(x => x.Element("value"));
         
         return collection;
@@ -261,7 +259,7 @@ internal sealed class ApplicationInfoBuilder : IReportSections
         return singleElem;
     }
 
-    public string GetText(string settingName)
+    public string GetUserSetting(string settingName)
     {
         return this.GetValue("usersetting_" + settingName);
     }

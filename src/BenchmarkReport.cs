@@ -62,16 +62,16 @@ public sealed class BenchmarkReport
         // The graphics score is 920 over the sum of the reciprocal test results: four results of
         // 10 give 920 / 0.4 = 2300. A missing test reads as 0, its reciprocal is infinity, and the
         // score drops to 0.
-        int werte = (int)(920.0f / (1.0f / graphicsTest1 + 1.0f / graphicsTest2 + 1.0f / graphicsTest3 + 1.0f / graphicsTest4));
+        int graphicsScore = (int)(920.0f / (1.0f / graphicsTest1 + 1.0f / graphicsTest2 + 1.0f / graphicsTest3 + 1.0f / graphicsTest4));
         // A physics result of 20 gives 6300; a combined result of 10 gives 2150.
-        int itest = (int)(315.0f * physicsTest);
-        int itest2 = (int)(215.0f * combinedTest);
+        int physicsScore = (int)(315.0f * physicsTest);
+        int combinedScore = (int)(215.0f * combinedTest);
 
         int final3dMarkScore = 0;
-        String scoreSuffix = "";
-        float gridify1 = 0;
-        float gridify2 = 0;
-        float gridify3 = 0;
+        String scorePrefix = "";
+        float graphicsWeight = 0;
+        float physicsWeight = 0;
+        float combinedWeight = 0;
         String statusMessage = "No preset";
 
         // Each preset's three weights add up to 1.0, and its letter is prefixed to the overall
@@ -80,24 +80,24 @@ public sealed class BenchmarkReport
         switch (preset.GetKind())
         {
             case global::Preset.PresetLevel.Extreme:
-                scoreSuffix = "E";
-                gridify1 = 0.7f;
-                gridify2 = 0.2f;
-                gridify3 = 0.1f;
+                scorePrefix = "E";
+                graphicsWeight = 0.7f;
+                physicsWeight = 0.2f;
+                combinedWeight = 0.1f;
                 statusMessage = "OK";
                 break;
             case global::Preset.PresetLevel.Performance:
-                scoreSuffix = "P";
-                gridify1 = 0.75f;
-                gridify2 = 0.15f;
-                gridify3 = 0.1f;
+                scorePrefix = "P";
+                graphicsWeight = 0.75f;
+                physicsWeight = 0.15f;
+                combinedWeight = 0.1f;
                 statusMessage = "OK";
                 break;
             case global::Preset.PresetLevel.Extreme_v2:
-                scoreSuffix = "X";
-                gridify1 = 0.8f;
-                gridify2 = 0.1f;
-                gridify3 = 0.1f;
+                scorePrefix = "X";
+                graphicsWeight = 0.8f;
+                physicsWeight = 0.1f;
+                combinedWeight = 0.1f;
                 statusMessage = "OK";
                 break;
             case global::Preset.PresetLevel.None:
@@ -109,14 +109,14 @@ public sealed class BenchmarkReport
             // This is a weighted harmonic mean of the three sub-scores. With the Performance
             // weights and 2300, 6300, 2150: 1 / (0.75/2300 + 0.15/6300 + 0.1/2150) ≈ 2522. A zero
             // sub-score makes its term infinite and the result 0.
-            final3dMarkScore = (int)((gridify1 + gridify2 + gridify3) / (gridify1 / werte + gridify2 / itest + gridify3 / itest2));
+            final3dMarkScore = (int)((graphicsWeight + physicsWeight + combinedWeight) / (graphicsWeight / graphicsScore + physicsWeight / physicsScore + combinedWeight / combinedScore));
         }
 
         string threeDResult = String.Empty;
         threeDResult += "<result>\n";
         threeDResult += "    <name>3DMarkScore</name>\n";
         // Invariant formatting keeps the number text the same whatever the user's culture.
-        threeDResult += "    <value unit=\"\">" + scoreSuffix + final3dMarkScore.ToString(intNumberFormatInfo) + "</value>\n";
+        threeDResult += "    <value unit=\"\">" + scorePrefix + final3dMarkScore.ToString(intNumberFormatInfo) + "</value>\n";
         threeDResult += "    <status>" + statusMessage + "</status>\n";
         threeDResult += "</result>\n";
         XmlDocumentFragment threeDResultFragment = _doc.CreateDocumentFragment();
@@ -126,7 +126,7 @@ public sealed class BenchmarkReport
         string graphicsResult = String.Empty;
         graphicsResult += "<result>\n";
         graphicsResult += "    <name>GraphicsScore</name>\n";
-        graphicsResult += "    <value unit=\"\">" + werte.ToString(intNumberFormatInfo) + "</value>\n";
+        graphicsResult += "    <value unit=\"\">" + graphicsScore.ToString(intNumberFormatInfo) + "</value>\n";
         graphicsResult += "    <status>ok</status>\n";
         graphicsResult += "</result>\n";
         XmlDocumentFragment scoreGraphicsFragment = _doc.CreateDocumentFragment();
@@ -136,7 +136,7 @@ public sealed class BenchmarkReport
         string physicsResult = String.Empty;
         physicsResult += "<result>\n";
         physicsResult += "    <name>PhysicsScore</name>\n";
-        physicsResult += "    <value unit=\"\">" + itest.ToString(intNumberFormatInfo) + "</value>\n";
+        physicsResult += "    <value unit=\"\">" + physicsScore.ToString(intNumberFormatInfo) + "</value>\n";
         physicsResult += "    <status>ok</status>\n";
         physicsResult += "</result>\n";
         XmlDocumentFragment scorePhysicsFragment = _doc.CreateDocumentFragment();
@@ -146,7 +146,7 @@ public sealed class BenchmarkReport
         string combinedResult = String.Empty;
         combinedResult += "<result>\n";
         combinedResult += "    <name>CombinedScore</name>\n";
-        combinedResult += "    <value unit=\"\">" + itest2.ToString(intNumberFormatInfo) + "</value>\n";
+        combinedResult += "    <value unit=\"\">" + combinedScore.ToString(intNumberFormatInfo) + "</value>\n";
         combinedResult += "    <status>ok</status>\n";
         combinedResult += "</result>\n";
         XmlDocumentFragment scoreCombinedFragment = _doc.CreateDocumentFragment();
@@ -156,7 +156,7 @@ public sealed class BenchmarkReport
         _doc.SelectSingleNode("/benchmark").AppendChild(resultsRoot);
     }
 
-    public void BuildRunReport(String subMarkName, String version, String imageId, Preset dbPreset, GraphicsAdapter graphicsDevice, IValueBag idModel, String locale, String ui)
+    public void BuildRunReport(String version, String binaryFolder, String upgradeKey, Preset preset, GraphicsAdapter graphicsDevice, IValueBag systemInfo, String locale, String ui)
     {
         // The document goes through text into an XElement for the converter. At the end the
         // converter's element replaces the document's entire content, so nodes held from before
@@ -167,8 +167,8 @@ public sealed class BenchmarkReport
         converter.SetElement(System.Xml.Linq.XElement.Parse(tmpWriter.ToString()));
 
         converter.SetValue(RunKeys.ApplicationName, "3DMark 11");
-        converter.SetValue(RunKeys.ApplicationVersion, subMarkName);
-        converter.SetValue(RunKeys.UpgradeKey, imageId);
+        converter.SetValue(RunKeys.ApplicationVersion, version);
+        converter.SetValue(RunKeys.UpgradeKey, upgradeKey);
         // Adapter numbers are written with invariant formatting so the values don't depend on the
         // user's culture.
         converter.SetValue("dxgi_adapter_index", graphicsDevice.GetIndex().ToString(NumberFormatInfo.InvariantInfo));
@@ -181,15 +181,15 @@ public sealed class BenchmarkReport
         converter.SetValue("dxgi_adapter_dedicated_system_memory", graphicsDevice.GetDedicatedSystemMemory().ToString(NumberFormatInfo.InvariantInfo));
         converter.SetValue("dxgi_adapter_shared_system_memory", graphicsDevice.GetSharedSystemMemory().ToString(NumberFormatInfo.InvariantInfo));
         converter.SetValue("dxgi_adapter_luid", graphicsDevice.GetAdapterLuid().ToString(NumberFormatInfo.InvariantInfo));
-        converter.LoadFrom(idModel);
+        converter.LoadFrom(systemInfo);
         // This is local time, taken when this method runs.
         converter.SetValue(RunKeys.BenchmarkFinishTime, DateTime.Now);
-        converter.RemoveValue("3DMark11.exe", version);
-        converter.RemoveValue("3DMark11Cmd.exe", version);
-        converter.RemoveValue("dxinfo.exe", version);
-        converter.RemoveValue("3DMark11Workload1.exe", version);
-        converter.RemoveValue("3DMark11Workload2.exe", version);
-        converter.SetValue("preset", dbPreset.Value());
+        converter.AddFile("3DMark11.exe", binaryFolder);
+        converter.AddFile("3DMark11Cmd.exe", binaryFolder);
+        converter.AddFile("dxinfo.exe", binaryFolder);
+        converter.AddFile("3DMark11Workload1.exe", binaryFolder);
+        converter.AddFile("3DMark11Workload2.exe", binaryFolder);
+        converter.SetValue("preset", preset.Value());
         converter.SetValue("locale", locale);
         converter.SetValue("ui", ui);
         _doc.LoadXml(converter.GetElement().ToString());

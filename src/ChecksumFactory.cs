@@ -31,7 +31,7 @@ internal static class ChecksumFactory
         return new WorkloadController();
     }
 
-    public static IResultBuilder GetXslTransform()
+    public static IResultBuilder CreateResultBuilder()
     {
         return new ReportBuilder();
     }

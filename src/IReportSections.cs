@@ -11,9 +11,9 @@ public interface IReportSections
     XElement GetElement(string name);
     DateTime? GetDate(string name);
     string GetValue(string name);
-    string GetText(string settingName);
+    string GetUserSetting(string settingName);
     void SetValue(string name, string value);
     void SetValue(string name, DateTime value);
-    void RemoveValue(string fileName, string folderPath);
+    void AddFile(string fileName, string folderPath);
     void LoadFrom(IValueBag values);
 }

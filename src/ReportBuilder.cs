@@ -265,7 +265,7 @@ internal sealed class ReportBuilder : IResultBuilder
                     xElement.Add(new XElement(RunKeys.SystemStoragePath, resultsViewerURL));
                 }
 
-                string onlineResultURL = resultInfoReader.GetText(RunKeys.SecondaryStoragePath);
+                string onlineResultURL = resultInfoReader.GetUserSetting(RunKeys.SecondaryStoragePath);
                 if (onlineResultURL != null && onlineResultURL != string.Empty)
                 {
                     xElement.Add(new XElement(RunKeys.SecondaryStoragePath, onlineResultURL));

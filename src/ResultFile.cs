@@ -31,7 +31,7 @@ public sealed class ResultFile
     public void ApplyTransform(XmlDocument result)
     {
         XElement resultsElement = XmlConverter.ToXElement(result);
-        IResultBuilder transform = ChecksumFactory.GetXslTransform();
+        IResultBuilder transform = ChecksumFactory.CreateResultBuilder();
         XElement extendedResult = transform.BuildResult(resultsElement, TransformOptions.HTML);
         Document(XmlConverter.ToXmlDocument(extendedResult));
     }
@@ -49,7 +49,7 @@ public sealed class ResultFile
             elements.Add(XmlConverter.ToXElement(documents.ElementAt(i)));
         }
 
-        IResultBuilder transform = ChecksumFactory.GetXslTransform();
+        IResultBuilder transform = ChecksumFactory.CreateResultBuilder();
         XElement extendedResult = transform.BuildResult(elements, null, TransformOptions.HTML);
         Document(XmlConverter.ToXmlDocument(extendedResult));
     }
@@ -70,7 +70,7 @@ public sealed class ResultFile
             namedresults.Add(e, names[i]);
         }
 
-        IResultBuilder transform = ChecksumFactory.GetXslTransform();
+        IResultBuilder transform = ChecksumFactory.CreateResultBuilder();
         XElement extendedResult = transform.BuildResult(elements, namedresults, TransformOptions.HTML);
         Document(XmlConverter.ToXmlDocument(extendedResult));
     }
@@ -79,11 +79,11 @@ public sealed class ResultFile
     /// Saves to a uniquely named .xml file in the temp folder and opens it with the shell. The temp
     /// file is not removed here. Throws if Document is still null.
     /// </summary>
-    public void ReloadThroughTempFile()
+    public void OpenThroughTempFile()
     {
-        string tmpDirectory = Path.Combine(Path.GetTempPath(), "3Dmark11_" + Path.GetRandomFileName() + ".xml");
-        Document().Save(tmpDirectory);
-        Start(tmpDirectory);
+        string tmpFile = Path.Combine(Path.GetTempPath(), "3Dmark11_" + Path.GetRandomFileName() + ".xml");
+        Document().Save(tmpFile);
+        OpenWithShell(tmpFile);
     }
 
     public void SaveResultAs()
@@ -102,7 +102,7 @@ public sealed class ResultFile
         }
     }
 
-    public void LoadResultFromDialog()
+    public void OpenResultFromDialog()
     {
         OpenFileDialog fileDialog = new OpenFileDialog();
         fileDialog.Title = "Open XML result file";
@@ -111,7 +111,7 @@ public sealed class ResultFile
         bool? success = fileDialog.ShowDialog();
         if (success == true && success.HasValue)
         {
-            Start(fileDialog.FileName);
+            OpenWithShell(fileDialog.FileName);
         }
     }
 
@@ -193,11 +193,11 @@ public sealed class ResultFile
     /// <summary>
     /// Opens the path with the program the shell associates with its extension.
     /// </summary>
-    private void Start(string fileResult)
+    private void OpenWithShell(string path)
     {
-        Process startinfo = new Process();
-        startinfo.StartInfo.UseShellExecute = true;
-        startinfo.StartInfo.FileName = fileResult;
-        startinfo.Start();
+        Process process = new Process();
+        process.StartInfo.UseShellExecute = true;
+        process.StartInfo.FileName = path;
+        process.Start();
     }
 }

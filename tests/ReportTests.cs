@@ -77,7 +77,7 @@ public class ReportTests
     public void ResultFileInformationAloneComesFromEachRun()
     {
         XElement[] runs = new[] { "10", "20" }.Select(fps => XElement.Parse(Runs.Report(Runs.Fragment(SettingKeys.GraphicsTest1Name, fps)).GetDocument().OuterXml)).ToArray();
-        XElement built = ChecksumFactory.GetXslTransform().BuildResult(runs, null, TransformOptions.IncludeResultFileInformation);
+        XElement built = ChecksumFactory.CreateResultBuilder().BuildResult(runs, null, TransformOptions.IncludeResultFileInformation);
 
         System.Func<XElement, System.DateTime> finish = run => System.DateTime.Parse(run.Element("application_info").Elements("info")
             .Single(i => (string)i.Element("name") == RunKeys.BenchmarkFinishTime).Element("value").Value);
