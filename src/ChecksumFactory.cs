@@ -41,7 +41,7 @@ internal static class ChecksumFactory
         return new ServerApiClient();
     }
 
-    public static IProfileStore GetXmlRpcReceiver()
+    public static IProfileStore CreateResultReceiver()
     {
         return new ResultReceiver();
     }

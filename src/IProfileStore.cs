@@ -19,12 +19,12 @@ public interface IProfileStore : IResultTarget
     string Description();
     void Description(string pDescription);
     void Save(IValueBag pValues);
-    void Key(string pKey);
-    string Key();
-    string Value();
-    void Value(string pValue);
-    void Label(string pLabel);
-    string Label();
+    void StartUploadWithToken(string pToken);
+    string UploadError();
+    string ResultPageUrl();
+    void ResultPageUrl(string pUrl);
+    void LoadResultFile(string pPath);
+    string ResultFilePath();
     string GetResultFile();
     void StartUpload();
     bool IsUploading();

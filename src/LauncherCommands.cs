@@ -327,12 +327,12 @@ internal sealed partial class Launcher
 		Console.WriteLine("Graphics score:  " + m_resultPoster.GraphicsScore());
 		Console.WriteLine("Physics score:   " + m_resultPoster.PhysicsScore());
 		Console.WriteLine("Combined score:  " + m_resultPoster.CombinedScore());
-		Console.WriteLine("Graphics test 1: " + m_resultPoster.FirstWorkloadScore() + " fps");
-		Console.WriteLine("Graphics test 2: " + m_resultPoster.SecondWorkloadScore() + " fps");
-		Console.WriteLine("Graphics test 3: " + m_resultPoster.ThirdWorkloadScore() + " fps");
-		Console.WriteLine("Graphics test 4: " + m_resultPoster.FourthWorkloadScore() + " fps");
-		Console.WriteLine("Physics test:    " + m_resultPoster.FifthWorkloadScore() + " fps");
-		Console.WriteLine("Combined test:   " + m_resultPoster.SixthWorkloadScore() + " fps");
+		Console.WriteLine("Graphics test 1: " + m_resultPoster.GraphicsTest1FPS() + " fps");
+		Console.WriteLine("Graphics test 2: " + m_resultPoster.GraphicsTest2FPS() + " fps");
+		Console.WriteLine("Graphics test 3: " + m_resultPoster.GraphicsTest3FPS() + " fps");
+		Console.WriteLine("Graphics test 4: " + m_resultPoster.GraphicsTest4FPS() + " fps");
+		Console.WriteLine("Physics test:    " + m_resultPoster.PhysicsTestFPS() + " fps");
+		Console.WriteLine("Combined test:   " + m_resultPoster.CombinedTestFPS() + " fps");
 		Console.WriteLine("Processor:       " + m_resultPoster.CpuName());
 		Console.WriteLine("Finished:        " + m_resultPoster.FinishTime());
 	}

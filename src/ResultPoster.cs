@@ -37,7 +37,7 @@ public sealed class ResultPoster
     {
         version = versionInfo;
         appName = applicationName;
-        receiver = ChecksumFactory.GetXmlRpcReceiver();
+        receiver = ChecksumFactory.CreateResultReceiver();
         Initialize();
     }
 
@@ -94,7 +94,7 @@ public sealed class ResultPoster
         combinedScore = s;
     }
 
-    public string FirstWorkloadScore()
+    public string GraphicsTest1FPS()
     {
         return graphicsTest1FPS;
     }
@@ -104,7 +104,7 @@ public sealed class ResultPoster
         graphicsTest1FPS = s;
     }
 
-    public string SecondWorkloadScore()
+    public string GraphicsTest2FPS()
     {
         return graphicsTest2FPS;
     }
@@ -114,7 +114,7 @@ public sealed class ResultPoster
         graphicsTest2FPS = s;
     }
 
-    public string ThirdWorkloadScore()
+    public string GraphicsTest3FPS()
     {
         return graphicsTest3FPS;
     }
@@ -124,7 +124,7 @@ public sealed class ResultPoster
         graphicsTest3FPS = s;
     }
 
-    public string FourthWorkloadScore()
+    public string GraphicsTest4FPS()
     {
         return graphicsTest4FPS;
     }
@@ -134,7 +134,7 @@ public sealed class ResultPoster
         graphicsTest4FPS = s;
     }
 
-    public string FifthWorkloadScore()
+    public string PhysicsTestFPS()
     {
         return physicsTestFPS;
     }
@@ -144,7 +144,7 @@ public sealed class ResultPoster
         physicsTestFPS = s;
     }
 
-    public string SixthWorkloadScore()
+    public string CombinedTestFPS()
     {
         return combinedTestFPS;
     }
@@ -209,7 +209,7 @@ public sealed class ResultPoster
 
     public void LoadResultFromFile(string path)
     {
-        receiver.Label(path);
+        receiver.LoadResultFile(path);
         AssignResults();
         savedResultFile = true;
     }
@@ -219,16 +219,16 @@ public sealed class ResultPoster
         AssignResults();
     }
 
-    public void SetBrowserUrl(string url) { receiver.Value(url); }
+    public void SetBrowserUrl(string url) { receiver.ResultPageUrl(url); }
 
     public void SubmitToMainServer()
     {
         UploadResultFile(MessageEndpoint.Primary, null);
     }
 
-    public void SubmitToMainServerWithToken(string helpText)
+    public void SubmitToMainServerWithToken(string token)
     {
-        UploadResultFile(MessageEndpoint.Primary, helpText);
+        UploadResultFile(MessageEndpoint.Primary, token);
     }
 
     public void SubmitToLocalServer()
@@ -236,26 +236,26 @@ public sealed class ResultPoster
         UploadResultFile(MessageEndpoint.LocalHost, null);
     }
 
-    public void SubmitToLocalServerWithToken(string helpText)
+    public void SubmitToLocalServerWithToken(string token)
     {
-        UploadResultFile(MessageEndpoint.LocalHost, helpText);
+        UploadResultFile(MessageEndpoint.LocalHost, token);
     }
 
     /// <summary>
     /// Blocks the calling thread, polling every 10 ms until the receiver stops uploading. A
-    /// non-null help is passed to Key instead of calling StartUpload. The result page opens only
-    /// for an absolute http or https address. Anything else throws.
+    /// non-null token is passed to StartUploadWithToken instead of calling StartUpload. The result
+    /// page opens only for an absolute http or https address. Anything else throws.
     /// </summary>
-    private void UploadResultFile(MessageEndpoint server, string help)
+    private void UploadResultFile(MessageEndpoint server, string token)
     {
-        ((IResultTarget)receiver).Target = server;
+        receiver.Target = server;
 
         // Foreground uploading
-        if (help != null) { receiver.Key(help); } else { receiver.StartUpload(); }
+        if (token != null) { receiver.StartUploadWithToken(token); } else { receiver.StartUpload(); }
         while (receiver.IsUploading()) { System.Threading.Thread.Sleep(10); }
-        if (!receiver.IsResultUploadOK()) { throw new Exception("Posting result to results.example failed: " + receiver.Key()); }
+        if (!receiver.IsResultUploadOK()) { throw new Exception("Posting result to results.example failed: " + receiver.UploadError()); }
         Uri resultPage;
-        if (!IsWebPage(receiver.Value(), out resultPage)) { throw new Exception("Result page address is not a web address: " + receiver.Value()); }
+        if (!IsWebPage(receiver.ResultPageUrl(), out resultPage)) { throw new Exception("Result page address is not a web address: " + receiver.ResultPageUrl()); }
         System.Diagnostics.Process start = new System.Diagnostics.Process(); start.StartInfo.UseShellExecute = true; start.StartInfo.FileName = resultPage.AbsoluteUri; start.Start();
     }
 
@@ -344,9 +344,9 @@ public sealed class ResultPoster
         receiver.Description("0");
         receiver.Name(appName);
 
-        ((IResultTarget)receiver).SetUploadUrl(MessageEndpoint.Primary, "http://results.example/receiver/3dm11");
-        ((IResultTarget)receiver).SetUploadUrl(MessageEndpoint.Beta, "http://beta.results.example/receiver/3dm11");
-        ((IResultTarget)receiver).SetUploadUrl(MessageEndpoint.LocalHost, "http://127.0.0.1/receiver/3dm11");
+        receiver.SetUploadUrl(MessageEndpoint.Primary, "http://results.example/receiver/3dm11");
+        receiver.SetUploadUrl(MessageEndpoint.Beta, "http://beta.results.example/receiver/3dm11");
+        receiver.SetUploadUrl(MessageEndpoint.LocalHost, "http://127.0.0.1/receiver/3dm11");
     }
 
     /// <summary>

@@ -27,9 +27,9 @@ internal sealed class ResultReceiver : IProfileStore
     private string owner = string.Empty;
     private string description = string.Empty;
     private string deleted = string.Empty;
-    private string key = string.Empty;
-    private string value = string.Empty;
-    private string label = string.Empty;
+    private string uploadError = string.Empty;
+    private string resultPageUrl = string.Empty;
+    private string resultFilePath = string.Empty;
     private volatile bool uploading;
     private volatile bool uploadOk;
     private Dictionary<MessageEndpoint, string> urls = new Dictionary<MessageEndpoint, string>();
@@ -61,18 +61,15 @@ internal sealed class ResultReceiver : IProfileStore
         return result;
     }
 
-    /// <summary>
-    /// Loads a saved result file.
-    /// </summary>
-    public void Label(string pLabel)
+    public void LoadResultFile(string pPath)
     {
-        result = File.ReadAllText(pLabel);
-        label = pLabel;
+        result = File.ReadAllText(pPath);
+        resultFilePath = pPath;
     }
 
-    public string Label()
+    public string ResultFilePath()
     {
-        return label;
+        return resultFilePath;
     }
 
     public void Delete(string pName) { deleted = pName; }
@@ -90,21 +87,21 @@ internal sealed class ResultReceiver : IProfileStore
     /// <summary>
     /// The result page's address once an upload is through.
     /// </summary>
-    public string Value() { return value; }
-    public void Value(string pValue) { value = pValue; }
+    public string ResultPageUrl() { return resultPageUrl; }
+    public void ResultPageUrl(string pUrl) { resultPageUrl = pUrl; }
 
     /// <summary>
     /// The error text once an upload failed.
     /// </summary>
-    public string Key() { return key; }
+    public string UploadError() { return uploadError; }
 
     /// <summary>
     /// Uploads with the token.
     /// </summary>
-    public void Key(string pKey)
+    public void StartUploadWithToken(string pToken)
     {
-        key = pKey;
-        Upload(pKey);
+        uploadError = pToken;
+        Upload(pToken);
     }
 
     public void StartUpload()
@@ -139,16 +136,16 @@ internal sealed class ResultReceiver : IProfileStore
             {
                 stream.Write(body, 0, body.Length);
             }
-            value = ReadText(request.GetResponse());
+            resultPageUrl = ReadText(request.GetResponse());
             uploadOk = true;
         }
         catch (WebException e)
         {
-            key = e.Response != null ? ReadText(e.Response) : e.Message;
+            uploadError = e.Response != null ? ReadText(e.Response) : e.Message;
         }
         catch (Exception e)
         {
-            key = e.Message;
+            uploadError = e.Message;
         }
         finally
         {

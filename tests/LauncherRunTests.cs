@@ -22,7 +22,7 @@ public class LauncherRunTests
         poster.LoadResult(report.GetDocument(), new FakeValueBag());
 
         double fps = double.Parse((string)Runs.WorkloadResult(config, SettingKeys.PhysicsTestName).Element("primary_result"), CultureInfo.InvariantCulture);
-        Assert.Equal(((float)fps).ToString("f2"), poster.FifthWorkloadScore());
+        Assert.Equal(((float)fps).ToString("f2"), poster.PhysicsTestFPS());
         Assert.Equal(((int)(315.0f * (float)fps)).ToString(CultureInfo.InvariantCulture), poster.PhysicsScore());
         Assert.Equal("E0", poster.OverallScore());
         Assert.Equal("extreme", poster.PresetName());

@@ -21,8 +21,8 @@ public class ResultPosterTests
         Assert.True(poster.IsPending());
         Assert.Equal("P0", poster.OverallScore());
         Assert.Equal("6300", poster.PhysicsScore());
-        Assert.Equal(12.5f.ToString("f2"), poster.FirstWorkloadScore());
-        Assert.Equal("-", poster.SecondWorkloadScore());
+        Assert.Equal(12.5f.ToString("f2"), poster.GraphicsTest1FPS());
+        Assert.Equal("-", poster.GraphicsTest2FPS());
         Assert.Equal("performance", poster.PresetName());
         Assert.Equal("Test CPU", poster.CpuName());
         Assert.NotEqual(string.Empty, poster.FinishTime());
