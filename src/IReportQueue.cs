@@ -1,8 +1,8 @@
 public interface IReportQueue
 {
     void Subscribe(ResultEventHandler handler);
-    void Enqueue(string resultsPath, string fileTimeStamp, string fileName, bool dateInLogName, int maxResults, IItemFormatter formatter);
-    void EnqueueItem(LogSource source);
+    void BeginSession(string resultsPath, string fileTimeStamp, string fileName, bool bufferLog, int maxResults, IItemFormatter formatter);
+    void LogStatus(LogSource source);
     void EndSession();
     string LogDirectory { get; }
 }

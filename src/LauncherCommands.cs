@@ -260,7 +260,7 @@ internal sealed partial class Launcher
 		IReportQueue logger = new Logger();
 		logger.Subscribe(delegate(object sender, TextEventArgs e) { Console.WriteLine(e.GetText()); });
 		string results = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Launcher", "results");
-		logger.Enqueue(results, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture), "run.log", false, 10, new StatusFormatter());
+		logger.BeginSession(results, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture), "run.log", false, 10, new StatusFormatter());
 
 		XElement config = XmlConverter.ToXElement(new BenchmarkConfigWriter().BuildDocument(settings, chosenSets(), m_valueBag));
 		config.Element("settings").Add(setting(ConfigKeys.BaseBinaryPath, m_executablePath),
@@ -271,7 +271,7 @@ internal sealed partial class Launcher
 		IEventBus runner = new WorkloadRunner();
 		runner.SetConfiguration(config);
 		runner.Subscribe(onStatus);
-		runner.Subscribe(delegate(object sender, LogSource source) { logger.EnqueueItem(source); });
+		runner.Subscribe(delegate(object sender, LogSource source) { logger.LogStatus(source); });
 		runner.Start();
 		while (runner.IsBusy)
 			Thread.Sleep(100);

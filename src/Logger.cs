@@ -7,8 +7,8 @@ using System.Xml.Linq;
 using System.Xml;
 
 /// <summary>
-/// Writes timestamped lines to a per-run log file and raises them to subscribers. Enqueue must run
-/// before EnqueueItem, because Enqueue sets the item formatter.
+/// Writes timestamped lines to a per-run log file and raises them to subscribers. BeginSession must
+/// run before LogStatus, because BeginSession sets the item formatter.
 /// </summary>
 internal sealed class Logger : IReportQueue
 {
@@ -32,17 +32,17 @@ internal sealed class Logger : IReportQueue
         logEvent -= handler;
     }
 
-    public void EnqueueItem(LogSource source)
+    public void LogStatus(LogSource source)
     {
-        // itemFormatter is null until Enqueue has run.
-        Remove2(itemFormatter.FormatItem(source));
+        // itemFormatter is null until BeginSession has run.
+        LogMessage(itemFormatter.FormatItem(source));
     }
 
     /// <summary>
-    /// Null or empty messages are dropped. The file only receives lines between Enqueue and
+    /// Null or empty messages are dropped. The file only receives lines between BeginSession and
     /// EndSession, but subscribers receive every line.
     /// </summary>
-    public void EnqueueName(string message)
+    public void Write(string message)
     {
         if (message != null && message != string.Empty)
         {
@@ -56,16 +56,12 @@ internal sealed class Logger : IReportQueue
         }
     }
 
-    public void Remove2(string message)
+    public void LogMessage(string message)
     {
         if (message != null && message != string.Empty)
         {
             // Uses the round-trip "o" format, which includes the local offset.
-            DateTime now = DateTime.Now;
-            string time = now.ToString("o");
-            string mes = time + " " + message;
-
-            EnqueueName(mes);
+            Write(DateTime.Now.ToString("o") + " " + message);
         }
     }
 
@@ -73,7 +69,7 @@ internal sealed class Logger : IReportQueue
     /// The run folder is recorded and old ones are pruned before the log file is opened, so the new
     /// folder counts toward maxResults. With maxResults 0, the new folder is deleted too.
     /// </summary>
-    public void Enqueue(string resultsPath, string fileTimeStamp, string fileName, bool dateInLogName, int maxResults, IItemFormatter formatter)
+    public void BeginSession(string resultsPath, string fileTimeStamp, string fileName, bool bufferLog, int maxResults, IItemFormatter formatter)
     {
         resultDirectory = resultsPath;
         this.itemFormatter = formatter;
@@ -83,11 +79,11 @@ internal sealed class Logger : IReportQueue
 
         SaveResultHistory(logDirectory, maxResults);
 
-        textFile = new LogWriter(Path.Combine(logDirectory, fileName), dateInLogName);
+        textFile = new LogWriter(Path.Combine(logDirectory, fileName), bufferLog);
     }
 
     /// <summary>
-    /// Calls after the first one do nothing until Enqueue opens a new file.
+    /// Calls after the first one do nothing until BeginSession opens a new file.
     /// </summary>
     public void EndSession()
     {

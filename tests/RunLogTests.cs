@@ -26,9 +26,9 @@ public class RunLogTests : IDisposable
         IReportQueue logger = new Logger();
         List<string> seen = new List<string>();
         logger.Subscribe((sender, e) => seen.Add(e.GetText()));
-        logger.Enqueue(results, "run1", "run.log", false, 5, new StatusFormatter());
+        logger.BeginSession(results, "run1", "run.log", false, 5, new StatusFormatter());
         LogSource status = new LogSource { EventType = LogSource.DisplayTarget.Result, WorkSetName = "GraphicsTest1", Workload = "GraphicsTest1", Message = "42.5 fps" };
-        logger.EnqueueItem(status);
+        logger.LogStatus(status);
         logger.EndSession();
 
         string line = File.ReadAllLines(Path.Combine(results, "run1", "run.log"))[0];
@@ -43,9 +43,9 @@ public class RunLogTests : IDisposable
     {
         string results = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         Logger logger = new Logger();
-        logger.Enqueue(results, "old", "run.log", false, 5, new StatusFormatter());
+        logger.BeginSession(results, "old", "run.log", false, 5, new StatusFormatter());
         logger.EndSession();
-        logger.Enqueue(results, "new", "run.log", false, 1, new StatusFormatter());
+        logger.BeginSession(results, "new", "run.log", false, 1, new StatusFormatter());
         logger.EndSession();
 
         Assert.False(Directory.Exists(Path.Combine(results, "old")));
