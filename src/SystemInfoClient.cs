@@ -18,7 +18,7 @@ internal sealed class SystemInfoClient : IValueBag
     fmsi_interop.IFuturemarkSystemInfoLegacyQuery m_sivLegacyQuery;
     fmsi_interop.IFuturemarkSystemInfoQueryStorage m_sivQueryStorage;
     fmsi_interop.IFuturemarkSystemInfoMonitoring m_sivMonitoring;
-    Thread m_STAThread;
+    Thread m_thread;
     volatile System.Windows.Threading.Dispatcher m_dispatcher;
     volatile bool m_initialized;
     volatile bool m_initSuccess;
@@ -39,14 +39,14 @@ internal sealed class SystemInfoClient : IValueBag
 
     /// <summary>
     /// This is the worker thread's body. It publishes the thread's dispatcher and then pumps it.
-    /// The finally runs once InvokeShutdown has ended the loop, or StopJShell has aborted the
+    /// The finally runs once InvokeShutdown has ended the loop, or DeInitialize has aborted the
     /// thread, so the COM object is released on the same thread that created it.
     /// </summary>
-    private void initMTA()
+    private void run()
     {
         m_dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
 
-        // This flag is set only after m_dispatcher is assigned. InitJShell polls the flag and then
+        // This flag is set only after m_dispatcher is assigned. Initialize polls the flag and then
         // uses m_dispatcher, so these two assignments must keep this order.
         m_initialized = true;
         try
@@ -57,7 +57,7 @@ internal sealed class SystemInfoClient : IValueBag
         {
             m_initialized = false;
 
-            // Clearing m_initSuccess makes the next getter call InitJShell again, once StopJShell
+            // Clearing m_initSuccess makes the next getter call Initialize again, once DeInitialize
             // has cleared the thread and dispatcher fields.
             m_initSuccess = false;
             m_running = false;
@@ -86,15 +86,15 @@ internal sealed class SystemInfoClient : IValueBag
     /// It throws ReportException whenever the component could not be created or lacks one of the
     /// required interfaces.
     /// </summary>
-    public void InitJShell()
+    public void Initialize()
     {
-        if (m_STAThread == null && m_dispatcher == null)
+        if (m_thread == null && m_dispatcher == null)
         {
             // Cleared first, as an aborted thread may have left it set.
             m_initialized = false;
-            m_STAThread = new Thread(new ThreadStart(initMTA));
-            m_STAThread.Name = "Futuremark SystemInfo v2";
-            m_STAThread.Start();
+            m_thread = new Thread(new ThreadStart(run));
+            m_thread.Name = "Futuremark SystemInfo v2";
+            m_thread.Start();
             // Wait until initialized in MTA.
             while (m_initialized == false)
             {
@@ -113,24 +113,24 @@ internal sealed class SystemInfoClient : IValueBag
 
     /// <summary>
     /// Ending the dispatcher makes Run return on the worker, which then releases the component. It
-    /// waits up to 500 ms for the worker to exit. Clearing both fields lets the next InitJShell
+    /// waits up to 500 ms for the worker to exit. Clearing both fields lets the next Initialize
     /// start a fresh thread.
     /// </summary>
-    public void StopJShell()
+    public void DeInitialize()
     {
         if (m_dispatcher != null)
         {
             m_dispatcher.InvokeShutdown();
             m_dispatcher = null;
         }
-        if (m_STAThread != null)
+        if (m_thread != null)
         {
-            m_STAThread.Join(500);
-            if (m_STAThread.IsAlive == true)
+            m_thread.Join(500);
+            if (m_thread.IsAlive == true)
             {
-                m_STAThread.Abort();
+                m_thread.Abort();
             }
-            m_STAThread = null;
+            m_thread = null;
         }
     }
 
@@ -167,12 +167,12 @@ internal sealed class SystemInfoClient : IValueBag
 
     /// <summary>
     /// Starts a collection and returns at once. Poll IsCollecting, then read the results with
-    /// GetXml or GetValue. It throws if a collection is already running. m_ready is cleared first,
-    /// so readers get the empty element until this run finishes.
+    /// GetXml or GetXMLStyled. It throws if a collection is already running. m_ready is cleared
+    /// first, so readers get the empty element until this run finishes.
     /// </summary>
     public void Collect()
     {
-        if(m_initSuccess == false) InitJShell();
+        if(m_initSuccess == false) Initialize();
         if (m_running == true)
         {
             throw new ReportException("SystemInfo is already collecting information.");
@@ -214,7 +214,7 @@ internal sealed class SystemInfoClient : IValueBag
     }
 
     /// <summary>
-    /// GetXml and GetValue return the empty SystemInfo element again until the next Collect
+    /// GetXml and GetXMLStyled return the empty SystemInfo element again until the next Collect
     /// completes.
     /// </summary>
     public void ResetCollected()
@@ -260,7 +260,7 @@ internal sealed class SystemInfoClient : IValueBag
     /// <summary>
     /// Same as GetXml, but style is passed through to the component's styled XML output.
     /// </summary>
-    public string GetValue(string style)
+    public string GetXMLStyled(string style)
     {
         if (m_initSuccess == true && m_ready == true)
         {
@@ -291,13 +291,13 @@ internal sealed class SystemInfoClient : IValueBag
     /// <summary>
     /// Returns the XML text from GetXml encoded as UTF-8 bytes.
     /// </summary>
-    public byte[] GetProtobuf()
+    public byte[] GetUTF8XML()
     {
         string xml = GetXml();
         return Encoding.UTF8.GetBytes(xml);
     }
 
-    public string GetExtraInfo()
+    public string GetGuid()
     {
         return string.Empty;
     }
@@ -308,7 +308,7 @@ internal sealed class SystemInfoClient : IValueBag
     public int GetMultiGPUCount()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         return (int)m_dispatcher.Invoke(
             System.Windows.Threading.DispatcherPriority.Normal,
             new Func<int>(this.doGetMultiGPUCount)
@@ -331,7 +331,7 @@ internal sealed class SystemInfoClient : IValueBag
     public string GetCPU()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         string value = (string)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new StringTransform(doGetCPU), string.Empty);
         if (value == null)
             value = string.Empty;
@@ -351,7 +351,7 @@ internal sealed class SystemInfoClient : IValueBag
     public string GetCPUVendor()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         string value = (string)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new StringCallback(doGetCPUVendor));
         if (value == null)
             value = string.Empty;
@@ -371,7 +371,7 @@ internal sealed class SystemInfoClient : IValueBag
     public string GetGPU()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         string value = (string)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new StringTransform(doGetGPU), string.Empty);
         if (value == null)
             value = string.Empty;
@@ -391,7 +391,7 @@ internal sealed class SystemInfoClient : IValueBag
     public string GetOS()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         string value = (string)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new StringTransform(doGetOS), string.Empty);
         if (value == null)
             value = string.Empty;
@@ -411,7 +411,7 @@ internal sealed class SystemInfoClient : IValueBag
     public ulong GetPhysicalMemory()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         return (ulong)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Func<ulong>(doGetMemory));
     }
     private ulong doGetMemory()
@@ -455,7 +455,7 @@ internal sealed class SystemInfoClient : IValueBag
     public ulong GetCPUMaxClock()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         return (ulong)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Func<ulong>(doGetCPUMaxClock));
     }
     private ulong doGetCPUMaxClock()
@@ -471,7 +471,7 @@ internal sealed class SystemInfoClient : IValueBag
     public ulong GetCPUIdleClock()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         return (ulong)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Func<ulong>(doGetCPUIdleClock));
     }
     private ulong doGetCPUIdleClock()
@@ -487,7 +487,7 @@ internal sealed class SystemInfoClient : IValueBag
     public ulong GetGPUClock()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         return (ulong)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Func<ulong>(doGetGPUClock));
     }
     private ulong doGetGPUClock()
@@ -503,7 +503,7 @@ internal sealed class SystemInfoClient : IValueBag
     public ulong GetGPUMemoryClock()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         return (ulong)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Func<ulong>(doGetGPUMemoryClock));
     }
     private ulong doGetGPUMemoryClock()
@@ -522,7 +522,7 @@ internal sealed class SystemInfoClient : IValueBag
     public void UpdateCPU()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new VoidCallback(doUpdateCPU));
     }
     private void doUpdateCPU()
@@ -536,7 +536,7 @@ internal sealed class SystemInfoClient : IValueBag
     public void UpdateGpu()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new VoidCallback(doUpdateGPU));
     }
     private void doUpdateGPU()
@@ -550,7 +550,7 @@ internal sealed class SystemInfoClient : IValueBag
     public void UpdateApplications()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new VoidCallback(doUpdateApplications));
     }
     private void doUpdateApplications()
@@ -564,7 +564,7 @@ internal sealed class SystemInfoClient : IValueBag
     public void UpdateProcesses()
     {
         if (!m_initSuccess)
-            InitJShell();
+            Initialize();
         m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new VoidCallback(doUpdateProcesses));
     }
     private void doUpdateProcesses()
@@ -575,17 +575,17 @@ internal sealed class SystemInfoClient : IValueBag
         }
     }
 
-    public string GetAPIVersion()
+    public string GetResultsXMLVersion()
     {
         if(!m_initSuccess)
-            InitJShell();
-        string value = (string)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new StringTransform(doGetSIVersion), string.Empty);
+            Initialize();
+        string value = (string)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new StringTransform(doGetXMLVersion), string.Empty);
         if (value == null)
             value = string.Empty;
         return value;
     }
 
-    private string doGetSIVersion(string dummy)
+    private string doGetXMLVersion(string dummy)
     {
         string val = string.Empty;
         lock (m_siv2instance)
@@ -598,7 +598,7 @@ internal sealed class SystemInfoClient : IValueBag
     public string GetBinaryVersion()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         string value = (string)m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new StringTransform(doGetBinaryVersion), string.Empty);
         if (value == null)
             value = string.Empty;
@@ -615,13 +615,12 @@ internal sealed class SystemInfoClient : IValueBag
     }
 
     /// <summary>
-    /// The SetValue overloads drive monitoring. An int begins monitoring with that ID, a bool
-    /// pauses, and a long records a mark. All of them are synchronous.
+    /// The monitoring calls are synchronous.
     /// </summary>
-    public void SetValue(int ID)
+    public void BeginMonitoring(int ID)
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         m_dispatcher.Invoke(
             System.Windows.Threading.DispatcherPriority.Normal,
             new Action<int>(delegate(int id) {
@@ -633,10 +632,10 @@ internal sealed class SystemInfoClient : IValueBag
         );
     }
 
-    public void SetValue(bool pause)
+    public void PauseMonitoring(bool pause)
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         m_dispatcher.Invoke(
             System.Windows.Threading.DispatcherPriority.Normal,
             new Action<bool>(delegate(bool p) {
@@ -649,10 +648,10 @@ internal sealed class SystemInfoClient : IValueBag
         );        
     }
 
-    public void SetValue(long time)
+    public void MonitoringMark(long time)
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         m_dispatcher.Invoke(
             System.Windows.Threading.DispatcherPriority.Normal,
             new Action<long>(delegate(long p) {
@@ -670,7 +669,7 @@ internal sealed class SystemInfoClient : IValueBag
     public void EndMonitoring()
     {
         if(!m_initSuccess)
-            InitJShell();
+            Initialize();
         m_dispatcher.Invoke(
             System.Windows.Threading.DispatcherPriority.Normal,
             new VoidCallback(delegate() {
@@ -683,10 +682,8 @@ internal sealed class SystemInfoClient : IValueBag
     }
 
     // IValueBag under this class's own names.
-    void IValueBag.Initialize() { InitJShell(); }
     void IValueBag.BeginCollect() { Collect(); }
     string IValueBag.GetXML() { return GetXml(); }
-    string IValueBag.GetGuid() { return GetExtraInfo(); }
     string IValueBag.GetCPUString() { return GetCPU(); }
     string IValueBag.GetGPUString() { return GetGPU(); }
     string IValueBag.GetOSString() { return GetOS(); }

@@ -7,8 +7,8 @@ using fmsi_interop;
 
 /// <summary>
 /// Hosts the SystemInfo COM object on a dedicated thread running a WPF Dispatcher. Every SDK call
-/// is marshalled there with dev.Invoke, so the object is created, used and released on that one
-/// thread. A long call such as collect delays every call queued behind it.
+/// is marshalled there with dispatcher.Invoke, so the object is created, used and released on that
+/// one thread. A long call such as collect delays every call queued behind it.
 /// </summary>
 internal sealed class SystemInfoHost : IValueBag
 {
@@ -24,9 +24,9 @@ internal sealed class SystemInfoHost : IValueBag
     private Thread siThread;
     /// <summary>
     /// These flags are read from caller threads without locking. Because they are volatile, the
-    /// write order in run is kept, so a caller that sees isInThread true also sees dev.
+    /// write order in run is kept, so a caller that sees isInThread true also sees dispatcher.
     /// </summary>
-    private volatile Dispatcher dev;
+    private volatile Dispatcher dispatcher;
     private volatile bool isInThread;
     private volatile bool systemInfoCreated;
     private volatile bool collectionInProgress;
@@ -41,9 +41,9 @@ internal sealed class SystemInfoHost : IValueBag
 
     private void run()
     {
-        // This must come before isInThread is set: Initialize polls isInThread and then uses dev
-        // straight away.
-        dev = Dispatcher.CurrentDispatcher;
+        // This must come before isInThread is set: Initialize polls isInThread and then uses
+        // dispatcher straight away.
+        dispatcher = Dispatcher.CurrentDispatcher;
         isInThread = true;
         try
         {
@@ -84,7 +84,7 @@ internal sealed class SystemInfoHost : IValueBag
     {
         // Starts only once. DeInitialize clears both fields, after which a new thread can be
         // started.
-        if (siThread == null && dev == null)
+        if (siThread == null && dispatcher == null)
         {
             //Start thread. The flag is cleared first, as an aborted thread may have left it set.
             isInThread = false;
@@ -97,7 +97,7 @@ internal sealed class SystemInfoHost : IValueBag
                 Thread.Sleep(10);
 
             //Call initSystemInfo from the thread
-            dev.Invoke(DispatcherPriority.Normal, new VoidCall(initSystemInfo));
+            dispatcher.Invoke(DispatcherPriority.Normal, new VoidCall(initSystemInfo));
             // initSystemInfo ran synchronously through Invoke, so this flag is final here; a null
             // instance leaves it false.
             if (!systemInfoCreated)
@@ -111,12 +111,12 @@ internal sealed class SystemInfoHost : IValueBag
     /// </summary>
     public void DeInitialize()
     {
-        if (dev != null)
+        if (dispatcher != null)
         {
             //Shutdown thread
-            dev.InvokeShutdown();
-            // Clearing dev, together with siThread below, lets Initialize start again.
-            dev = null;
+            dispatcher.InvokeShutdown();
+            // Clearing dispatcher, together with siThread below, lets Initialize start again.
+            dispatcher = null;
         }
 
         if (siThread != null)
@@ -172,7 +172,7 @@ internal sealed class SystemInfoHost : IValueBag
         collectionCompleted = false;
         // This is set before queuing so that IsCollecting reports true immediately.
         collectionInProgress = true;
-        dev.BeginInvoke(DispatcherPriority.Normal, new VoidCall(collect));
+        dispatcher.BeginInvoke(DispatcherPriority.Normal, new VoidCall(collect));
     }
 
     private void collect()
@@ -209,7 +209,7 @@ internal sealed class SystemInfoHost : IValueBag
     /// </summary>
     public void ClearDataReady()
     {
-        // Only clears the flag. GetXML, GetValue, GetUTF8XML and GetGuid then return their
+        // Only clears the flag. GetXML, GetXMLStyled, GetUTF8XML and GetGuid then return their
         // placeholders until the next collection completes.
         collectionCompleted = false;
     }
@@ -222,7 +222,7 @@ internal sealed class SystemInfoHost : IValueBag
     {
         if (systemInfoCreated && collectionCompleted)
         {
-            String xml = (String)dev.Invoke(DispatcherPriority.Normal, new StringCall(getXML));
+            String xml = (String)dispatcher.Invoke(DispatcherPriority.Normal, new StringCall(getXML));
 
             if (xml == null)
                 xml = "<SystemInfo></SystemInfo>";
@@ -250,11 +250,11 @@ internal sealed class SystemInfoHost : IValueBag
     /// <summary>
     /// Passes xsltFile to the SDK's getXMLStyled; the same placeholder rules as GetXML apply.
     /// </summary>
-    public String GetValue(String xsltFile)
+    public String GetXMLStyled(String xsltFile)
     {
         if (systemInfoCreated && collectionCompleted)
         {
-            String xml = (String)dev.Invoke(DispatcherPriority.Normal, new StringArgCall(getXMLStyled), xsltFile);
+            String xml = (String)dispatcher.Invoke(DispatcherPriority.Normal, new StringArgCall(getXMLStyled), xsltFile);
 
             if (xml == null)
                 xml = "<SystemInfo></SystemInfo>";
@@ -283,7 +283,7 @@ internal sealed class SystemInfoHost : IValueBag
     {
         if (systemInfoCreated && collectionCompleted)
         {
-            byte[] xml = (byte[])dev.Invoke(DispatcherPriority.Normal, new BytesCall(getUTF8XML));
+            byte[] xml = (byte[])dispatcher.Invoke(DispatcherPriority.Normal, new BytesCall(getUTF8XML));
 
             if (xml == null)
                 xml = Encoding.UTF8.GetBytes("<SystemInfo></SystemInfo>");
@@ -310,7 +310,7 @@ internal sealed class SystemInfoHost : IValueBag
     {
         if (systemInfoCreated && collectionCompleted)
         {
-            String guid = (String)dev.Invoke(DispatcherPriority.Normal, new StringCall(getGuid));
+            String guid = (String)dispatcher.Invoke(DispatcherPriority.Normal, new StringCall(getGuid));
 
             if (guid == null)
                 guid = String.Empty;
@@ -344,7 +344,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        return (int)dev.Invoke(DispatcherPriority.Normal, new IntCall(getMultiGPUCount));
+        return (int)dispatcher.Invoke(DispatcherPriority.Normal, new IntCall(getMultiGPUCount));
     }
 
     private int getMultiGPUCount()
@@ -365,7 +365,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        String name = (String)dev.Invoke(DispatcherPriority.Normal, new StringCall(getCPUString));
+        String name = (String)dispatcher.Invoke(DispatcherPriority.Normal, new StringCall(getCPUString));
 
         if (name == null)
             name = String.Empty;
@@ -390,7 +390,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        String vendor = (String)dev.Invoke(DispatcherPriority.Normal, new StringCall(getCPUVendor));
+        String vendor = (String)dispatcher.Invoke(DispatcherPriority.Normal, new StringCall(getCPUVendor));
 
         if (vendor == null)
             vendor = String.Empty;
@@ -414,7 +414,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        String gpu = (String)dev.Invoke(DispatcherPriority.Normal, new StringCall(getGPUString));
+        String gpu = (String)dispatcher.Invoke(DispatcherPriority.Normal, new StringCall(getGPUString));
 
         if (gpu == null)
             gpu = String.Empty;
@@ -439,7 +439,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        String os = (String)dev.Invoke(DispatcherPriority.Normal, new StringCall(getOSString));
+        String os = (String)dispatcher.Invoke(DispatcherPriority.Normal, new StringCall(getOSString));
 
         if (os == null)
             os = String.Empty;
@@ -464,7 +464,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        return (ulong)dev.Invoke(DispatcherPriority.Normal, new ULongCall(getPhysicalMemory));
+        return (ulong)dispatcher.Invoke(DispatcherPriority.Normal, new ULongCall(getPhysicalMemory));
     }
 
     private ulong getPhysicalMemory()
@@ -488,7 +488,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             return "<Storage_Info></Storage_Info>";
 
-        String info = (String)dev.Invoke(DispatcherPriority.Normal, new StringCall(getStorageInfo));
+        String info = (String)dispatcher.Invoke(DispatcherPriority.Normal, new StringCall(getStorageInfo));
 
         if (info == null)
             info = "<Storage_Info></Storage_Info>";
@@ -514,7 +514,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        return (ulong)dev.Invoke(DispatcherPriority.Normal, new ULongCall(getMaxCPUClock));
+        return (ulong)dispatcher.Invoke(DispatcherPriority.Normal, new ULongCall(getMaxCPUClock));
     }
 
     private ulong getMaxCPUClock()
@@ -535,7 +535,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        return (ulong)dev.Invoke(DispatcherPriority.Normal, new ULongCall(getCurrentCPUClock));
+        return (ulong)dispatcher.Invoke(DispatcherPriority.Normal, new ULongCall(getCurrentCPUClock));
     }
 
     private ulong getCurrentCPUClock()
@@ -557,7 +557,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        return (ulong)dev.Invoke(DispatcherPriority.Normal, new ULongCall(getCurrentGPUClock));
+        return (ulong)dispatcher.Invoke(DispatcherPriority.Normal, new ULongCall(getCurrentGPUClock));
     }
 
     private ulong getCurrentGPUClock()
@@ -578,7 +578,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        return (ulong)dev.Invoke(DispatcherPriority.Normal, new ULongCall(getCurrentGPUMemoryClock));
+        return (ulong)dispatcher.Invoke(DispatcherPriority.Normal, new ULongCall(getCurrentGPUMemoryClock));
     }
 
     private ulong getCurrentGPUMemoryClock()
@@ -599,7 +599,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        dev.Invoke(DispatcherPriority.Normal, new VoidCall(updateCPU));
+        dispatcher.Invoke(DispatcherPriority.Normal, new VoidCall(updateCPU));
     }
 
     private void updateCPU()
@@ -616,7 +616,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        dev.Invoke(DispatcherPriority.Normal, new VoidCall(updateGPU));
+        dispatcher.Invoke(DispatcherPriority.Normal, new VoidCall(updateGPU));
     }
 
     private void updateGPU()
@@ -633,7 +633,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        dev.Invoke(DispatcherPriority.Normal, new VoidCall(updateApplications));
+        dispatcher.Invoke(DispatcherPriority.Normal, new VoidCall(updateApplications));
     }
 
     private void updateApplications()
@@ -650,7 +650,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        dev.Invoke(DispatcherPriority.Normal, new VoidCall(updateProcesses));
+        dispatcher.Invoke(DispatcherPriority.Normal, new VoidCall(updateProcesses));
     }
 
     private void updateProcesses()
@@ -670,7 +670,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             return "0";
 
-        String version = (String)dev.Invoke(DispatcherPriority.Normal, new StringCall(getResultsXMLVersion));
+        String version = (String)dispatcher.Invoke(DispatcherPriority.Normal, new StringCall(getResultsXMLVersion));
 
         if (version == null)
             version = String.Empty;
@@ -695,7 +695,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             return "0";
 
-        String version = (String)dev.Invoke(DispatcherPriority.Normal, new StringCall(getResultsBinVersion));
+        String version = (String)dispatcher.Invoke(DispatcherPriority.Normal, new StringCall(getResultsBinVersion));
 
         if (version == null)
             version = String.Empty;
@@ -715,17 +715,12 @@ internal sealed class SystemInfoHost : IValueBag
         return ver;
     }
 
-    /// <summary>
-    /// The SetValue overloads differ only by argument type: int begins monitoring, bool pauses or
-    /// resumes it, and long sets a mark. An int literal such as SetValue(5) begins monitoring; a
-    /// mark needs a long such as 5L.
-    /// </summary>
-    public void SetValue(int monitoringLevel)
+    public void BeginMonitoring(int monitoringLevel)
     {
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        dev.Invoke(DispatcherPriority.Normal, new IntArgCall(beginMonitoring), monitoringLevel);
+        dispatcher.Invoke(DispatcherPriority.Normal, new IntArgCall(beginMonitoring), monitoringLevel);
     }
 
     private void beginMonitoring(int monitoringLevel)
@@ -737,12 +732,12 @@ internal sealed class SystemInfoHost : IValueBag
         }
     }
 
-    public void SetValue(bool pause)
+    public void PauseMonitoring(bool pause)
     {
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        dev.Invoke(DispatcherPriority.Normal, new BoolArgCall(pauseMonitoring), pause);
+        dispatcher.Invoke(DispatcherPriority.Normal, new BoolArgCall(pauseMonitoring), pause);
     }
 
     private void pauseMonitoring(bool pause)
@@ -755,12 +750,12 @@ internal sealed class SystemInfoHost : IValueBag
         }
     }
 
-    public void SetValue(long reportId)
+    public void MonitoringMark(long reportId)
     {
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        dev.Invoke(DispatcherPriority.Normal, new LongArgCall(monitoringMark), reportId);
+        dispatcher.Invoke(DispatcherPriority.Normal, new LongArgCall(monitoringMark), reportId);
     }
 
     private void monitoringMark(long reportId)
@@ -777,7 +772,7 @@ internal sealed class SystemInfoHost : IValueBag
         if (!systemInfoCreated)
             throw new ReportException("SystemInfo is not initialized.");
 
-        dev.Invoke(DispatcherPriority.Normal, new VoidCall(endMonitoring));
+        dispatcher.Invoke(DispatcherPriority.Normal, new VoidCall(endMonitoring));
     }
 
     private void endMonitoring()
@@ -803,11 +798,11 @@ internal sealed class SystemInfoHost : IValueBag
 
     public delegate int IntCall();
 
-    public delegate String StringArgCall(string ix);
+    public delegate String StringArgCall(string value);
 
-    public delegate void BoolArgCall(bool ix);
+    public delegate void BoolArgCall(bool value);
 
-    public delegate void IntArgCall(int ix);
+    public delegate void IntArgCall(int value);
 
-    public delegate void LongArgCall(long ix);
+    public delegate void LongArgCall(long value);
 }
