@@ -17,7 +17,7 @@ sealed class ServerApiClient : IResultTarget, IUploader
     }
 
     // Application update request
-    public bool TryUpload(string p_benchmark_version, string p_systeminfo_version, string p_locale, 
+    public bool TryGetApplicationUpdate(string p_benchmark_version, string p_systeminfo_version, string p_locale, 
         out bool p_update_available, out string p_ui_message, out string p_url, 
         out string p_latest_benchmark_version, out string p_latest_systeminfo_version)
     {
@@ -146,7 +146,7 @@ sealed class ServerApiClient : IResultTarget, IUploader
     }
 
     // Begin benchmark
-    public void Prepare(string p_id, string p_definition)
+    public void BeginBenchmark(string p_id, string p_definition)
     {
         Dictionary<string, string> l_dic = _Header();
         l_dic["definition"] = p_definition; 
@@ -157,7 +157,7 @@ sealed class ServerApiClient : IResultTarget, IUploader
     }
 
     // Request next benchmark set
-    public bool TryStart(string p_id, string p_set, out string p_url)
+    public bool TryBeginSet(string p_id, string p_set, out string p_url)
     {
         p_url = string.Empty;
 
@@ -180,7 +180,7 @@ sealed class ServerApiClient : IResultTarget, IUploader
     }
 
     // Benchmark completed
-    public void Start(string p_id)
+    public void CompleteBenchmark(string p_id)
     {
         Dictionary<string, string> l_dic = _Header();
         l_dic["benchmark_run_id"] = p_id;
@@ -203,10 +203,10 @@ sealed class ServerApiClient : IResultTarget, IUploader
     }
 
     /// <summary>
-    /// p_host is the endpoint name appended to the base URL, with a slash added if it is missing.
+    /// p_request is the request name appended to the base URL, with a slash added if it is missing.
     /// Each entry becomes key=escaped-value followed by "&amp;".
     /// </summary>
-    private XElement _Request(string p_host, Dictionary<string, string> p_entries)
+    private XElement _Request(string p_request, Dictionary<string, string> p_entries)
     {
         try
         {
@@ -222,7 +222,7 @@ sealed class ServerApiClient : IResultTarget, IUploader
                 l_url += "/"; 
             }
 
-            l_url += p_host + "?"; 
+            l_url += p_request + "?"; 
             foreach (string l_key in p_entries.Keys)
             {
                 l_url += l_key + "=" + Uri.EscapeDataString(p_entries[l_key]) + "&"; 
