@@ -2,7 +2,7 @@ public interface ITextStore
 {
     void Open(string archive);
     byte[] GetDataFromArchive(string fileName);
-    string JoinText(string fileName, string destinationPath);
-    void Append(string destinationPath);
-    void Reset();
+    string ExtractFile(string fileName, string destinationPath);
+    void ExtractAll(string destinationPath);
+    void DeleteExtracted();
 }

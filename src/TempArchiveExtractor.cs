@@ -34,7 +34,7 @@ internal sealed class TempArchiveExtractor : ITextStore
         throw new Exception("File not found in archive");
     }
 
-    public string JoinText(string fileName, string destinationPath)
+    public string ExtractFile(string fileName, string destinationPath)
     {
         IEnumerable<ArchiveEntry> entries = m_archive.GetEntries();
         foreach (ArchiveEntry entry in entries)
@@ -50,7 +50,7 @@ internal sealed class TempArchiveExtractor : ITextStore
         throw new Exception("File not found in archive");
     }
 
-    public void Append(string destinationPath)
+    public void ExtractAll(string destinationPath)
     {
         IEnumerable<ArchiveEntry> entries = m_archive.GetEntries();
         foreach (ArchiveEntry entry in entries)
@@ -60,7 +60,7 @@ internal sealed class TempArchiveExtractor : ITextStore
         }
     }
 
-    public void Reset()
+    public void DeleteExtracted()
     {
         foreach (string file in m_files)
         {

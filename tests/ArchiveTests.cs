@@ -40,10 +40,10 @@ public class ArchiveTests
         store.Open(Write(0x45415243, "readme.txt", "hello", "data/level.txt", new string('x', 600000)));
 
         Assert.Equal("hello", Encoding.UTF8.GetString(store.GetDataFromArchive("README.TXT")));
-        store.Append(folder);
+        store.ExtractAll(folder);
         Assert.Equal("hello", File.ReadAllText(Path.Combine(folder, "readme.txt")));
         Assert.Equal(600000, File.ReadAllText(Path.Combine(folder, "data", "level.txt")).Length);
-        store.Reset();
+        store.DeleteExtracted();
         Assert.False(File.Exists(Path.Combine(folder, "readme.txt")));
         Assert.False(Directory.Exists(Path.Combine(folder, "data")));
         Assert.Throws<Exception>(() => store.GetDataFromArchive("other.txt"));
@@ -62,7 +62,7 @@ public class ArchiveTests
         store.Open(Write(0x45415243, "../evil.txt", "x"));
         File.Open(replaced, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        Assert.StartsWith("Invalid archive entry name", Assert.Throws<Exception>(() => store.Append(folder)).Message);
+        Assert.StartsWith("Invalid archive entry name", Assert.Throws<Exception>(() => store.ExtractAll(folder)).Message);
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "evil.txt")));
     }
 }
