@@ -16,7 +16,7 @@ internal sealed class ConfigStore : IDataRecord
         settings = XElement.Parse(text);
     }
 
-    public void Element(XElement settings)
+    public void Load(XElement settings)
     {
         this.settings = settings;
     }
@@ -61,7 +61,7 @@ internal sealed class ConfigStore : IDataRecord
     /// <summary>
     /// The setting as a path; a relative one is taken from the base_binary_path folder.
     /// </summary>
-    public string ReadHost(string key)
+    public string GetPath(string key)
     {
         string path = GetString(key);
         if (path == string.Empty || Path.IsPathRooted(path))

@@ -42,14 +42,14 @@ public sealed class GraphicsAdapter
 
 		// Adds three fixed sizes to what the output reports; the comparer keeps each size once.
 		// The list then follows the set's enumeration order, not the tool's.
-		var uniqueResultStrings = new HashSet<Resolution>(this.m_outputs, new ResolutionComparer());
+		var uniqueResolutions = new HashSet<Resolution>(this.m_outputs, new ResolutionComparer());
 
-		uniqueResultStrings.Add(new Resolution(1920, 1080));
-		uniqueResultStrings.Add(new Resolution( 1280,  720));
-		uniqueResultStrings.Add(new Resolution( 1024,  600));
+		uniqueResolutions.Add(new Resolution(1920, 1080));
+		uniqueResolutions.Add(new Resolution( 1280,  720));
+		uniqueResolutions.Add(new Resolution( 1024,  600));
 
 		this.m_outputs.Clear();
-		this.m_outputs.AddRange(uniqueResultStrings);
+		this.m_outputs.AddRange(uniqueResolutions);
 	}
 
 	// Data
@@ -98,8 +98,7 @@ public sealed class GraphicsAdapter
 		{
 			if (adapterXmlNode.SelectNodes("Output").Count > 0)
 			{
-				GraphicsAdapter temp = new GraphicsAdapter(nodeCounter, adapterXmlNode);
-				s_availableAdapters.Add(temp);
+				s_availableAdapters.Add(new GraphicsAdapter(nodeCounter, adapterXmlNode));
 			}
 			nodeCounter++;
 		}
@@ -301,16 +300,16 @@ public sealed class GraphicsAdapter
 			// Only the first Output's modes are used; each Mode holds "width,height".
 			XmlNodeList aOutputChildList = aOutputList[0].SelectNodes("Mode");
 
-			var uniqueResultStrings = new HashSet<Resolution>(new ResolutionComparer());
+			var uniqueResolutions = new HashSet<Resolution>(new ResolutionComparer());
 
 			foreach (XmlNode aChild in aOutputChildList)
 			{
 				string[] aWidthAndHeight = aChild.InnerXml.Split(',');
 
-				uniqueResultStrings.Add(new Resolution(Convert.ToInt32(aWidthAndHeight[0]), Convert.ToInt32(aWidthAndHeight[1])));
+				uniqueResolutions.Add(new Resolution(Convert.ToInt32(aWidthAndHeight[0]), Convert.ToInt32(aWidthAndHeight[1])));
 			}
 			
-			aList = new List<Resolution>(uniqueResultStrings);
+			aList = new List<Resolution>(uniqueResolutions);
 		}
 		catch (XmlException)
 		{

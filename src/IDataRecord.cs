@@ -6,7 +6,7 @@ using System.Xml.Linq;
 public interface IDataRecord
 {
     void Load(string text);
-    void Element(XElement settings);
+    void Load(XElement settings);
     string GetString(string key);
     string GetString(string key, string defaultValue);
     long GetLong(string key, long defaultValue);

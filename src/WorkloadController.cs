@@ -475,7 +475,7 @@ internal sealed class WorkloadController: IStateMachine
         // previous mode is restored on every path below.
         var previousErrorMode = SetErrorMode(SemFailCriticalErrors | SemNoGpFaultErrorBox);
 
-        String binary = this.settings.ReadHost(ConfigKeys.Binary);
+        String binary = this.settings.GetPath(ConfigKeys.Binary);
         String wrapper = this.settings.GetString(ConfigKeys.WorkloadWrapperBinary);
         String wrapperArguments = this.settings.GetString(ConfigKeys.WorkloadWrapperArguments);
 

@@ -146,7 +146,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 		globalSettings = resultStructure.Element("settings");
 
 		IDataRecord settingsTree = ChecksumFactory.CreateRecord();
-		settingsTree.Element(globalSettings);
+		settingsTree.Load(globalSettings);
 
 		userRepeat = (int)settingsTree.GetLong(ConfigKeys.RepeatCount, 1);
 		printLog = settingsTree.GetBool(ConfigKeys.VerboseLog, false);
@@ -166,7 +166,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 			// merged onto this result, so values cascade global, then set, then workload. The
 			// set's XML node itself is not replaced; only this field is.
 			OverwriteSettings(ref ws.settingsElement, globalSettings);
-			settingsTree.Element(ws.settingsElement);
+			settingsTree.Load(ws.settingsElement);
 			
 			ws.enabled							= settingsTree.GetBool(ConfigKeys.Enabled, true);
 			ws.initDelayMs						= (int)settingsTree.GetLong(ConfigKeys.PreWorkSleep, 0);
@@ -193,7 +193,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 				work.settings = workloadNode.Element("settings");
 
 				OverwriteSettings(ref work.settings, ws.settingsElement);
-				settingsTree.Element(work.settings);
+				settingsTree.Load(work.settings);
 				
 				work.enabled			= settingsTree.GetBool(ConfigKeys.Enabled, true);
 				work.shareHandle		= settingsTree.GetBool(ConfigKeys.StayAlive, false);

@@ -81,7 +81,7 @@ public class ConfigurationTests
         Assert.Equal(2.5, record.GetDouble("ratio", 1));
         Assert.Equal(string.Empty, record.GetString("missing"));
         ConfigStore store = (ConfigStore)record;
-        Assert.Equal(System.IO.Path.Combine("/opt/run", "w.exe"), store.ReadHost("binary"));
-        Assert.Equal("/usr/bin/w", store.ReadHost("wrapper"));
+        Assert.Equal(System.IO.Path.Combine("/opt/run", "w.exe"), store.GetPath("binary"));
+        Assert.Equal("/usr/bin/w", store.GetPath("wrapper"));
     }
 }
