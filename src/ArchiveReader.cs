@@ -91,7 +91,7 @@ sealed class ArchiveReader
 			while(remaining > 0)
 			{
 				// either buffer size or remaining size
-				int size = remaining > 512000 ? 512000 : (int)remaining;
+				int size = remaining > buffer.Length ? buffer.Length : (int)remaining;
 				// read from the archive and decrypt
 				readBytes(buffer, size);
 				// write to output

@@ -94,7 +94,7 @@ public sealed partial class Preset : IProductInfo
 	/// </summary>
 	public string GetPresetKey()
 	{
-		return SettingKeys.PresetKey.ToString();
+		return SettingKeys.PresetKey;
 	}
 
 	/// <summary>

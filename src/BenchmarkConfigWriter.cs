@@ -179,7 +179,7 @@ public sealed class BenchmarkConfigWriter
     /// </summary>
     private void _CData(XmlElement p_node, string p_text)
     {
-        _Clear(p_node as XmlNode);
+        _Clear(p_node);
         p_node.AppendChild(p_node.OwnerDocument.CreateCDataSection(p_text));
     }
 

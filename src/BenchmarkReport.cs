@@ -58,7 +58,7 @@ public sealed class BenchmarkReport
         float physicsTest = getSingleResult(SettingKeys.PhysicsTestName);
         float combinedTest = getSingleResult(SettingKeys.CombinedTestName);
 
-        XmlElement resultsRoot = _doc.CreateElement("results") as XmlElement;
+        XmlElement resultsRoot = _doc.CreateElement("results");
         // The graphics score is 920 over the sum of the reciprocal test results: four results of
         // 10 give 920 / 0.4 = 2300. A missing test reads as 0, its reciprocal is infinity, and the
         // score drops to 0.

@@ -61,7 +61,7 @@ internal sealed class Vector2D
 	 */
 	private float Length()
 	{
-		return (float)System.Math.Sqrt((double)this.LengthSquared());
+		return (float)System.Math.Sqrt(this.LengthSquared());
 	}
 	
 	/**
