@@ -169,14 +169,14 @@ internal sealed partial class WorkloadRunner : IEventBus
 			settingsTree.Load(ws.settingsElement);
 			
 			ws.enabled							= settingsTree.GetBool(ConfigKeys.Enabled, true);
-			ws.initDelayMs						= (int)settingsTree.GetLong(ConfigKeys.PreWorkSleep, 0);
-			ws.initProgram						= settingsTree.GetString(ConfigKeys.PreWorkCommandBinary);
-			ws.initArguments					= settingsTree.GetString(ConfigKeys.PreWorkCommandArguments);
+			ws.preWorkSleepMs					= (int)settingsTree.GetLong(ConfigKeys.PreWorkSleep, 0);
+			ws.preWorkProgram					= settingsTree.GetString(ConfigKeys.PreWorkCommandBinary);
+			ws.preWorkArguments					= settingsTree.GetString(ConfigKeys.PreWorkCommandArguments);
 			// Timeouts default to 600000 ms, which is 10 minutes per command.
-			ws.initTimeoutMs					= (int)settingsTree.GetLong(ConfigKeys.PreWorkCommandTimeout, 600000);
-			ws.workProgram						= settingsTree.GetString(ConfigKeys.PostWorkCommandBinary);
-			ws.workArguments					= settingsTree.GetString(ConfigKeys.PostWorkCommandArguments);
-			ws.workTimeoutMs					= (int)settingsTree.GetLong(ConfigKeys.PostWorkCommandTimeout, 600000);
+			ws.preWorkTimeoutMs					= (int)settingsTree.GetLong(ConfigKeys.PreWorkCommandTimeout, 600000);
+			ws.postWorkProgram					= settingsTree.GetString(ConfigKeys.PostWorkCommandBinary);
+			ws.postWorkArguments				= settingsTree.GetString(ConfigKeys.PostWorkCommandArguments);
+			ws.postWorkTimeoutMs				= (int)settingsTree.GetLong(ConfigKeys.PostWorkCommandTimeout, 600000);
 			ws.workingDirectory					= settingsTree.GetString(ConfigKeys.BaseBinaryPath, string.Empty);
 			// The WindowMessageId setting supplies the value passed with every set event to the
 			// window messenger.
@@ -326,9 +326,9 @@ internal sealed partial class WorkloadRunner : IEventBus
 						{
 							// Waits the configured number of milliseconds before the pre-work command
 							// runs; the default is 0.
-							System.Threading.Thread.Sleep(ws.initDelayMs);
+							System.Threading.Thread.Sleep(ws.preWorkSleepMs);
 
-							RunApp(ws.initProgram, ws.initArguments, ws.workingDirectory, ws.initTimeoutMs);
+							RunApp(ws.preWorkProgram, ws.preWorkArguments, ws.workingDirectory, ws.preWorkTimeoutMs);
 													/* ------------- Kick in setup binary ------------- */
 
 							PostStatusEvent(DisplayTarget.WorkSetWorkBegin, ws);
@@ -338,7 +338,7 @@ internal sealed partial class WorkloadRunner : IEventBus
 							ws.workEnd = System.DateTime.Now;		// Remember when workloads ended.
 							PostStatusEvent(DisplayTarget.WorkSetWorkEnd, ws);
 
-							RunApp(ws.workProgram, ws.workArguments, ws.workingDirectory, ws.workTimeoutMs);
+							RunApp(ws.postWorkProgram, ws.postWorkArguments, ws.workingDirectory, ws.postWorkTimeoutMs);
 													/* ------------- Kick in teardown binary ------------- */
 
 						}
@@ -973,13 +973,13 @@ internal sealed partial class WorkloadRunner : IEventBus
 		public XElement nameElement;
 		public XElement settingsElement;
 		public bool enabled;
-		public int initDelayMs;
-		public string initProgram;
-		public string initArguments;
-		public int initTimeoutMs;
-		public string workProgram;
-		public string workArguments;
-		public int workTimeoutMs;
+		public int preWorkSleepMs;
+		public string preWorkProgram;
+		public string preWorkArguments;
+		public int preWorkTimeoutMs;
+		public string postWorkProgram;
+		public string postWorkArguments;
+		public int postWorkTimeoutMs;
 		public string workingDirectory;
 		public uint windowMessageId;
 		public Nullable<DateTime> initBegin;
